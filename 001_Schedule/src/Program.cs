@@ -81,10 +81,12 @@ namespace Schedule
             } 
 
             // Convert time to UTC.
-            start = start.ToUniversalTime();
-            // Both times are treated as local before conversion, so the MinValue checks below
-            // still catch an unset start or stop, since MinValue does not shift below itself.
-            stop = stop.ToUniversalTime();
+            if (start != DateTime.MinValue)
+                start = start.ToUniversalTime();
+            // Both times are treated as local. An unset start or stop stays MinValue for the
+            // checks below, since converting it would move it forward west of UTC.
+            if (stop != DateTime.MinValue)
+                stop = stop.ToUniversalTime();
 
             // Channel OID needed by schedule helper
             Channel chan = null;

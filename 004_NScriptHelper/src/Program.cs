@@ -226,6 +226,7 @@ namespace NScriptHelper
             {
                 SettingsHelper.GetInstance().SetSetting("/Settings/Recording/AutoRemoveMissingRecordings", false);
                 SettingsHelper.GetInstance().SetSetting("/Settings/Recording/CheckForRenamedRecordings", false);
+                ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetInstance());
 
                 bool found = false;
                 string filename = args[index + 1];

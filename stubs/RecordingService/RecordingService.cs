@@ -1,0 +1,187 @@
+// Stand-in for the recording service. The real one drives tuners and can't be had here; this
+// one answers RecordingServiceProxy's HTTP calls from the database, and records only what it
+// can: a channel whose IPTV mapping's locator is a local file is copied into the recording file.
+// Anything that needs a tuner fails with a reason.
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using NShared.Visible;
+using NUtility;
+
+namespace RecordingService
+{
+    public class RecordingService
+    {
+        private HttpListener listener = new HttpListener();
+        private Timer timer;
+
+        public static void Main(string[] args)
+        {
+            new RecordingService().Start();
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        /// <summary>
+        /// Listens on /Settings/Recording/ServerPort and checks the schedule every second.
+        /// </summary>
+        public void Start()
+        {
+            listener.Prefixes.Add("http://*:" + SettingsHelper.GetInstance().GetSetting("/Settings/Recording/ServerPort", 8866) + "/");
+            listener.Start();
+            listener.BeginGetContext(OnRequest, null);
+            timer = new Timer(delegate { CheckSchedule(); }, null, 0, 1000);
+            Logger.Info("Recording service stand-in started");
+        }
+
+        public void Stop()
+        {
+            timer.Dispose();
+            listener.Close();
+        }
+
+        private void OnRequest(IAsyncResult result)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = listener.EndGetContext(result);
+                listener.BeginGetContext(OnRequest, null);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            string answer = "";
+            try
+            {
+                switch (context.Request.Url.AbsolutePath)
+                {
+                    case "/status":
+                        answer = GetStatus();
+                        break;
+                    case "/reload":
+                        CheckSchedule();
+                        answer = "OK";
+                        break;
+                    case "/multi":
+                        answer = GetMultiAvailable(int.Parse(context.Request.QueryString["source"]));
+                        break;
+                    default:
+                        context.Response.StatusCode = 404;
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Request " + context.Request.Url + " failed: " + e);
+                context.Response.StatusCode = 500;
+            }
+            byte[] body = Encoding.UTF8.GetBytes(answer);
+            context.Response.ContentType = "text/xml; charset=utf-8";
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        }
+
+        /// <summary>
+        /// /Status/Device per capture source with what it records, then /Status/Recording per
+        /// pending recording.
+        /// </summary>
+        public string GetStatus()
+        {
+            XmlDocument doc = new XmlDocument();
+            XmlElement status = doc.CreateElement("Status");
+            doc.AppendChild(status);
+            System.Collections.Generic.List<ScheduledRecording> recordings = ScheduledRecording.LoadAll();
+            foreach (CaptureSource source in CaptureSource.LoadAll())
+            {
+                XmlElement device = doc.CreateElement("Device");
+                device.SetAttribute("oid", source.OID.ToString());
+                device.SetAttribute("identifier", source.Name);
+                foreach (ScheduledRecording recording in recordings)
+                {
+                    if (recording.Status == RecordingStatus.InProgress && recording.CaptureSourceOID == source.OID)
+                        device.AppendChild(doc.CreateElement("Recording")).InnerText = recording.Name;
+                }
+                status.AppendChild(device);
+            }
+            foreach (ScheduledRecording recording in recordings)
+            {
+                if (recording.Status != RecordingStatus.Pending)
+                    continue;
+                Channel channel = Channel.LoadByOID(recording.ChannelOID);
+                XmlElement element = doc.CreateElement("Recording");
+                element.SetAttribute("oid", recording.OID.ToString());
+                element.AppendChild(doc.CreateElement("Name")).InnerText = recording.Name;
+                element.AppendChild(doc.CreateElement("Channel")).InnerText = channel == null ? "" : channel.Name;
+                element.AppendChild(doc.CreateElement("StartTime")).InnerText = recording.StartTime.ToString("o");
+                element.AppendChild(doc.CreateElement("EndTime")).InnerText = recording.EndTime.ToString("o");
+                status.AppendChild(element);
+            }
+            return doc.OuterXml;
+        }
+
+        /// <summary>
+        /// An IPTV source can stream each of its channels at once; a tuner adds none.
+        /// </summary>
+        public string GetMultiAvailable(int captureSourceOID)
+        {
+            StringBuilder available = new StringBuilder();
+            foreach (Channel channel in Channel.LoadForCaptureSource(captureSourceOID))
+            {
+                if (channel.Mappings.Exists(m => m.CaptureSourceOID == captureSourceOID && m.ReadableType() == "IPTV"))
+                    available.Append("<ChannelOID>" + channel.OID + "</ChannelOID>");
+            }
+            return available.Length == 0 ? "" : "<Available>" + available + "</Available>";
+        }
+
+        /// <summary>
+        /// Starts the pending recordings whose padded start has come and ends those whose padded
+        /// end has passed.
+        /// </summary>
+        public void CheckSchedule()
+        {
+            lock (this)
+            {
+                try
+                {
+                    DateTime now = DateTime.UtcNow;
+                    foreach (ScheduledRecording recording in ScheduledRecording.LoadAll())
+                    {
+                        if (recording.Status == RecordingStatus.Pending && recording.StartTime.AddMinutes(-recording.PrePadding) <= now)
+                            StartRecording(recording);
+                        else if (recording.Status == RecordingStatus.InProgress && recording.EndTime.AddMinutes(recording.PostPadding) <= now)
+                        {
+                            recording.Status = RecordingStatus.Available;
+                            recording.Save();
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    Logger.Error("Schedule check failed: " + e);
+                }
+            }
+        }
+
+        private void StartRecording(ScheduledRecording recording)
+        {
+            Channel channel = Channel.LoadByOID(recording.ChannelOID);
+            ChannelMapping mapping = channel == null ? null : channel.Mappings.Find(m => m.CaptureSourceOID == recording.CaptureSourceOID);
+            if (mapping == null || mapping.ReadableType() != "IPTV" || !File.Exists(mapping.Locator))
+            {
+                recording.Status = RecordingStatus.Failed;
+                recording.FailureReason = "No tuner: the stand-in recording service records only IPTV channels mapped to a local file";
+                recording.Save();
+                return;
+            }
+            recording.Status = RecordingStatus.InProgress;
+            recording.Save();
+            Directory.CreateDirectory(Path.GetDirectoryName(recording.Filename));
+            File.Copy(mapping.Locator, recording.Filename, true);
+            Logger.Info("Recording " + recording.Name + " to " + recording.Filename);
+        }
+    }
+}
