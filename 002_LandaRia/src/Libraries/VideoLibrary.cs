@@ -15,7 +15,7 @@ namespace LandaRia.Libraries
     using System.Text.RegularExpressions;
     using System.Windows.Forms;
 
-    using NUtility.Controls.UiList;
+    using NUtility.Controls; using static NUtility.Controls.UiList;
     using NUtility.Base;
 
     #endregion

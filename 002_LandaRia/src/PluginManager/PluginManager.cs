@@ -8,7 +8,7 @@ using System.IO;
 using System.Threading;
 using NUtility;
 using NUtility.Base;
-using NUtility.Controls.UiList;
+using static NUtility.Controls.UiList;
 
 namespace LandaRia.PluginManager
 {

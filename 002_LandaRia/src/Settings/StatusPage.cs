@@ -44,7 +44,7 @@ namespace LandaRia.Settings
       string xmlStatus = "";
       try
       {
-        NUtility.ScheduleHelper scheduleHelper = NUtility.ScheduleHelperFactory.GetScheduleHelper();
+        NUtility.IScheduleHelper scheduleHelper = NUtility.ScheduleHelperFactory.GetScheduleHelper();
         xmlStatus = scheduleHelper.GetServerStatus();
         // Any successful fetch puts the poll back to 300 ms, so normal speed returns once the
         // server answers.

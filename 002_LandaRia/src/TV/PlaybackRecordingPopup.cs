@@ -7,7 +7,7 @@ namespace LandaRia.TV
     using NUtility;
     using NUtility.Base;
     using NUtility.Controls;
-    using NUtility.Controls.UiList;
+    using static NUtility.Controls.UiList;
 
     /// <summary>
     /// Popup listing recordings whose status is Ready, each offering playback, plus a final entry

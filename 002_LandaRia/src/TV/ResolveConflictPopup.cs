@@ -7,7 +7,7 @@ namespace LandaRia.TV
     using NUtility;
     using NUtility.Base;
     using NUtility.Controls;
-    using NUtility.Controls.UiList;
+    using static NUtility.Controls.UiList;
 
     /// <summary>
     /// Popup that settles a recording clash: the first entry keeps the existing schedule, each

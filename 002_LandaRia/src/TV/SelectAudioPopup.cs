@@ -8,7 +8,7 @@ namespace LandaRia.TV
     using NUtility;
     using NUtility.Base;
     using NUtility.Controls;
-    using NUtility.Controls.UiList;
+    using static NUtility.Controls.UiList;
 
     /// <summary>
     /// Popup listing audio streams, each given as an XML string whose "/AudioStream/Description"

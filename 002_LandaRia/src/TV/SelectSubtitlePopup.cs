@@ -8,7 +8,7 @@ namespace LandaRia.TV
     using NUtility;
     using NUtility.Base;
     using NUtility.Controls;
-    using NUtility.Controls.UiList;
+    using static NUtility.Controls.UiList;
 
     /// <summary>
     /// Popup listing subtitle streams from XML strings, labelled by "/SubtitleStream/Description";

@@ -7,7 +7,7 @@ namespace LandaRia.TV
     using NUtility;
     using NUtility.Base;
     using NUtility.Controls;
-    using NUtility.Controls.UiList;
+    using static NUtility.Controls.UiList;
 
     /// <summary>
     /// Popup listing subtitle delays from 0 to 13900 ms in 100 ms steps; the chosen delay is saved

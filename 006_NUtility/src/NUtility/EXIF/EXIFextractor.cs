@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Text;
+
+namespace NUtility.EXIF
+{
+    /// <summary>
+    /// The EXIF tags of a picture, by name.
+    /// </summary>
+    public class EXIFextractor
+    {
+        private static Dictionary<string, int> tagIds = new Dictionary<string, int>
+        {
+            { "Make", 0x010F }, { "Model", 0x0110 }, { "Orientation", 0x0112 }, { "DateTime", 0x0132 }
+        };
+
+        private Dictionary<string, string> tags = new Dictionary<string, string>();
+
+        /// <summary>
+        /// Text values are split at the separator and their parts joined with msp.
+        /// </summary>
+        public EXIFextractor(string file, string separator, string msp)
+        {
+            using (Image image = Image.FromFile(file))
+            {
+                foreach (KeyValuePair<string, int> tag in tagIds)
+                {
+                    if (Array.IndexOf(image.PropertyIdList, tag.Value) < 0)
+                        continue;
+                    PropertyItem item = image.GetPropertyItem(tag.Value);
+                    if (item.Type == 3)
+                        tags[tag.Key] = BitConverter.ToUInt16(item.Value, 0).ToString();
+                    else if (item.Type == 2)
+                        tags[tag.Key] = string.Join(msp, Encoding.ASCII.GetString(item.Value).TrimEnd('\0').Split(new string[] { separator }, StringSplitOptions.None));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The tag's value as text; null when the picture lacks it.
+        /// </summary>
+        public object this[string tagName]
+        {
+            get
+            {
+                string value;
+                return tags.TryGetValue(tagName, out value) ? value : null;
+            }
+        }
+    }
+}

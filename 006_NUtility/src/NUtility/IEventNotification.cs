@@ -1,0 +1,7 @@
+namespace NUtility
+{
+    public interface IEventNotification
+    {
+        void Notify(string eventName, object eventArg);
+    }
+}

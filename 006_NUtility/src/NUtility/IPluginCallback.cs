@@ -1,0 +1,7 @@
+namespace NUtility
+{
+    public interface IPluginCallback
+    {
+        void PluginCallback(object source, string command, object args);
+    }
+}
