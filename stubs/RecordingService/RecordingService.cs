@@ -1,8 +1,10 @@
 // Stand-in for the recording service. The real one drives tuners and can't be had here; this
 // one answers RecordingServiceProxy's HTTP calls from the database, and records only what it
 // can: a channel whose IPTV mapping's locator is a local file is copied into the recording file.
-// Anything that needs a tuner fails with a reason.
+// Anything that needs a tuner fails with a reason. Live TV is served the same way: the file is
+// copied into a timeshift file that the player opens.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -17,6 +19,14 @@ namespace RecordingService
     {
         private HttpListener listener = new HttpListener();
         private Timer timer;
+        private Dictionary<int, LiveSession> liveSessions = new Dictionary<int, LiveSession>();
+        private int liveCount;
+
+        private class LiveSession
+        {
+            public Channel channel;
+            public string file;
+        }
 
         public static void Main(string[] args)
         {
@@ -66,6 +76,12 @@ namespace RecordingService
                         CheckSchedule();
                         answer = "OK";
                         break;
+                    case "/live":
+                        answer = StartLiveTV(int.Parse(context.Request.QueryString["channel"]));
+                        break;
+                    case "/livestop":
+                        StopLiveTV(int.Parse(context.Request.QueryString["handle"], System.Globalization.NumberStyles.HexNumber));
+                        break;
                     case "/multi":
                         answer = GetMultiAvailable(int.Parse(context.Request.QueryString["source"]));
                         break;
@@ -105,6 +121,18 @@ namespace RecordingService
                     if (recording.Status == RecordingStatus.InProgress && recording.CaptureSourceOID == source.OID)
                         device.AppendChild(doc.CreateElement("Recording")).InnerText = recording.Name;
                 }
+                lock (liveSessions)
+                {
+                    foreach (KeyValuePair<int, LiveSession> live in liveSessions)
+                    {
+                        if (live.Key >> 16 != source.OID)
+                            continue;
+                        XmlElement element = doc.CreateElement("LiveTV");
+                        element.SetAttribute("handle", live.Key.ToString("X"));
+                        element.InnerText = live.Value.channel.OID + "&" + live.Value.channel.Name;
+                        device.AppendChild(element);
+                    }
+                }
                 status.AppendChild(device);
             }
             foreach (ScheduledRecording recording in recordings)
@@ -121,6 +149,41 @@ namespace RecordingService
                 status.AppendChild(element);
             }
             return doc.OuterXml;
+        }
+
+        /// <summary>
+        /// A live session on the channel's first IPTV mapping to a local file; its handle carries
+        /// the capture source's OID in the upper 16 bits.
+        /// </summary>
+        public string StartLiveTV(int channelOID)
+        {
+            Channel channel = Channel.LoadByOID(channelOID);
+            ChannelMapping mapping = channel == null ? null : channel.Mappings.Find(m => m.ReadableType() == "IPTV" && File.Exists(m.Locator));
+            if (mapping == null)
+                return "<Error>No tuner: the stand-in recording service plays only IPTV channels mapped to a local file</Error>";
+            lock (liveSessions)
+            {
+                int handle = (mapping.CaptureSourceOID << 16) | (++liveCount & 0xFFFF);
+                LiveSession session = new LiveSession();
+                session.channel = channel;
+                session.file = Path.Combine(Path.Combine(SettingsHelper.GetInstance().GetDataDirectory(), "timeshift"), handle.ToString("X") + ".ts");
+                Directory.CreateDirectory(Path.GetDirectoryName(session.file));
+                File.Copy(mapping.Locator, session.file, true);
+                liveSessions[handle] = session;
+                return "<LiveTV handle=\"" + handle.ToString("X") + "\" file=\"" + System.Security.SecurityElement.Escape(session.file) + "\" />";
+            }
+        }
+
+        public void StopLiveTV(int handle)
+        {
+            lock (liveSessions)
+            {
+                LiveSession session;
+                if (!liveSessions.TryGetValue(handle, out session))
+                    return;
+                liveSessions.Remove(handle);
+                File.Delete(session.file);
+            }
         }
 
         /// <summary>

@@ -45,8 +45,8 @@ namespace LandaRia.Players
 
     public override bool OnKeyDown(KeyEventArgs e)
     {
-      // Any key closes the popup by activating no screen, then the base handling still runs.
-      PluginHelperFactory.GetPluginHelper().ActivateScreen(null);
+      // Any key closes the popup, then the base handling still runs.
+      PluginHelperFactory.GetPluginHelper().ActivatePopup(null);
       return base.OnKeyDown(e);
     }
 
@@ -55,7 +55,7 @@ namespace LandaRia.Players
       // Twenty seconds after construction the popup closes itself on the next render check.
       if (this.autoHideTime<DateTime.Now)
       {
-        PluginHelperFactory.GetPluginHelper().ActivateScreen(null);
+        PluginHelperFactory.GetPluginHelper().ActivatePopup(null);
         return false;
       }
       if (backgroundUiStatic.NeedsRendering()) return true;

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
+using System.Globalization;
 using System.Net;
+using System.Xml;
 using NShared.Visible;
 using NUtility;
 
@@ -93,6 +95,38 @@ namespace NShared
         {
             string available = Request("multi?source=" + captureSourceOID);
             return available == "" ? null : available;
+        }
+
+        /// <summary>
+        /// Asks the service for live TV of the channel: the stream's file and the session's
+        /// handle, or null and the reason.
+        /// </summary>
+        public string StartLiveTV(int channelOID, out int handle, out string error)
+        {
+            handle = 0;
+            error = null;
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(Request("live?channel=" + channelOID));
+                if (doc.DocumentElement.Name != "LiveTV")
+                {
+                    error = doc.DocumentElement.InnerText;
+                    return null;
+                }
+                handle = int.Parse(doc.DocumentElement.GetAttribute("handle"), NumberStyles.HexNumber);
+                return doc.DocumentElement.GetAttribute("file");
+            }
+            catch (Exception e)
+            {
+                error = e.Message;
+                return null;
+            }
+        }
+
+        public void StopLiveTV(int handle)
+        {
+            Request("livestop?handle=" + handle.ToString("X"));
         }
 
         /// <summary>

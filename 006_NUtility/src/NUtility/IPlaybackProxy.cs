@@ -35,6 +35,10 @@ namespace NUtility
         /// </summary>
         void SetOSD(List<UiElement> renderList);
         void HideOSD();
+        /// <summary>
+        /// The OSD elements the renderer draws over the picture.
+        /// </summary>
+        List<UiElement> GetRenderList();
         List<string> GetAudioStreamList();
         void SetAudioStream(string streamXML);
         List<string> GetSubtitleStreamList();
