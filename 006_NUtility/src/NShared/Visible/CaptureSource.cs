@@ -16,6 +16,11 @@ namespace NShared.Visible
         public bool Present { get; set; }
         public bool Enabled { get; set; }
 
+        /// <summary>
+        /// A DigitalRecorder for a source with a DIGITAL_RECORDER row, else null.
+        /// </summary>
+        public object Recorder { get; set; }
+
         public static List<CaptureSource> LoadAll()
         {
             List<CaptureSource> list = new List<CaptureSource>();
@@ -23,7 +28,7 @@ namespace NShared.Visible
             DbConnection connection = db.GetConnection();
             try
             {
-                DbDataReader reader = db.CreateCommand(connection, "select * from CAPTURE_SOURCE order by oid").ExecuteReader();
+                DbDataReader reader = db.CreateCommand(connection, "select c.*, d.oid as digital_recorder_oid, d.device from CAPTURE_SOURCE c left join DIGITAL_RECORDER d on d.capture_source_oid = c.oid order by c.oid").ExecuteReader();
                 while (reader.Read())
                 {
                     CaptureSource c = new CaptureSource();
@@ -32,6 +37,8 @@ namespace NShared.Visible
                     c.RecorderType = reader["recorder_type"].ToString();
                     c.Present = Convert.ToInt32(reader["present"]) != 0;
                     c.Enabled = Convert.ToInt32(reader["enabled"]) != 0;
+                    if (!(reader["digital_recorder_oid"] is DBNull))
+                        c.Recorder = new DigitalRecorder { CaptureSourceOID = c.OID, Device = reader["device"].ToString() };
                     list.Add(c);
                 }
                 reader.Close();
