@@ -240,6 +240,11 @@ namespace LandaRia.Players
                 frame.Save(path, ImageFormat.Bmp);
         }
 
+        public void SetTitle(string title)
+        {
+            engine.Title = title;
+        }
+
         public void ShowMessage(string message, int milliseconds)
         {
             this.message = message;

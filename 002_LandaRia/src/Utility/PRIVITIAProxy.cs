@@ -28,7 +28,7 @@ namespace LandaRia.Utility
     /// </summary>
     private int slipSeconds = 1200;
     private ScheduledRecording liveRecording = null;
-    private NWinTV.WinTV10FTHelper wintv10Ft = null;
+    private object wintv10Ft = null;
     public PRIVITIAProxy()
     {
       // The 64-bit registry view is tried first, then the 32-bit redirected node, so either
@@ -435,7 +435,7 @@ namespace LandaRia.Utility
           }
           else
           {
-            this.wintv10Ft = new NWinTV.WinTV10FTHelper();
+            this.wintv10Ft = Activator.CreateInstance(asm.GetType("NWinTV.WinTV10FTHelper"));
           }
         }
       }

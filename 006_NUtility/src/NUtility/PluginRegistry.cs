@@ -39,6 +39,14 @@ namespace NUtility
             return screenPlugins.TryGetValue(name, out plugin) ? plugin : null;
         }
 
+        /// <summary>
+        /// The screens in the order they were registered.
+        /// </summary>
+        public List<IScreenPlugin> GetScreenPlugins()
+        {
+            return new List<IScreenPlugin>(screenPlugins.Values);
+        }
+
         public Dictionary<string, IMetadataPlugin> GetMetadataPlugins()
         {
             return metadataPlugins;
