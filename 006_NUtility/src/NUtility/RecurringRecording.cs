@@ -50,5 +50,27 @@ namespace NUtility
             }
             return list;
         }
+
+        /// <summary>
+        /// Inserts the row when OID is 0, and sets OID; otherwise updates it.
+        /// </summary>
+        public void Save()
+        {
+            DatabaseHelper db = DatabaseHelper.GetInstance();
+            DbConnection connection = db.GetConnection();
+            try
+            {
+                string sql = OID == 0
+                    ? "insert into RECURRING_RECORDING (name, channel_oid, epg_title, start_time, end_time, pre_padding, post_padding, quality, oid) values (?, ?, ?, ?, ?, ?, ?, ?, nullif(?, 0))"
+                    : "update RECURRING_RECORDING set name=?, channel_oid=?, epg_title=?, start_time=?, end_time=?, pre_padding=?, post_padding=?, quality=? where oid=?";
+                db.CreateCommand(connection, sql, Name, ChannelOID, EPGTitle, StartTime, EndTime, PrePadding, PostPadding, (int)Quality, OID).ExecuteNonQuery();
+                if (OID == 0)
+                    OID = Convert.ToInt32(db.CreateCommand(connection, "select last_insert_rowid()").ExecuteScalar());
+            }
+            finally
+            {
+                db.FreeConnection(connection);
+            }
+        }
     }
 }
