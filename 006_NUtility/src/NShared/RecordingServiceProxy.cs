@@ -217,11 +217,8 @@ namespace NShared
             recording.Status = RecordingStatus.Pending;
             recording.Filename = Path.Combine(directory, fileName + " " + startTime.ToLocalTime().ToString("yyyy-MM-dd HH-mm") + " " + channel.Number + ".ts");
             recording.RecurrenceOID = recurrenceOID;
-            if (e != null)
-            {
-                recording.EventOID = e.OID;
-                recording.CachedEventDetails = e.ToXml();
-            }
+            recording.EventOID = e == null ? 0 : e.OID;
+            recording.CachedEventDetails = (e ?? new EPGEvent(channel.OID, name, "", "", startTime, endTime, null)).ToXml();
             recording.Save();
             return recording;
         }
