@@ -7,6 +7,14 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
 namespace Tests
 {
     /// <summary>
@@ -17,6 +25,14 @@ namespace Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "landaria-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string Directory = Path.Combine(Root, "data");
+
+        /// <summary>
+        /// Runs before any test, so that nothing reads the registry before it is laid out.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Initialise()
+        {
+        }
 
         static Data()
         {

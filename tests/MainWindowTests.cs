@@ -11,7 +11,6 @@ namespace Tests
     {
         private static ControllerForm Start()
         {
-            Data.Directory.ToString();
             ControllerForm form = new ControllerForm(new string[0]);
             form.Show();
             Pump(form);

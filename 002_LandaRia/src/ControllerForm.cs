@@ -33,6 +33,8 @@ namespace LandaRia
         private static BasePlayer player;
         private string clientIdentifier = Environment.MachineName;
         private bool webclient;
+        private bool multi;
+        private System.Net.Sockets.TcpListener instanceListener;
         private VideoWindow videoWindow = new VideoWindow();
         private Direct3DHelper renderer = new Direct3DHelper();
         private Bitmap frame;
@@ -60,6 +62,7 @@ namespace LandaRia
         {
             instance = this;
             webclient = Array.Exists(args, a => a.ToLower() == "-webclient");
+            multi = Array.Exists(args, a => a.ToLower() == "-multi");
             Text = "LandaRia";
             BackColor = Color.Black;
             FormBorderStyle = FormBorderStyle.None;
@@ -120,24 +123,43 @@ namespace LandaRia
         }
 
         /// <summary>
-        /// In -webclient mode, serves ClientControlRemote on /Settings/General/WebClientPort;
-        /// true when another client holds that port, so this one ends.
+        /// True when this one ends because another runs. In -webclient mode it serves
+        /// ClientControlRemote on /Settings/General/WebClientPort, and another client holds that
+        /// port; otherwise, unless -multi, the instance listens on /Settings/General/InstancePort,
+        /// and one that finds the port taken calls the first to the front.
         /// </summary>
         public bool SingleInstance()
         {
-            if (!webclient)
-                return false;
+            int port = SettingsHelper.GetInstance().GetSetting(webclient ? "/Settings/General/WebClientPort" : "/Settings/General/InstancePort", webclient ? 8868 : 8869);
             try
             {
-                ChannelServices.RegisterChannel(new TcpChannel(SettingsHelper.GetInstance().GetSetting("/Settings/General/WebClientPort", 8868)), false);
-                RemotingConfiguration.RegisterWellKnownServiceType(typeof(ClientControlRemote), "ClientControl", WellKnownObjectMode.Singleton);
+                if (webclient)
+                {
+                    ChannelServices.RegisterChannel(new TcpChannel(port), false);
+                    RemotingConfiguration.RegisterWellKnownServiceType(typeof(ClientControlRemote), "ClientControl", WellKnownObjectMode.Singleton);
+                }
+                else if (!multi)
+                {
+                    instanceListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+                    instanceListener.Start();
+                    instanceListener.BeginAcceptTcpClient(OnOtherInstance, null);
+                }
                 return false;
             }
             catch (Exception e)
             {
-                Logger.Error("Unable to serve the web client: " + e.Message);
+                Logger.Error("Another instance runs: " + e.Message);
+                if (!webclient)
+                    new System.Net.Sockets.TcpClient("localhost", port).Close();
                 return true;
             }
+        }
+
+        private void OnOtherInstance(IAsyncResult result)
+        {
+            instanceListener.EndAcceptTcpClient(result).Close();
+            instanceListener.BeginAcceptTcpClient(OnOtherInstance, null);
+            BeginInvoke((MethodInvoker)delegate { Logger.Debug("Another instance started; coming to the front."); Activate(); });
         }
 
         public void stayOnTopToolStripMenuItem_Click(object sender, EventArgs e)
