@@ -55,7 +55,7 @@ namespace LandaRia.Utility
 
     public void ActivatePopup(IScreenPlugin popup)
     {
-      throw new NotImplementedException();
+      // The front end draws no popups, so none opens.
     }
 
     public IScreenPlugin GetActivePopup()
@@ -336,7 +336,8 @@ namespace LandaRia.Utility
 
     public void ShowMessage(string message)
     {
-      throw new NotImplementedException();
+      if (player != null)
+        player.ShowMessage(message, 4000);
     }
 
     public void BlockScreenSaver()

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using LandaRia;
+using NShared;
+using NUtility;
+using Xunit;
+
+namespace Tests
+{
+    public class WinTVTests : IEventNotification
+    {
+        private List<string> events = new List<string>();
+
+        public void Notify(string eventName, object eventArg) { events.Add(eventName); }
+
+        /// <summary>
+        /// Presses the front end's button, then chooses the first channel of the list it opens.
+        /// </summary>
+        private static int Choose(Form front, string button)
+        {
+            ((Button)front.Controls.Find(button, true)[0]).PerformClick();
+            ChannelsForm channels = Application.OpenForms.OfType<ChannelsForm>().Last();
+            ListBox list = (ListBox)channels.Controls[0];
+            list.SelectedIndex = 0;
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { new KeyEventArgs(Keys.Return) });
+            channels.Close();
+            return list.Items.Count;
+        }
+
+        [Fact]
+        public void The_front_end_lists_the_channels_plays_one_with_an_inset_and_stop_ends_them()
+        {
+            Data.Clear();
+            Data.AddChannel("News", 40, "IPTV", PlayerTests.Wav("news", 1));
+            Data.AddChannel("Films", 41, "IPTV", PlayerTests.Wav("films", 1));
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ServerPort", ((IPEndPoint)free.LocalEndpoint).Port);
+            free.Stop();
+            RecordingService.RecordingService service = new RecordingService.RecordingService();
+            service.Start();
+            IPluginHelper previous = PluginHelperFactory.GetPluginHelper();
+            string directory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            int listed = 0;
+            string playing = null, stopped = null;
+            IPlaybackProxy proxy = null;
+            Timer timer = new Timer { Interval = 500 };
+            timer.Tick += delegate
+            {
+                timer.Dispose();
+                Form front = Application.OpenForms.Cast<Form>().Single(f => f.Text == "WinTV");
+                try
+                {
+                    EventBus.GetInstance().AddListener(this);
+                    listed = Choose(front, "Channels");
+                    Choose(front, "PIPChannels");
+                    playing = RecordingServiceProxy.GetInstance().GetServerStatus();
+                    ((Button)front.Controls.Find("Stop", true)[0]).PerformClick();
+                    proxy = PluginHelperFactory.GetPluginHelper().GetPlaybackProxy();
+                    stopped = RecordingServiceProxy.GetInstance().GetServerStatus();
+                }
+                finally
+                {
+                    front.Close();
+                }
+            };
+            timer.Start();
+            try
+            {
+                Data.Run("LandaRia", "-wintv");
+            }
+            finally
+            {
+                Environment.CurrentDirectory = directory;
+                EventBus.GetInstance().RemoveListener(this);
+                EventBus.GetInstance().RemoveListener((IEventNotification)PluginHelperFactory.GetPluginHelper());
+                PluginHelperFactory.SetPluginHelper(previous);
+                service.Stop();
+            }
+            Assert.Equal(2, listed);
+            Assert.Equal(2, playing.Split(new[] { "<LiveTV" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("WINTV_RESIZE_PIP", events);
+            Assert.Contains("PLAYBACK_STOPPED", events);
+            Assert.Null(proxy);
+            Assert.DoesNotContain("<LiveTV", stopped);
+        }
+    }
+}
