@@ -11,6 +11,7 @@ namespace Tests
     {
         private static ControllerForm Start()
         {
+            Data.Clear();
             ControllerForm form = new ControllerForm(new string[0]);
             form.Show();
             Pump(form);

@@ -11,16 +11,15 @@ namespace LandaRia
     public class ChannelsForm : Form
     {
         private ListBox channelList = new ListBox();
+        private System.Collections.Generic.List<Channel> channels = Channel.LoadAll();
         private bool pipMode;
 
         public ChannelsForm()
         {
             Text = "Channels";
             channelList.Dock = DockStyle.Fill;
-            channelList.DisplayMember = "Name";
-            foreach (Channel channel in Channel.LoadAll())
-                channelList.Items.Add(channel);
-            channelList.Format += delegate(object sender, ListControlConvertEventArgs e) { e.Value = ((Channel)e.ListItem).FormattedNumber + "  " + ((Channel)e.ListItem).Name; };
+            foreach (Channel channel in channels)
+                channelList.Items.Add(channel.FormattedNumber + "  " + channel.Name);
             channelList.DoubleClick += delegate { PlaySelected(); };
             channelList.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Return) PlaySelected(); };
             Controls.Add(channelList);
@@ -34,9 +33,9 @@ namespace LandaRia
 
         private void PlaySelected()
         {
-            Channel channel = channelList.SelectedItem as Channel;
-            if (channel == null)
+            if (channelList.SelectedIndex < 0)
                 return;
+            Channel channel = channels[channelList.SelectedIndex];
             if (pipMode)
                 PluginHelperFactory.GetPluginHelper().PlayLiveTVPIP(channel);
             else
