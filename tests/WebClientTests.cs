@@ -19,14 +19,47 @@ namespace Tests
             return Process.Start(start);
         }
 
-        [Fact]
-        public void A_remote_client_presses_keys_and_sees_the_screen_change()
+        private static int FreePort(string setting)
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            SettingsHelper.GetInstance().SetSetting("/Settings/General/WebClientPort", port);
+            SettingsHelper.GetInstance().SetSetting(setting, port);
+            return port;
+        }
+
+        [Fact]
+        public void A_second_start_calls_the_first_to_the_front_and_ends()
+        {
+            int port = FreePort("/Settings/General/InstancePort");
+            Process first = StartLandaRia();
+            try
+            {
+                for (int i = 0; i < 100 && Listens(port) == false; i++)
+                    Thread.Sleep(200);
+                Process second = StartLandaRia();
+                Assert.True(second.WaitForExit(30000));
+                Thread.Sleep(500);
+                Assert.False(first.HasExited);
+                Assert.Contains("coming to the front", File.ReadAllText(Path.Combine(Path.Combine(Data.Directory, "logs"), "LandaRia.log")));
+            }
+            finally
+            {
+                first.Kill();
+                first.WaitForExit();
+            }
+        }
+
+        private static bool Listens(int port)
+        {
+            return Array.Exists(System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners(), e => e.Port == port);
+        }
+
+        [Fact]
+        public void A_remote_client_presses_keys_and_sees_the_screen_change()
+        {
+            int port = FreePort("/Settings/General/WebClientPort");
             Process landaRia = StartLandaRia("-webclient");
             try
             {
