@@ -67,7 +67,7 @@ namespace Tests
             AddEvent(films, "Two", Utc(19, 0), Utc(20, 0));
             Data.Sql("insert into EPG_GENRE (name) values ('News'), ('Film')");
 
-            new EPGManager().EmptyEPG();
+            Data.Run("LandaRia", "-emptyepgonly");
 
             Assert.Equal(0, Data.Sql("select count(*) from EPG_EVENT"));
             Assert.Equal(0, Data.Sql("select count(*) from EPG_GENRE"));
@@ -79,8 +79,7 @@ namespace Tests
         {
             File.Delete(Path.Combine(Data.Directory, ExportImport.ExportFileName));
 
-            new EPGManager().UpdateEPG(null);
-            ExportImport.ExportRecordings(false);
+            Data.Run("LandaRia", "-updateepgonly");
 
             Assert.Equal(3, Data.Sql("select count(*) from EPG_EVENT"));
             EPGEvent evening = Event("Evening News");
@@ -130,17 +129,17 @@ namespace Tests
             zoo.PostPadding = 5;
             zoo.Save();
             AddRecording("Film", films, RecordingStatus.Recorded, -3);
-            ExportImport.ExportRecordings(false);
+            Data.Run("LandaRia", "-export");
 
             Data.Sql("delete from RECURRING_RECORDING");
             Data.Sql("delete from SCHEDULED_RECORDING where name = 'The Zoo'");
             Data.Sql("delete from CHANNEL where oid = ?", news);
             int newNews = Data.AddChannel("News", 40, "IPTV", "/tmp/news.ts");
             string export = Path.Combine(Data.Directory, ExportImport.ExportFileName);
-            ExportImport.ImportRecordings(export, false);
-            ExportImport.ImportRecordings(export, false);
-            ExportImport.ImportRecordings(Path.Combine(Data.Directory, "missing.xml"), false);
-            ExportImport.ImportRecordings(Path.Combine(Data.Directory, "xmltv.xml"), false);
+            Data.Run("LandaRia", "-import", export);
+            Data.Run("LandaRia", "-import", export);
+            Data.Run("LandaRia", "-import", Path.Combine(Data.Directory, "missing.xml"));
+            Data.Run("LandaRia", "-import", Path.Combine(Data.Directory, "xmltv.xml"));
 
             List<RecurringRecording> rules = RecurringRecording.LoadAll();
             Assert.Single(rules);
@@ -163,12 +162,10 @@ namespace Tests
             File.WriteAllText(evening, "video");
             File.WriteAllText(film, "video");
             File.SetLastWriteTimeUtc(film, Utc(21, 0));
-            RecordingSettingsPage page = new RecordingSettingsPage();
-
-            page.ImportTSFile(evening);
-            page.ImportTSFile(film);
-            page.ImportTSFile(film);
-            page.ImportTSFile(Path.Combine(Data.Root, "missing.ts"));
+            Data.Run("LandaRia", "-import", evening);
+            Data.Run("LandaRia", "-import", film);
+            Data.Run("LandaRia", "-import", film);
+            Data.Run("LandaRia", "-import", Path.Combine(Data.Root, "missing.ts"));
 
             List<ScheduledRecording> recordings = ScheduledRecording.LoadCompleted();
             Assert.Equal(new[] { "Evening News", "Film" }, recordings.ConvertAll(r => r.Name).ToArray());
@@ -188,10 +185,32 @@ namespace Tests
             Data.Sql("insert into RECENTLY_DELETED (name) values ('Old')");
             Data.Sql("pragma user_version = 0");
 
-            UpdateManager.CheckForRequiredUpgrade(false);
+            Data.Run("LandaRia", "-upgrade");
 
             Assert.Equal(UpdateManager.SchemaVersion, Data.Sql("pragma user_version"));
             Assert.Equal(1, Data.Sql("select count(*) from RECENTLY_DELETED where name = 'Old' and filename = '' and unique_id = '' and deleted_time is null"));
+            Assert.Equal(0, Data.Sql("select count(*) from EPG_GENRE"));
+        }
+
+        [Fact]
+        public void Testids_recurring_removehistory_and_emptygenre_act_on_the_database()
+        {
+            ScheduledRecording done = AddRecording("Zoo", news, RecordingStatus.Recorded, -3);
+            done.CachedEventDetails = new EPGEvent(news, "Zoo", "", "", done.StartTime, done.EndTime, "EP0007.0003").ToXml();
+            done.Save();
+            Data.Sql("insert into RECURRING_RECORDING (name, channel_oid, epg_title, start_time, end_time) values ('', ?, 'Late News', ?, ?)", news, Utc(21, 0), Utc(22, 0));
+            AddEvent(news, "Late News", Utc(21, 0), Utc(22, 0));
+            Data.Sql("insert into RECENTLY_DELETED (name, deleted_time) values ('Old', ?)", DateTime.UtcNow);
+            Data.Sql("insert into EPG_GENRE (name) values ('News')");
+
+            Data.Run("LandaRia", "-testids");
+            Data.Run("LandaRia", "-recurring");
+            Data.Run("LandaRia", "-removehistory");
+            Data.Run("LandaRia", "-emptygenre", "-export");
+
+            Assert.Contains("Already has completed episode : EP0007.0003", File.ReadAllText(Path.Combine(Path.Combine(Data.Directory, "logs"), "LandaRia.log")));
+            Assert.Equal(1, Data.Sql("select count(*) from SCHEDULED_RECORDING where name = 'Late News' and status = 0"));
+            Assert.Equal(0, Data.Sql("select count(*) from RECENTLY_DELETED"));
             Assert.Equal(0, Data.Sql("select count(*) from EPG_GENRE"));
         }
 
