@@ -19,7 +19,7 @@ namespace LandaRia.TV {
     /// Groups single-mapping IPTV channels whose locator contains ".mp4" or ".mkv" into named
     /// groups. The top level lists the groups, and opening one lists its channels below a ".." row.
     /// </summary>
-    public class OnDemand : NewStyleButtonListPlugin, IEventNotification {
+    public class OnDemand : NewStyleButtonListPlugin, IEventNotification, SkinHelper.IUpdateOnRenderElement {
         List<string> onDemandGroups = new List<string>();
         Dictionary<string, List<Channel>> groupChannels = new Dictionary<string, List<Channel>>();
         private string activeGroup;
@@ -485,6 +485,14 @@ namespace LandaRia.TV {
                     }
 				uiList.SetListObjects(list, 1);
 			}
+        }
+
+        /// <summary>
+        /// The rows name this screen as their "@callbackOnRender"; they are drawn as they are.
+        /// </summary>
+        public Hashtable UpdateOnRenderElement(Hashtable parameters)
+        {
+            return parameters;
         }
 
         public void Notify(string eventName, object eventArg)

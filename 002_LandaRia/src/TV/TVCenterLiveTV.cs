@@ -100,28 +100,27 @@ namespace LandaRia.TV {
 
     #region Implementation of UiList.IUiListCallback
 
+    /// <summary>
+    /// Plays the row's channel, found by its name and number, as live TV.
+    /// </summary>
     public void ActivateItem(UiList.ListObject selectedObject) {
-      throw new NotImplementedException();
+      Channel channel = Channel.LoadAll().Find(c => c.Name == (string)selectedObject["@channelName"] && c.FormattedNumber == (string)selectedObject["@channelNumber"]);
+      PluginHelperFactory.GetPluginHelper().PlayLiveTV(channel);
     }
 
     public void SelectedItem(UiList.ListObject selectedObject) {
-      throw new NotImplementedException();
     }
 
     public void ExitLeft() {
-      throw new NotImplementedException();
     }
 
     public void ExitRight() {
-      throw new NotImplementedException();
     }
 
     public void ExitUp() {
-      throw new NotImplementedException();
     }
 
     public void ExitDown() {
-      throw new NotImplementedException();
     }
 
     #endregion
