@@ -208,7 +208,7 @@ namespace Tests
             Data.Run("LandaRia", "-removehistory");
             Data.Run("LandaRia", "-emptygenre", "-export");
 
-            Assert.Contains("Already has completed episode : EP0007.0003", File.ReadAllText(Path.Combine(Path.Combine(Data.Directory, "logs"), "LandaRia.log")));
+            Assert.Contains("Already has completed episode : EP0007.0003", string.Concat(Array.ConvertAll(Directory.GetFiles(Path.Combine(Data.Directory, "logs")), File.ReadAllText)));
             Assert.Equal(1, Data.Sql("select count(*) from SCHEDULED_RECORDING where name = 'Late News' and status = 0"));
             Assert.Equal(0, Data.Sql("select count(*) from RECENTLY_DELETED"));
             Assert.Equal(0, Data.Sql("select count(*) from EPG_GENRE"));
