@@ -12,8 +12,8 @@ namespace DownloadSite
 {
     public class DownloadSite
     {
-        private HttpListener listener = new HttpListener();
-        private string folder;
+        protected HttpListener listener = new HttpListener();
+        protected string folder;
 
         /// <summary>
         /// DownloadSite.exe FOLDER [PORT]; the default port is 8870.
@@ -25,12 +25,17 @@ namespace DownloadSite
         }
 
         public DownloadSite(string folder, int port)
+            : this(folder)
         {
-            this.folder = Path.GetFullPath(folder);
             listener.Prefixes.Add("http://*:" + port + "/");
         }
 
-        public void Start()
+        protected DownloadSite(string folder)
+        {
+            this.folder = Path.GetFullPath(folder);
+        }
+
+        public virtual void Start()
         {
             listener.Start();
             listener.BeginGetContext(OnRequest, null);
@@ -53,14 +58,29 @@ namespace DownloadSite
             {
                 return;
             }
-            string file = Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/')));
             byte[] body = new byte[0];
-            if (file.StartsWith(folder) && File.Exists(file))
-                body = File.ReadAllBytes(file);
-            else
-                context.Response.StatusCode = 404;
+            try
+            {
+                body = Answer(context, Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/'))));
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("Request " + context.Request.Url + " failed: " + e);
+                context.Response.StatusCode = 500;
+            }
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
+        }
+
+        /// <summary>
+        /// The file of the folder that the request's path names.
+        /// </summary>
+        protected virtual byte[] Answer(HttpListenerContext context, string file)
+        {
+            if (file.StartsWith(folder) && File.Exists(file))
+                return File.ReadAllBytes(file);
+            context.Response.StatusCode = file.StartsWith(folder) ? 404 : 403;
+            return new byte[0];
         }
     }
 }

@@ -16,11 +16,8 @@ using NUtility;
 
 namespace MetadataService
 {
-    public class MetadataService
+    public class MetadataService : DownloadSite.DownloadSite
     {
-        private HttpListener listener = new HttpListener();
-        private string folder;
-
         /// <summary>
         /// MetadataService.exe [FOLDER]; the default is the data directory's metadata folder.
         /// </summary>
@@ -31,56 +28,22 @@ namespace MetadataService
         }
 
         public MetadataService(string folder)
+            : base(folder)
         {
-            this.folder = Path.GetFullPath(folder);
         }
 
-        public void Start()
+        public override void Start()
         {
             foreach (string service in new string[] { "TheTVDB", "TheMovieDB", "SchedulesDirect" })
                 listener.Prefixes.Add(SettingsHelper.GetInstance().GetSetting("/Settings/Metadata/" + service, "http://localhost:8867/" + service.ToLower() + "/"));
-            listener.Start();
-            listener.BeginGetContext(OnRequest, null);
-            Logger.Info("Metadata service stand-in started on " + folder);
+            base.Start();
         }
 
-        public void Stop()
+        protected override byte[] Answer(HttpListenerContext context, string file)
         {
-            listener.Close();
-        }
-
-        private void OnRequest(IAsyncResult result)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = listener.EndGetContext(result);
-                listener.BeginGetContext(OnRequest, null);
-            }
-            catch (Exception)
-            {
-                return;
-            }
-            byte[] body = new byte[0];
-            string file = Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/')));
-            try
-            {
-                if (!file.StartsWith(folder))
-                    context.Response.StatusCode = 403;
-                else if (Path.GetFileName(file) == "search")
-                    body = Encoding.UTF8.GetBytes(Search(Path.GetDirectoryName(file), context.Request.QueryString["q"] ?? ""));
-                else if (File.Exists(file))
-                    body = File.ReadAllBytes(file);
-                else
-                    context.Response.StatusCode = 404;
-            }
-            catch (Exception e)
-            {
-                Logger.Error("Request " + context.Request.Url + " failed: " + e);
-                context.Response.StatusCode = 500;
-            }
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            if (file.StartsWith(folder) && Path.GetFileName(file) == "search")
+                return Encoding.UTF8.GetBytes(Search(Path.GetDirectoryName(file), context.Request.QueryString["q"] ?? ""));
+            return base.Answer(context, file);
         }
 
         /// <summary>
