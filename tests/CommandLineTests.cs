@@ -238,12 +238,7 @@ namespace Tests
         {
             AddRecording("The Zoo", news, RecordingStatus.Pending, 2);
             AddRecording("The Film", films, RecordingStatus.Pending, 3);
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ServerPort", ((IPEndPoint)free.LocalEndpoint).Port);
-            free.Stop();
-            RecordingService.RecordingService service = new RecordingService.RecordingService();
-            service.Start();
+            RecordingService.RecordingService service = Data.StartRecordingService();
             string tabs = "", tree = "";
             try
             {

@@ -87,6 +87,29 @@ namespace Tests
         }
 
         /// <summary>
+        /// A port nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// The recording service stand-in, on a port of its own.
+        /// </summary>
+        public static RecordingService.RecordingService StartRecordingService()
+        {
+            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ServerPort", FreePort());
+            RecordingService.RecordingService service = new RecordingService.RecordingService();
+            service.Start();
+            return service;
+        }
+
+        /// <summary>
         /// Calls the program's Main in this process; returns what it printed.
         /// </summary>
         public static string Run(string assembly, string[] args, out int exitCode)

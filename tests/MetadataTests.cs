@@ -24,10 +24,7 @@ namespace Tests
 
         public MetadataTests()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = Data.FreePort();
             foreach (string name in new string[] { "TheTVDB", "TheMovieDB", "SchedulesDirect" })
                 SettingsHelper.GetInstance().SetOverride("/Settings/Metadata/" + name, "http://localhost:" + port + "/" + name.ToLower() + "/");
 

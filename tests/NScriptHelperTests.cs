@@ -117,14 +117,10 @@ namespace Tests
         [Fact]
         public void Isinuse_asks_the_recording_service()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ServerPort", ((IPEndPoint)free.LocalEndpoint).Port);
-            free.Stop();
+            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ServerPort", Data.FreePort());
             Assert.Equal("NOT RECORDING", Data.Run("NScriptHelper", "-isinuse").Trim());
 
-            RecordingService.RecordingService service = new RecordingService.RecordingService();
-            service.Start();
+            RecordingService.RecordingService service = Data.StartRecordingService();
             try
             {
                 Assert.Equal("NOT RECORDING", Data.Run("NScriptHelper", "-isinuse").Trim());

@@ -125,12 +125,7 @@ namespace Tests
             Channel news = Channel.LoadByOID(Data.AddChannel("News", 40, "IPTV", Wav("news", 1)));
             Channel films = Channel.LoadByOID(Data.AddChannel("Films", 41, "DVB-T", "514000"));
             ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetInstance());
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ServerPort", ((IPEndPoint)free.LocalEndpoint).Port);
-            free.Stop();
-            RecordingService.RecordingService service = new RecordingService.RecordingService();
-            service.Start();
+            RecordingService.RecordingService service = Data.StartRecordingService();
             try
             {
                 LiveTvPlayer player = new LiveTvPlayer(IntPtr.Zero);

@@ -31,15 +31,6 @@ namespace Tests
             }
         }
 
-        private static int FreePort()
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            return port;
-        }
-
         private static ControllerForm Start()
         {
             ControllerForm form = new ControllerForm(new string[0]);
@@ -84,10 +75,7 @@ namespace Tests
                 File.WriteAllBytes(file, new byte[300 * 1024]);
                 Data.AddChannel(names[i], i + 1, "IPTV", file);
             }
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ServerPort", FreePort());
-            RecordingService.RecordingService service = new RecordingService.RecordingService();
-            service.Start();
-            return service;
+            return Data.StartRecordingService();
         }
 
         [Fact]
@@ -148,7 +136,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(site, "plugins", "plugins.xml"), "<Packages><Package name=\"Guide\" type=\"EPG\"><ResourceDownload>a.zip</ResourceDownload>"
                 + "<ResourceDownloadMeta>a.xml</ResourceDownloadMeta></Package><Package name=\"Blue\" type=\"Skin\"><ResourceDownload>b.zip</ResourceDownload>"
                 + "<ResourceDownloadMeta>b.xml</ResourceDownloadMeta></Package></Packages>");
-            int port = FreePort();
+            int port = Data.FreePort();
             DownloadSite.DownloadSite downloadSite = new DownloadSite.DownloadSite(site, port);
             downloadSite.Start();
             IWebProxy proxy = WebRequest.DefaultWebProxy;

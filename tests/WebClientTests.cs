@@ -21,10 +21,7 @@ namespace Tests
 
         private static int FreePort(string setting)
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = Data.FreePort();
             SettingsHelper.GetInstance().SetSetting(setting, port);
             return port;
         }

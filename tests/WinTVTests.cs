@@ -38,12 +38,7 @@ namespace Tests
             Data.Clear();
             Data.AddChannel("News", 40, "IPTV", PlayerTests.Wav("news", 1));
             Data.AddChannel("Films", 41, "IPTV", PlayerTests.Wav("films", 1));
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            SettingsHelper.GetInstance().SetSetting("/Settings/Recording/ServerPort", ((IPEndPoint)free.LocalEndpoint).Port);
-            free.Stop();
-            RecordingService.RecordingService service = new RecordingService.RecordingService();
-            service.Start();
+            RecordingService.RecordingService service = Data.StartRecordingService();
             IPluginHelper previous = PluginHelperFactory.GetPluginHelper();
             string directory = Environment.CurrentDirectory;
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
