@@ -38,16 +38,15 @@ namespace Tests
         public void The_main_menu_opens_its_screens_and_function_keys_switch_to_theirs()
         {
             ControllerForm form = Start();
-            SettingsHelper.GetInstance().SetOverride("/Settings/PluginSettings/DefaultVideo", "TV Center");
             try
             {
                 Assert.Equal("Main Menu|", form.ClientGetActivity("{0}|{1}"));
                 byte[] menu = form.ClientGetScreenImage();
                 Press(form, Keys.Down);
                 Assert.NotEqual(menu, form.ClientGetScreenImage());
-                Assert.Equal("On Demand|", Press(form, Keys.Return));
+                Assert.Equal("Recordings|", Press(form, Keys.Return));
                 Assert.Equal("Main Menu|", Press(form, Keys.Escape));
-                Assert.Equal("TV Center|", Press(form, Keys.F3));
+                Assert.Equal("Videos|", Press(form, Keys.F3));
                 Assert.Equal("Main Menu|", Press(form, Keys.F9));
             }
             finally

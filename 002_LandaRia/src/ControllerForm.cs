@@ -102,6 +102,10 @@ namespace LandaRia
         private List<IScreenPlugin> RegisterPlugins()
         {
             PluginRegistry registry = PluginRegistry.GetInstance();
+            registry.RegisterPlugin(new Libraries.VideoLibrary());
+            registry.RegisterPlugin(new TV.Recordings2());
+            registry.RegisterPlugin(new Libraries.MusicLibrary());
+            registry.RegisterPlugin(new Libraries.PictureLibrary());
             registry.RegisterPlugin(new TV.TVCenterLiveTV());
             registry.RegisterPlugin(new TV.OnDemand());
             registry.RegisterPlugin(new PluginManager.PluginManager());

@@ -26,6 +26,7 @@ namespace Installer
                     File.Copy(file, target);
             }
             Directory.CreateDirectory(Path.Combine(dataDirectory, "logs"));
+            Directory.CreateDirectory(Path.Combine(dataDirectory, "Thumbs"));
 
             RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\npvr");
             key.SetValue("DataDirectory", dataDirectory + Path.DirectorySeparatorChar);

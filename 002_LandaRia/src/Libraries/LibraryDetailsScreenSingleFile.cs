@@ -152,7 +152,7 @@ namespace LandaRia.Libraries {
 			}
 			// Delete is listed only when this screen was opened from one of these two recording
 			// screens. The button strip adds its own Delete based on a setting.
-			if (returnPlugin is TV.Recordings2 || returnPlugin is Recorded2) {
+			if (returnPlugin is TV.Recordings2 || returnPlugin is TV.Recordings2) {
 				list.Add("Delete");
 			}
 		

@@ -526,7 +526,7 @@ namespace LandaRia.Libraries
 
         #region IPluginCallback
 
-        public void PluginCallback(object source, string command, object args)
+        public override void PluginCallback(object source, string command, object args)
         {
             // Called back when the playlist popup closes; it returns focus to the list at full
             // opacity and hides the button strip at once.

@@ -236,7 +236,7 @@ namespace LandaRia.Libraries
             // well. This relies on the picture pattern ending in ")$" and the video pattern
             // starting with "^.+\.(". If either setting has another shape, the Replace calls do
             // nothing and the combined pattern differs.
-            string extensionsCombined = extensionsPicture.Replace(")$", extensionsVideo.Replace(@"^.+\.(", ""));
+            string extensionsCombined = extensionsPicture.Replace(")$", "|" + extensionsVideo.Replace(@"^.+\.(", ""));
             extensionRegEx = new System.Text.RegularExpressions.Regex(extensionsCombined);
             base.Initialise();
             LoadList();
@@ -322,7 +322,8 @@ namespace LandaRia.Libraries
                     }
                     else
                     {
-                        currentImage = System.Drawing.Image.FromFile(file);
+                        // A 32-bit copy: libgdiplus corrupts its heap turning a drawn 24-bit image.
+                        using (System.Drawing.Image loaded = System.Drawing.Image.FromFile(file)) currentImage = new System.Drawing.Bitmap(loaded);
                         try
                         {
                             NUtility.EXIF.EXIFextractor exif = new NUtility.EXIF.EXIFextractor(file, "\r", "");

@@ -619,9 +619,7 @@ namespace LandaRia.Libraries
                 // only load image info once, it's a little slow
                 if (!parameters.ContainsKey("GOT_METADATA"))
                 {
-                    // The key tested, "FORCE_REFESH", differs from the key removed,
-                    // "FORCE_REFRESH", so the two do not match.
-                    if (parameters.ContainsKey("FORCE_REFESH"))
+                    if (parameters.ContainsKey("FORCE_REFRESH"))
                     {
                         MetaDataHelper.ClearMetaDataCacheFor(directory);
                         parameters.Remove("FORCE_REFRESH");
