@@ -115,6 +115,7 @@ namespace Tests
             ControllerForm form = Start();
             try
             {
+                Press(form, Keys.Down, PluginRegistry.GetInstance().GetScreenPlugins().FindIndex(p => p.GetName() == "TV Center"));
                 Press(form, Keys.Return);
                 Assert.Equal("TV Center|", form.ClientGetActivity("{0}|{1}"));
                 Press(form, Keys.Down);

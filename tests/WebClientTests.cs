@@ -80,7 +80,7 @@ namespace Tests
                 Assert.NotEqual(before, client.ClientGetScreenImage());
                 client.ClientKeyPress(Keys.Return);
                 Thread.Sleep(500);
-                Assert.Equal("On Demand", client.ClientGetActivity("{0}"));
+                Assert.Equal("Recordings", client.ClientGetActivity("{0}"));
                 Assert.True(client.ClientSwipe("up"));
                 Assert.False(client.ClientSwipe("sideways"));
 
