@@ -41,7 +41,7 @@ namespace DownloadSite
             listener.BeginGetContext(OnRequest, null);
         }
 
-        public void Stop()
+        public virtual void Stop()
         {
             listener.Close();
         }

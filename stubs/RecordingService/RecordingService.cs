@@ -15,9 +15,8 @@ using NUtility;
 
 namespace RecordingService
 {
-    public class RecordingService
+    public class RecordingService : DownloadSite.DownloadSite
     {
-        private HttpListener listener = new HttpListener();
         private Timer timer;
         private Dictionary<int, LiveSession> liveSessions = new Dictionary<int, LiveSession>();
         private int liveCount;
@@ -28,42 +27,39 @@ namespace RecordingService
             public string file;
         }
 
-        public static void Main(string[] args)
+        public static new void Main(string[] args)
         {
             new RecordingService().Start();
             Thread.Sleep(Timeout.Infinite);
         }
 
+        public RecordingService()
+            : base(SettingsHelper.GetInstance().GetDataDirectory())
+        {
+        }
+
         /// <summary>
         /// Listens on /Settings/Recording/ServerPort and checks the schedule every second.
         /// </summary>
-        public void Start()
+        public override void Start()
         {
             listener.Prefixes.Add("http://*:" + SettingsHelper.GetInstance().GetSetting("/Settings/Recording/ServerPort", 8866) + "/");
-            listener.Start();
-            listener.BeginGetContext(OnRequest, null);
+            base.Start();
             timer = new Timer(delegate { CheckSchedule(); }, null, 0, 1000);
             Logger.Info("Recording service stand-in started");
         }
 
-        public void Stop()
+        public override void Stop()
         {
             timer.Dispose();
-            listener.Close();
+            base.Stop();
         }
 
-        private void OnRequest(IAsyncResult result)
+        /// <summary>
+        /// The answer to the request's path.
+        /// </summary>
+        protected override byte[] Answer(HttpListenerContext context, string file)
         {
-            HttpListenerContext context;
-            try
-            {
-                context = listener.EndGetContext(result);
-                listener.BeginGetContext(OnRequest, null);
-            }
-            catch (Exception)
-            {
-                return;
-            }
             string answer = "";
             try
             {
@@ -93,12 +89,10 @@ namespace RecordingService
             catch (Exception e)
             {
                 Logger.Error("Request " + context.Request.Url + " failed: " + e);
-                context.Response.StatusCode = 500;
+                throw;
             }
-            byte[] body = Encoding.UTF8.GetBytes(answer);
             context.Response.ContentType = "text/xml; charset=utf-8";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            return Encoding.UTF8.GetBytes(answer);
         }
 
         /// <summary>
