@@ -43,7 +43,8 @@ namespace Tests
             }
             finally
             {
-                first.Kill();
+                if (!first.HasExited)
+                    first.Kill();
                 first.WaitForExit();
             }
         }
@@ -89,7 +90,8 @@ namespace Tests
             }
             finally
             {
-                landaRia.Kill();
+                if (!landaRia.HasExited)
+                    landaRia.Kill();
                 landaRia.WaitForExit();
             }
         }

@@ -130,11 +130,13 @@ namespace LandaRia
         /// True when this one ends because another runs. In -webclient mode it serves
         /// ClientControlRemote on /Settings/General/WebClientPort, and another client holds that
         /// port; otherwise, unless -multi, the instance listens on /Settings/General/InstancePort,
-        /// and one that finds the port taken calls the first to the front.
+        /// and one that finds the port taken calls the first to the front. The window's handle
+        /// comes first, so that remote calls run on its thread from the first on.
         /// </summary>
         public bool SingleInstance()
         {
             int port = SettingsHelper.GetInstance().GetSetting(webclient ? "/Settings/General/WebClientPort" : "/Settings/General/InstancePort", webclient ? 8868 : 8869);
+            CreateHandle();
             try
             {
                 if (webclient)
