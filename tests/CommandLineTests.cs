@@ -27,8 +27,8 @@ namespace Tests
   <channel id='sport.example'><display-name>Sport</display-name></channel>
   <programme start='20300102200000 +0100' stop='20300102210000 +0100' channel='news.example'><title>Evening News</title><desc>Today.</desc>
     <category>News</category><category>Current affairs</category><episode-num system='dd_progid'>EP0001.0002</episode-num><new/></programme>
-  <programme start='20300102210000 +0100' stop='20300102220000 +0100' channel='news.example'><title>Late News</title><category>News</category></programme>
-  <programme start='20300102200000 +0000' stop='20300102223000 +0000' channel='c41'><title>The Film</title><category>Film</category></programme>
+  <programme start='203001022100 +0100' stop='2030010222 +0100' channel='news.example'><title>Late News</title><category>News</category></programme>
+  <programme start='203001022000' stop='20300103' channel='c41'><title>The Film</title><category>Film</category></programme>
   <programme start='20300102200000 +0000' stop='20300102210000 +0000' channel='sport.example'><title>Match</title><category>Sport</category></programme>
 </tv>");
         }
@@ -90,7 +90,11 @@ namespace Tests
             Assert.Equal(new List<string> { "News", "Current affairs" }, evening.Genres);
             Assert.True(evening.FirstRun);
             Assert.Equal("EP0001.0002", evening.UniqueID);
+            Assert.Equal(Utc(20, 0), Event("Late News").StartTime);
+            Assert.Equal(Utc(21, 0), Event("Late News").EndTime);
             Assert.Equal(films, Event("The Film").ChannelOID);
+            Assert.Equal(Utc(20, 0), Event("The Film").StartTime);
+            Assert.Equal(Utc(20, 0).Date.AddDays(1), Event("The Film").EndTime);
             Assert.Equal(0, Data.Sql("select count(*) from EPG_EVENT where title = 'Match'"));
             Assert.Equal(3, Data.Sql("select count(*) from EPG_GENRE where name in ('News', 'Current affairs', 'Film')"));
             Assert.Equal(3, Data.Sql("select count(*) from EPG_GENRE"));
@@ -152,6 +156,8 @@ namespace Tests
             Assert.Equal(rules[0].OID, restored.RecurrenceOID);
             Assert.Equal(zoo.StartTime, restored.StartTime);
             Assert.Equal(5, restored.PostPadding);
+            Assert.Equal(Data.Sql("select capture_source_oid from CHANNEL_MAPPING where channel_oid = ?", newNews), restored.CaptureSourceOID);
+            Assert.StartsWith(Data.RecordingDirectory(), restored.Filename);
         }
 
         [Fact]

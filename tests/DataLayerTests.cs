@@ -87,14 +87,17 @@ namespace Tests
             Assert.Equal("The Zoo", recording.Name);
             Assert.Equal("EP1", EPGEvent.Parse(recording.CachedEventDetails).UniqueID);
 
-            Data.Sql("update EPG_EVENT set start_time = ?, end_time = ? where oid = ?", start.AddMinutes(15), start.AddMinutes(75), coming);
+            Data.Sql("delete from EPG_EVENT where oid = ?", coming);
+            int moved = Data.Sql("insert into EPG_EVENT (channel_oid, title, unique_id, start_time, end_time) values (?, 'The Zoo', 'EP1', ?, ?)", news, start.AddMinutes(15), start.AddMinutes(75));
             proxy.UpdateAllRecurringRecordings();
-            Assert.Equal(start.AddMinutes(15), ScheduledRecording.LoadByOID(recording.OID).StartTime);
+            recording = Assert.Single(ScheduledRecording.LoadAll(true));
+            Assert.Equal(moved, recording.EventOID);
+            Assert.Equal(start.AddMinutes(15), recording.StartTime);
 
             ScheduledRecording oneOff = ScheduledRecording.LoadByOID(recording.OID);
             oneOff.RecurrenceOID = 0;
             oneOff.Save();
-            Data.Sql("delete from EPG_EVENT where oid = ?", coming);
+            Data.Sql("delete from EPG_EVENT where oid = ?", moved);
             int reloaded = Data.Sql("insert into EPG_EVENT (channel_oid, title, unique_id, start_time, end_time) values (?, 'The Zoo', 'EP1', ?, ?)", news, start.AddMinutes(30), start.AddMinutes(90));
             proxy.UpdateOneOffRecordings();
             oneOff = ScheduledRecording.LoadByOID(recording.OID);

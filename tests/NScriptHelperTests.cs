@@ -125,6 +125,10 @@ namespace Tests
             {
                 Assert.Equal("NOT RECORDING", Data.Run("NScriptHelper", "-isinuse").Trim());
                 AddRecording("Later", RecordingStatus.Pending, "", 2);
+                Assert.Equal("NOT RECORDING", Data.Run("NScriptHelper", "-isinuse").Trim());
+                ScheduledRecording now = AddRecording("Now", RecordingStatus.InProgress, "", 0);
+                now.CaptureSourceOID = Data.Sql("select capture_source_oid from CHANNEL_MAPPING where channel_oid = ?", channel);
+                now.Save();
                 Assert.Equal("RECORDING", Data.Run("NScriptHelper", "-isinuse").Trim());
             }
             finally

@@ -33,7 +33,7 @@ namespace Tests
         }
 
         [Fact]
-        public void The_front_end_lists_the_channels_plays_one_with_an_inset_and_stop_ends_them()
+        public void The_front_end_lists_the_channels_plays_one_with_an_inset_records_it_and_stop_ends_them()
         {
             Data.Clear();
             Data.AddChannel("News", 40, "IPTV", PlayerTests.Wav("news", 1));
@@ -44,6 +44,7 @@ namespace Tests
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             int listed = 0;
             string playing = null, stopped = null;
+            List<ScheduledRecording> recorded = null;
             IPlaybackProxy proxy = null;
             Timer timer = new Timer { Interval = 500 };
             timer.Tick += delegate
@@ -56,6 +57,12 @@ namespace Tests
                     listed = Choose(front, "Channels");
                     Choose(front, "PIPChannels");
                     playing = RecordingServiceProxy.GetInstance().GetServerStatus();
+                    CheckBox record = (CheckBox)front.Controls.Find("Record", true)[0];
+                    record.Checked = true;
+                    service.CheckSchedule();
+                    record.Checked = false;
+                    service.CheckSchedule();
+                    recorded = ScheduledRecording.LoadAll();
                     ((Button)front.Controls.Find("Stop", true)[0]).PerformClick();
                     proxy = PluginHelperFactory.GetPluginHelper().GetPlaybackProxy();
                     stopped = RecordingServiceProxy.GetInstance().GetServerStatus();
@@ -83,6 +90,7 @@ namespace Tests
             Assert.Contains("WINTV_RESIZE_PIP", events);
             Assert.Contains("PLAYBACK_STOPPED", events);
             Assert.Null(proxy);
+            Assert.Equal(RecordingStatus.Available, Assert.Single(recorded).Status);
             Assert.DoesNotContain("<LiveTV", stopped);
         }
     }

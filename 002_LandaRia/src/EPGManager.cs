@@ -111,11 +111,12 @@ namespace LandaRia
         }
 
         /// <summary>
-        /// "yyyyMMddHHmmss +zzzz" to UTC; a time without an offset is taken as UTC.
+        /// "yyyyMMddHHmmss +zzzz", or a start of its digits, to UTC; a time without an offset is taken as UTC.
         /// </summary>
         private static DateTime ParseTime(string text)
         {
-            return DateTimeOffset.ParseExact(text.Trim(), new string[] { "yyyyMMddHHmmss zzz", "yyyyMMddHHmmss" }, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal).UtcDateTime;
+            return DateTimeOffset.ParseExact(text.Trim(), new string[] { "yyyyMMddHHmmss zzz", "yyyyMMddHHmm zzz", "yyyyMMddHH zzz", "yyyyMMdd zzz", "yyyyMM zzz", "yyyy zzz",
+                "yyyyMMddHHmmss", "yyyyMMddHHmm", "yyyyMMddHH", "yyyyMMdd", "yyyyMM", "yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal).UtcDateTime;
         }
     }
 }

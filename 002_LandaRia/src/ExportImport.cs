@@ -48,7 +48,8 @@ namespace LandaRia
         /// <summary>
         /// Adds the file's recordings that the database lacks: a recurring recording is there when
         /// one has its title and channel, a scheduled one when one has its name, channel and start.
-        /// Recordings of a channel this database lacks are skipped.
+        /// Recordings of a channel this database lacks are skipped; a pending one gets a free capture
+        /// source and its file name as when it is scheduled, and is skipped when none is free.
         /// </summary>
         public static void ImportRecordings(string file, bool interactive)
         {
@@ -121,6 +122,11 @@ namespace LandaRia
                 int ruleOID;
                 ruleOIDs.TryGetValue(e.GetAttribute("recurrence"), out ruleOID);
                 recording.RecurrenceOID = ruleOID;
+                if (recording.Status == RecordingStatus.Pending && !NShared.RecordingServiceProxy.GetInstance().ChooseSource(recording))
+                {
+                    Logger.Error("Import: no free capture source, skipped " + name);
+                    continue;
+                }
                 recording.Save();
                 recordings.Add(recording);
                 added++;

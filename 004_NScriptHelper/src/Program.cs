@@ -290,9 +290,9 @@ namespace NScriptHelper
                 try
                 {
                     string result = RecordingServiceProxy.GetInstance().GetServerStatus();
-                    // Any status text containing "recording" or "livetv", in any case, counts as
-                    // busy.
-                    if (result.ToLower().Contains(@"recording") || result.ToLower().Contains(@"livetv"))
+                    // A Recording or LiveTV under a /Status/Device counts as busy; pending
+                    // recordings (/Status/Recording) do not.
+                    if (new System.Xml.XPath.XPathDocument(new System.IO.StringReader(result)).CreateNavigator().SelectSingleNode("/Status/Device/Recording | /Status/Device/LiveTV") != null)
                     {
                         isInUse = true;
                     }

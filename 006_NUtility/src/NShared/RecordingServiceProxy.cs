@@ -33,11 +33,11 @@ namespace NShared
         }
 
         /// <summary>
-        /// A pending recording is removed; one in progress ends now.
+        /// A pending recording is removed; one in progress ends now. The status is the database's.
         /// </summary>
         public void CancelRecording(ScheduledRecording recording)
         {
-            if (recording == null)
+            if (recording == null || (recording = ScheduledRecording.LoadByOID(recording.OID)) == null)
                 return;
             if (recording.Status == RecordingStatus.InProgress)
             {
@@ -134,9 +134,18 @@ namespace NShared
         /// </summary>
         public void UpdateOneOffRecordings()
         {
+            FollowEvents(false);
+        }
+
+        /// <summary>
+        /// Pending recordings of a guide event, one-off or of a rule, follow that event when the
+        /// guide moves it, found again by its unique id when the guide replaced it.
+        /// </summary>
+        private void FollowEvents(bool ofRules)
+        {
             foreach (ScheduledRecording recording in ScheduledRecording.LoadAll(true))
             {
-                if (recording.EventOID == 0 || recording.RecurrenceOID != 0)
+                if (recording.EventOID == 0 || (recording.RecurrenceOID != 0) != ofRules)
                     continue;
                 EPGEvent e = EPGEvent.LoadByOID(recording.EventOID);
                 if (e == null || e.ChannelOID != recording.ChannelOID)
@@ -160,6 +169,7 @@ namespace NShared
         /// </summary>
         public void UpdateAllRecurringRecordings()
         {
+            FollowEvents(true);
             List<ScheduledRecording> existing = ScheduledRecording.LoadAll();
             foreach (RecurringRecording rule in RecurringRecording.LoadAll())
             {
@@ -186,41 +196,54 @@ namespace NShared
 
         private ScheduledRecording Schedule(string name, Channel channel, DateTime startTime, DateTime endTime, int prePadding, int postPadding, RecordingQuality quality, EPGEvent e, int recurrenceOID)
         {
-            List<ScheduledRecording> active = LoadActive();
-            CaptureSource free = null;
-            foreach (CaptureSource source in GetSources(channel))
-            {
-                if (Overlapping(active, source.OID, startTime.AddMinutes(-prePadding), endTime.AddMinutes(postPadding)).Count == 0)
-                {
-                    free = source;
-                    break;
-                }
-            }
-            if (free == null)
-                return null;
-
-            string directory = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/RecordingDirectory", Path.Combine(SettingsHelper.GetInstance().GetDataDirectory(), "recordings"));
-            Directory.CreateDirectory(directory);
-            string fileName = name;
-            foreach (char c in Path.GetInvalidFileNameChars())
-                fileName = fileName.Replace(c, '_');
-
             ScheduledRecording recording = new ScheduledRecording();
             recording.Name = name;
             recording.ChannelOID = channel.OID;
-            recording.CaptureSourceOID = free.OID;
             recording.StartTime = startTime;
             recording.EndTime = endTime;
             recording.PrePadding = prePadding;
             recording.PostPadding = postPadding;
             recording.Quality = quality;
             recording.Status = RecordingStatus.Pending;
-            recording.Filename = Path.Combine(directory, fileName + " " + startTime.ToLocalTime().ToString("yyyy-MM-dd HH-mm") + " " + channel.Number + ".ts");
             recording.RecurrenceOID = recurrenceOID;
             recording.EventOID = e == null ? 0 : e.OID;
             recording.CachedEventDetails = (e ?? new EPGEvent(channel.OID, name, "", "", startTime, endTime, null)).ToXml();
+            if (!ChooseSource(recording))
+                return null;
             recording.Save();
             return recording;
+        }
+
+        /// <summary>
+        /// Gives the recording the first capture source of its channel that is free for its padded
+        /// times, and its file name; false when none is free.
+        /// </summary>
+        public bool ChooseSource(ScheduledRecording recording)
+        {
+            Channel channel = Channel.LoadByOID(recording.ChannelOID);
+            if (channel == null)
+                return false;
+            List<ScheduledRecording> active = LoadActive();
+            CaptureSource free = null;
+            foreach (CaptureSource source in GetSources(channel))
+            {
+                if (Overlapping(active, source.OID, recording.StartTime.AddMinutes(-recording.PrePadding), recording.EndTime.AddMinutes(recording.PostPadding)).Count == 0)
+                {
+                    free = source;
+                    break;
+                }
+            }
+            if (free == null)
+                return false;
+
+            string directory = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/RecordingDirectory", Path.Combine(SettingsHelper.GetInstance().GetDataDirectory(), "recordings"));
+            Directory.CreateDirectory(directory);
+            string fileName = recording.Name;
+            foreach (char c in Path.GetInvalidFileNameChars())
+                fileName = fileName.Replace(c, '_');
+            recording.CaptureSourceOID = free.OID;
+            recording.Filename = Path.Combine(directory, fileName + " " + recording.StartTime.ToLocalTime().ToString("yyyy-MM-dd HH-mm") + " " + channel.Number + ".ts");
+            return true;
         }
 
         private void Follow(ScheduledRecording recording, EPGEvent e)
