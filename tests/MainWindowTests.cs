@@ -1,5 +1,8 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using LandaRia;
 using NUtility;
@@ -74,9 +77,29 @@ namespace Tests
                 SettingsHelper.GetInstance().SetOverride("/Settings/General/ScreenSaverMinutes", "10");
                 Assert.Equal("Main Menu|", Press(form, Keys.Down));
                 Assert.False(form.ScreenSaverIsActive());
+
+                string photos = Directory.CreateDirectory(Path.Combine(Data.Root, "photos")).FullName;
+                using (Bitmap red = new Bitmap(8, 8))
+                {
+                    using (Graphics g = Graphics.FromImage(red))
+                        g.Clear(Color.Red);
+                    red.Save(Path.Combine(photos, "red.png"), ImageFormat.Png);
+                }
+                SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/PictureLibrary").InnerXml = "<Directory name=\"Photos\">" + photos + "</Directory>";
+                SettingsHelper.GetInstance().SetOverride("/Settings/General/ScreenSaver", "RandomPhoto");
+                SettingsHelper.GetInstance().SetOverride("/Settings/General/EnableAnimation", "false");
+                SettingsHelper.GetInstance().SetOverride("/Settings/General/ScreenSaverMinutes", "0");
+                Pump(form);
+                Thread.Sleep(1600);
+                Pump(form);
+                Assert.Equal("Main Menu|RandomPhoto", form.ClientGetActivity("{0}|{1}"));
+                using (Bitmap shot = new Bitmap(new MemoryStream(form.ClientGetScreenImage())))
+                    Assert.Equal(Color.Red.ToArgb(), shot.GetPixel(shot.Width / 2, shot.Height / 2).ToArgb());
             }
             finally
             {
+                SettingsHelper.GetInstance().SetOverride("/Settings/General/ScreenSaver", "Blank");
+                SettingsHelper.GetInstance().SetOverride("/Settings/General/EnableAnimation", "true");
                 SettingsHelper.GetInstance().SetOverride("/Settings/General/ScreenSaverMinutes", "10");
                 form.Close();
             }

@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
+using LandaRia;
 using NShared;
 using NShared.Metadata;
 using NUtility;
@@ -108,6 +110,30 @@ namespace Tests
             recording.Name = "Lost";
             recording.CachedEventDetails = new EPGEvent(0, "Lost", "Pilot, Part 2", "", DateTime.UtcNow, DateTime.UtcNow, "").ToXml();
             Assert.NotNull(ImageCache.FromFile(MetadataManager.GetInstance().GetMetadataEntity(recording).episodeArtURL));
+        }
+
+        [Fact]
+        public void A_show_downloaded_in_Videos_opens_its_folder_in_the_details_screen()
+        {
+            string shows = Path.Combine(Data.Root, "shows");
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(shows, "Lost")).FullName, "Pilot.avi"), new byte[1024]);
+            SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/VideoLibrary").InnerXml = "<Directory name=\"Shows\">" + shows + "</Directory>";
+            ControllerForm form = new ControllerForm(new string[0]);
+            form.Show();
+            try
+            {
+                foreach (Keys key in new Keys[] { Keys.F3, Keys.Down, Keys.Home, Keys.Right, Keys.Right, Keys.Right, Keys.Return, Keys.Return, Keys.Escape, Keys.Return })
+                {
+                    form.OnKeyDown(null, new KeyEventArgs(key));
+                    form.Render(false);
+                    Application.DoEvents();
+                }
+                Assert.Equal("LibraryDetailsScreenSingleFile|", form.ClientGetActivity("{0}|{1}"));
+            }
+            finally
+            {
+                form.Close();
+            }
         }
 
         [Fact]

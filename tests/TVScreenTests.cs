@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -25,9 +27,9 @@ namespace Tests
 
         private class Downloader : LandaRia.PluginManager.PluginManager
         {
-            public int Count()
+            public List<string> Names()
             {
-                return uiList.GetListObjects().Count;
+                return uiList.GetListObjects().ConvertAll(o => (string)o["@name"]);
             }
         }
 
@@ -119,6 +121,8 @@ namespace Tests
                 Press(form, Keys.Return);
                 Assert.Equal("TV Center|", form.ClientGetActivity("{0}|{1}"));
                 Press(form, Keys.Down);
+                Bitmap frame = (Bitmap)typeof(ControllerForm).GetField("frame", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                Assert.Equal(Color.FromArgb(0x30, 0x70, 0xC0), frame.GetPixel(frame.Width * 82 / 100, frame.Height * 22 / 100));
                 Press(form, Keys.Return);
                 Assert.Equal("Films", ((LiveTvPlayer)ControllerForm.GetActivePlayer()).GetCurrentChannel().Name);
             }
@@ -147,7 +151,10 @@ namespace Tests
             {
                 Downloader screen = new Downloader();
                 form.ActivateScreen(screen);
-                Assert.True(Pump(form, () => screen.Count() == 2));
+                Assert.True(Pump(form, () => screen.Names().Count == 2));
+                Assert.Equal(new List<string> { "Guide", "Blue" }, screen.Names());
+                using (Bitmap shot = new Bitmap(new MemoryStream(form.ClientGetScreenImage())))
+                    Assert.Contains(Enumerable.Range(shot.Width * 24 / 100, shot.Width * 16 / 100), x => shot.GetPixel(x, shot.Height * 30 / 100).R > 128);
 
                 downloadSite.Stop();
                 form.ActivateScreen(null);

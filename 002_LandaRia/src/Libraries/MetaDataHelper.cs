@@ -338,7 +338,7 @@ namespace LandaRia.Libraries
                         // The folder's last path segment picks the saved show data under
                         // Media\Shows, but this happens only when no nfo exists. A trailing
                         // backslash gives an empty name here.
-                        string rootDir = filename.Substring(filename.LastIndexOf("\\") + 1);
+                        string rootDir = filename.Substring(filename.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                         showsRecFile = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\" + rootDir + ".xml";
                     }
                     imageRecordingFile = filename + "\\folder.jpg";
@@ -735,7 +735,14 @@ namespace LandaRia.Libraries
                     // This is the same alternate data stream read as GetEmbbededMetaDataXml, but
                     // the parsed document is mapped into fields here. It is reached only when no
                     // sidecar xml or nfo supplied data.
-                    SafeFileHandle sfh = CreateFile(filename + ":metadata.xml", GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+                    SafeFileHandle sfh = new SafeFileHandle(IntPtr.Zero, false);
+                    try
+                    {
+                        sfh = CreateFile(filename + ":metadata.xml", GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+                    }
+                    catch (Exception)
+                    {
+                    }
                     if (!sfh.IsInvalid)
                     {
                         FileStream fs = new FileStream(sfh, FileAccess.Read);

@@ -897,6 +897,8 @@ namespace LandaRia.Libraries
                     // Each result carries the plugin that produced it, and that plugin downloads
                     // the metadata.
                     result.metadataPlugin.Download(result);
+                    MetaDataHelper.ClearMetaDataCacheFor(result.folderPath);
+                    LoadList();
                 }
 
                 PluginHelperFactory.GetPluginHelper().ActivatePopup(null);

@@ -155,6 +155,10 @@ namespace LandaRia.PluginManager
                         string type = pluginNode.Attributes["type"].InnerText.ToLower();
                         string url = pluginNode.SelectSingleNode("ResourceDownload").InnerText;
                         string meta = pluginNode.SelectSingleNode("ResourceDownloadMeta").InnerText;
+                        item["@name"] = name;
+                        item["@type"] = type;
+                        item["@url"] = url;
+                        item["@meta"] = meta;
 
                         list.Add(item);
                     }

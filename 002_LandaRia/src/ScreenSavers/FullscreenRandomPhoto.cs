@@ -148,9 +148,9 @@ namespace LandaRia.ScreenSavers
                         string nickname = child.Attributes["name"].InnerText;
                         string directory = child.InnerText;
 
-                        if (!directory.EndsWith("\\") == true)
+                        if (!directory.EndsWith(Path.DirectorySeparatorChar.ToString()) == true)
                         {
-                            directory += "\\";
+                            directory += Path.DirectorySeparatorChar;
                         }
 
                         try

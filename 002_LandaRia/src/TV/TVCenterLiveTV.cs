@@ -24,6 +24,7 @@ namespace LandaRia.TV {
       // The substitution table starts empty; each row supplies its own values through its "@"
       // keys.
       uiList = new UiList(this, null, "Item", subs, skinHelper, UiList.ViewMode.detail);
+      uiList.Selected = true;
     }
 
     #region Implementation of IScreenPlugin
@@ -56,7 +57,7 @@ namespace LandaRia.TV {
     }
     
     public bool NeedsRendering() {
-      return false;
+      return uiList.NeedsRendering();
     }
 
     public List<UiElement> GetRenderList() {
