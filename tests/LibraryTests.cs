@@ -228,6 +228,25 @@ namespace Tests
         }
 
         [Fact]
+        public void Play_on_dotdot_plays_the_files_in_turn_until_one_is_stopped()
+        {
+            string root = Root("VideoLibrary");
+            File.Copy(PlayerTests.Wav("p1", 1), root + "p1.avi");
+            File.Copy(PlayerTests.Wav("p2", 60), root + "p2.avi");
+            File.Copy(PlayerTests.Wav("p3", 1), root + "p3.avi");
+            Start();
+            Press(Keys.F3);
+            Select("Videos", "..");
+
+            Assert.Equal("Videos||VideoPlayer", Press(Keys.Control | Keys.P));
+            Thread.Sleep(1200);
+            Pump();
+            Assert.Equal("Videos||VideoPlayer", form.ClientGetActivity("{0}|{1}|{2}"));
+            Assert.Equal(60, form.GetPlaybackProxy().GetDuration(), 1);
+            Assert.Equal("Videos||", Press(Keys.Escape));
+        }
+
+        [Fact]
         public void Videos_delete_a_file_when_allowed_and_fetch_metadata_and_fan_art_from_the_service()
         {
             string root = Root("VideoLibrary");
@@ -332,6 +351,25 @@ namespace Tests
         }
 
         [Fact]
+        public void A_closed_playlist_popup_leaves_the_next_popup_open_when_the_music_ends()
+        {
+            File.Copy(PlayerTests.Wav("song", 60), Root("MusicLibrary") + "song.wav");
+            Video(Root("VideoLibrary") + "old.avi");
+            Start();
+            Press(Keys.F4);
+            Choose("Music", "song");
+            Assert.Equal("Music|Playlist|song", Button(2));
+            Press(Keys.Escape);
+            Press(Keys.F3);
+            Select("Videos", "old");
+            Assert.Equal("Videos|MessageBox|song", Button(2));
+
+            MusicPlaybackManager.GetInstance().GetPlaybackProxy().SetPosition(60);
+            Thread.Sleep(2000);
+            Assert.Equal("Videos|MessageBox|", form.ClientGetActivity("{0}|{1}|{2}"));
+        }
+
+        [Fact]
         public void Shuffle_keeps_the_folders_first_and_the_same_files()
         {
             string root = Root("MusicLibrary");
@@ -363,13 +401,14 @@ namespace Tests
             Jpeg(root + "b.jpg", 8);
             Jpeg(root + "c.jpg", 0);
             Video(root + "d.avi");
+            File.WriteAllText(root + "x.jpg", "no picture");
             File.WriteAllText(root + "e.txt", "");
             Jpeg(root + "Trip/1.jpg", 0);
             Jpeg(root + "Trip/2.jpg", 0);
             Start();
 
             Assert.Equal("Pictures||", Press(Keys.F5));
-            Assert.Equal(new List<string> { "..", "Trip", "a", "b", "c", "d" }, Names("Pictures"));
+            Assert.Equal(new List<string> { "..", "Trip", "a", "b", "c", "d", "x" }, Names("Pictures"));
             Choose("Pictures", "a");
             Assert.Equal("red blue black", Colour(0.5f, 0.3f) + " " + Colour(0.5f, 0.7f) + " " + Colour(0.2f, 0.5f));
             Press(Keys.Right);

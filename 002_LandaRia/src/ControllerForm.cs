@@ -56,6 +56,7 @@ namespace LandaRia
         private int screenSaverBlocks;
         private bool forceRender = true;
         private List<UiElement> shownOSD;
+        private List<string> nextVideos = new List<string>();
         private Point touchDown;
 
         public ControllerForm(string[] args)
@@ -324,6 +325,8 @@ namespace LandaRia
                 player = null;
                 fullscreen = false;
                 forceRender = true;
+                if (!true.Equals(eventArg) || !PlayVideoFiles(nextVideos))
+                    nextVideos = new List<string>();
             }
         }
 
@@ -432,7 +435,10 @@ namespace LandaRia
         public void ActivatePopup(IScreenPlugin popup)
         {
             if (activePopup != null && activePopup != popup)
+            {
                 activePopup.Deactivate();
+                activePopup.Dispose();
+            }
             if (activePopup == screenSaver && popup != screenSaver)
                 screenSaver = null;
             activePopup = popup;
@@ -517,7 +523,10 @@ namespace LandaRia
 
         public bool PlayVideoFiles(List<string> files)
         {
-            return files.Count > 0 && PlayVideoFile(files[0]);
+            if (files.Count == 0 || !PlayVideoFile(files[0]))
+                return false;
+            nextVideos = files.GetRange(1, files.Count - 1);
+            return true;
         }
 
         /// <summary>

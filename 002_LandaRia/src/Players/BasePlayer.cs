@@ -44,9 +44,10 @@ namespace LandaRia.Players
 
         public virtual void Stop()
         {
+            bool ended = engine.Ended;
             engine.Close();
             proxy.HideOSD();
-            EventBus.GetInstance().Notify("PLAYBACK_STOPPED");
+            EventBus.GetInstance().Notify("PLAYBACK_STOPPED", ended);
         }
 
         public IPlaybackProxy GetPlaybackProxy()

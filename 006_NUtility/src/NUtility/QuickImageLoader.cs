@@ -18,7 +18,7 @@ namespace NUtility
             {
                 if (file == null || !File.Exists(file))
                     return null;
-                return new Bitmap(new MemoryStream(File.ReadAllBytes(file)));
+                return Image.FromStream(new MemoryStream(File.ReadAllBytes(file)));
             }
             catch (Exception e)
             {

@@ -25,13 +25,14 @@ namespace NUtility.EXIF
         {
             using (Image image = Image.FromFile(file))
             {
+                bool motorola = Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(file)).Contains("Exif\0\0MM");
                 foreach (KeyValuePair<string, int> tag in tagIds)
                 {
                     if (Array.IndexOf(image.PropertyIdList, tag.Value) < 0)
                         continue;
                     PropertyItem item = image.GetPropertyItem(tag.Value);
                     if (item.Type == 3)
-                        tags[tag.Key] = BitConverter.ToUInt16(item.Value, 0).ToString();
+                        tags[tag.Key] = (motorola ? item.Value[0] << 8 | item.Value[1] : BitConverter.ToUInt16(item.Value, 0)).ToString();
                     else if (item.Type == 2)
                         tags[tag.Key] = string.Join(msp, Encoding.ASCII.GetString(item.Value).TrimEnd('\0').Split(new string[] { separator }, StringSplitOptions.None));
                 }
