@@ -247,6 +247,30 @@ namespace Tests
         }
 
         [Fact]
+        public void A_show_folder_shows_its_saved_show_data_and_art_and_lists_its_files_without_the_show_name()
+        {
+            string root = Root("VideoLibrary");
+            Video(root + "Dune/Dune.S01E01.Arrival.avi");
+            Video(root + "Dune/Dune.S01E02.Desert.avi");
+            string shows = Path.Combine(Data.Directory, "Media", "Shows");
+            Directory.CreateDirectory(shows);
+            File.WriteAllText(Path.Combine(shows, "Dune.xml"), "<OpenSearchDescription><movies><movie><name>Dune Saga</name><overview>Sand.</overview></movie></movies></OpenSearchDescription>");
+            using (Bitmap poster = new Bitmap(8, 8))
+                poster.Save(Path.Combine(shows, "Dune.png"), ImageFormat.Png);
+            Start();
+            Press(Keys.F3);
+
+            Assert.Equal("LibraryDetailsScreenMultipleFiles||", Choose("Videos", "Dune"));
+            object screen = typeof(ControllerForm).GetField("activeScreen", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            System.Collections.Hashtable args = (System.Collections.Hashtable)typeof(LibraryDetailsScreenMultipleFiles).GetField("args", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen);
+            Assert.Equal("Dune Saga", args["@name"]);
+            Assert.NotNull(args["@image"]);
+            UiList files = (UiList)typeof(NUtility.Base.NewStyleButtonListPlugin).GetField("uiList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen);
+            Assert.Equal(new List<string> { "S01E01 Arrival", "S01E02 Desert" }, files.GetListObjects().ConvertAll(o => (string)o["@name"]));
+            Assert.Equal("Dune Saga", MetaDataHelper.GetMetaData(root + "Dune/Dune.S01E01.Arrival.avi").Title);
+        }
+
+        [Fact]
         public void Videos_delete_a_file_when_allowed_and_fetch_metadata_and_fan_art_from_the_service()
         {
             string root = Root("VideoLibrary");

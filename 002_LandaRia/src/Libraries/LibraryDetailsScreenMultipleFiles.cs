@@ -66,10 +66,10 @@ namespace LandaRia.Libraries
 				// name, so files from other folders keep their full names.
 				string directory = Path.GetDirectoryName(files[0]);
 				string previousDirectory = directory;
-				if (previousDirectory.EndsWith("\\"))
+				if (previousDirectory.EndsWith("\\") || previousDirectory.EndsWith("/"))
 					previousDirectory = previousDirectory.Substring(0, previousDirectory.Length - 1);
 				// Keeps only the last path segment, e.g. "D:\TV\My Show\" becomes "My Show".
-				previousDirectory = previousDirectory.Substring(previousDirectory.LastIndexOf('\\') + 1);
+				previousDirectory = previousDirectory.Substring(previousDirectory.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
 				foreach (string file in files)
 				{
@@ -359,14 +359,14 @@ namespace LandaRia.Libraries
 			else if (!temp.HasImage)
 			{
 				string showName = Path.GetDirectoryName(files[0]);
-				if (showName.EndsWith("\\"))
+				if (showName.EndsWith("\\") || showName.EndsWith("/"))
 					showName = showName.Substring(0, showName.Length - 1);
-				if (showName.Contains("\\"))
+				if (showName.Contains("\\") || showName.Contains("/"))
 				{
 					// This keeps the leading backslash ("\My Show"), so the paths built next read
 					// "...Shows\\My Show.png". Both places that build these paths rely on the same
 					// form.
-					showName = showName.Substring(showName.LastIndexOf('\\'));
+					showName = showName.Substring(showName.LastIndexOfAny(new char[] { '\\', '/' }));
 					string showsDirectory = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\";
 					if (File.Exists(showsDirectory + showName + ".png"))
 						temp.HasImage = true;
@@ -418,11 +418,11 @@ namespace LandaRia.Libraries
 				}
 
 				string showName = directory;
-				if (showName.EndsWith("\\"))
+				if (showName.EndsWith("\\") || showName.EndsWith("/"))
 					showName = showName.Substring(0, showName.Length - 1);
-				if (showName.Contains("\\"))
+				if (showName.Contains("\\") || showName.Contains("/"))
 				{
-					showName = showName.Substring(showName.LastIndexOf('\\'));
+					showName = showName.Substring(showName.LastIndexOfAny(new char[] { '\\', '/' }));
 					string showsDirectory = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\";
 					if (File.Exists(showsDirectory + showName + ".png"))
 					{
@@ -603,9 +603,9 @@ namespace LandaRia.Libraries
 					// nothing is found.
 					string directory = Path.GetDirectoryName(files[0]);
 					if (directory.Equals(@"..")) break;
-					if (directory.EndsWith("\\"))
+					if (directory.EndsWith("\\") || directory.EndsWith("/"))
 						directory = directory.Substring(0, directory.Length - 1);
-					string title = directory.Substring(directory.LastIndexOf('\\') + 1);
+					string title = directory.Substring(directory.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
 					List<MetadataSearchResult> results = new List<MetadataSearchResult>();
 					Dictionary<string, IMetadataPlugin> plugins = PluginRegistry.GetInstance().GetMetadataPlugins();

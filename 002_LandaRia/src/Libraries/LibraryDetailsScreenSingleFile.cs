@@ -81,14 +81,14 @@ namespace LandaRia.Libraries {
 					// dir>Media\Shows\<folder>.fanart.png", then to the ".jpg" version. PNG wins
 					// when both exist.
 					string showFolder = dir;
-					if (showFolder.EndsWith("\\")) {
+					if (showFolder.EndsWith("\\") || showFolder.EndsWith("/")) {
 						showFolder = showFolder.Substring(0, showFolder.Length - 1);
 					}
-					if (showFolder.Contains("\\")) {
+					if (showFolder.Contains("\\") || showFolder.Contains("/")) {
 						// The Substring keeps the leading backslash. For "D:\TV\Lost" it yields
 						// "\Lost", so the concatenation below produces
 						// "...Media\Shows\\Lost.fanart.png".
-						showFolder = showFolder.Substring(showFolder.LastIndexOf('\\'));
+						showFolder = showFolder.Substring(showFolder.LastIndexOfAny(new char[] { '\\', '/' }));
 						string mediaFolder = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\";
 						if (File.Exists(mediaFolder + showFolder + ".fanart.png")) {
 							original = ImageCache.FromFile(mediaFolder + showFolder + ".fanart.png");
@@ -269,11 +269,11 @@ namespace LandaRia.Libraries {
                 else {
 					// The same leading-backslash Substring applies as in the fan-art lookup.
 					string showFolder = dir;
-					if (showFolder.EndsWith("\\")) {
+					if (showFolder.EndsWith("\\") || showFolder.EndsWith("/")) {
 						showFolder = showFolder.Substring(0, showFolder.Length - 1);
 					}
-					if (showFolder.Contains("\\")) {
-						showFolder = showFolder.Substring(showFolder.LastIndexOf('\\'));
+					if (showFolder.Contains("\\") || showFolder.Contains("/")) {
+						showFolder = showFolder.Substring(showFolder.LastIndexOfAny(new char[] { '\\', '/' }));
 						string mediaFolder = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\";
 						if (File.Exists(mediaFolder + showFolder + ".png")) {
 							args["@image"] = ImageCache.FromFile(mediaFolder + showFolder + ".png");
@@ -363,10 +363,10 @@ namespace LandaRia.Libraries {
 				// Each metadata plugin searches with the full directory path. dirName is used only
 				// in the not-found message.
 				if (dir != "..") {
-					if (dir.EndsWith("\\")) {
+					if (dir.EndsWith("\\") || dir.EndsWith("/")) {
 						dir = dir.Substring(0, dir.Length - 1);
 					}
-					String dirName = dir.Substring(dir.LastIndexOf('\\') + 1);
+					String dirName = dir.Substring(dir.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 					List<MetadataSearchResult> results = new List<MetadataSearchResult>();
 
 					Dictionary<String, IMetadataPlugin> metadataPlugins = PluginRegistry.GetInstance().GetMetadataPlugins();

@@ -349,15 +349,15 @@ namespace LandaRia.Libraries
                     if (!System.IO.File.Exists(imageRecordingFile))
                     { 
                         string title = filename;
-                        if (title.EndsWith("\\"))
+                        if (title.EndsWith("\\") || title.EndsWith("/"))
                         {
                             title = title.Substring(0, title.Length - 1);
                         }
-                        if (title.Contains("\\"))
+                        if (title.Contains("\\") || title.Contains("/"))
                         {
                             // The Substring keeps the leading backslash, so the path built below
                             // is "Shows\\\name", which Windows path handling collapses.
-                            title = title.Substring(title.LastIndexOf('\\'));
+                            title = title.Substring(title.LastIndexOfAny(new char[] { '\\', '/' }));
                             string dataDir2 = SettingsHelper.GetInstance().GetDataDirectory();
                             if (System.IO.File.Exists(dataDir2 + "Media\\Shows\\" + title + ".png"))
                             {
@@ -439,11 +439,11 @@ namespace LandaRia.Libraries
                     if (!System.IO.File.Exists(metaDataFilename) && !System.IO.File.Exists(tvsRecFile))
                     {                       
                         string rootDir = System.IO.Path.GetDirectoryName(filename);
-                        if (rootDir.EndsWith("\\"))
+                        if (rootDir.EndsWith("\\") || rootDir.EndsWith("/"))
                         {
                             rootDir = rootDir.Substring(0, rootDir.Length - 1);
                         }
-                        string title = rootDir.Substring(rootDir.LastIndexOf("\\")+1);
+                        string title = rootDir.Substring(rootDir.LastIndexOfAny(new char[] { '\\', '/' })+1);
                         showsRecFile = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\" + title + ".xml";
                     }
                 }

@@ -839,14 +839,14 @@ namespace LandaRia.Libraries
 
                     if (directory != "..")
                     {
-                        if (directory.EndsWith("\\"))
+                        if (directory.EndsWith("\\") || directory.EndsWith("/"))
                         {
                             directory = directory.Substring(0, directory.Length - 1);
                         }
 
                         // Only the last path segment is used in the message, while the search
                         // itself receives the full directory path.
-                        string searchText = directory.Substring(directory.LastIndexOf('\\') + 1);
+                        string searchText = directory.Substring(directory.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
                         List<MetadataSearchResult> possibleResults = new List<MetadataSearchResult>();
                         Dictionary<String, IMetadataPlugin> metadataPlugins = PluginRegistry.GetInstance().GetMetadataPlugins();
