@@ -150,9 +150,9 @@ namespace LandaRia.Libraries {
 			else {
 				list.Add("Play");
 			}
-			// Delete is listed only when this screen was opened from one of these two recording
-			// screens. The button strip adds its own Delete based on a setting.
-			if (returnPlugin is TV.Recordings2 || returnPlugin is TV.Recordings2) {
+			// Delete is listed only when this screen was opened from the recordings screen. The
+			// button strip adds its own Delete based on a setting.
+			if (returnPlugin is TV.Recordings2) {
 				list.Add("Delete");
 			}
 		
