@@ -59,11 +59,23 @@ namespace Tests
         }
 
         [Fact]
-        public void Rfc822DateTime_reads_zones_as_UTC_and_writes_the_local_offset()
+        public void Rfc822DateTime_reads_zones_as_UTC_and_writes_the_local_offset_in_any_culture()
         {
             Assert.Equal(new DateTime(2009, 1, 5, 14, 30, 0), Rfc822DateTime.FromString("Mon, 05 Jan 2009 14:30:00 GMT"));
             Assert.Equal(new DateTime(2009, 1, 5, 19, 30, 0), Rfc822DateTime.FromString("Mon, 05 Jan 2009 14:30:00 EST"));
             Assert.Matches(@"^Mon, 05 Jan 2009 14:30:00 [+-]\d{4}$", Rfc822DateTime.ToString(new DateTime(2009, 1, 5, 14, 30, 0)));
+
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.StartsWith("Mon, 05 Jan 2009 14:30:00 ", Rfc822DateTime.ToString(new DateTime(2009, 1, 5, 14, 30, 0)));
+                Assert.Equal(new DateTime(2009, 1, 5, 14, 30, 0), Rfc822DateTime.FromString("Mon, 05 Jan 2009 14:30:00 GMT"));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

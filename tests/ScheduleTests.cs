@@ -41,6 +41,8 @@ namespace Tests
             Assert.Equal(-1, exitCode);
             Assert.Contains("Stop time must be after start time", Data.Run("Schedule", new string[] { "-channel", "40", "-start", "2030-1-2 20:00", "-stop", "2030-1-2 19:00" }, out exitCode));
             Assert.Equal(-1, exitCode);
+            Assert.Contains("Failed to schedule recording.", Data.Run("Schedule", new string[] { "-channel", "40", "-start", "tomorrow", "-minutes", "30" }, out exitCode));
+            Assert.Equal(-1, exitCode);
             Assert.Contains("Usage", Data.Run("Schedule", new string[0], out exitCode));
             Assert.Equal(-5, exitCode);
             Assert.Empty(ScheduledRecording.LoadAll());

@@ -32,53 +32,62 @@ namespace Schedule
             string name = null;
 
             // Parse the command line arguments.
-            for (int i = 0; i < args.Length - 1; i += 2)
+            try
             {
-                string key = args[i];
-                string value = args[i + 1];
-                switch (key.ToLower())
+                for (int i = 0; i < args.Length - 1; i += 2)
                 {
-                    case "-channel":
-                    case "-c":
-                        channel = Int32.Parse(value);
-                        break;
+                    string key = args[i];
+                    string value = args[i + 1];
+                    switch (key.ToLower())
+                    {
+                        case "-channel":
+                        case "-c":
+                            channel = Int32.Parse(value);
+                            break;
 
-                    case "-start":
-                        if (value.ToLower() == "now")
-                            start = DateTime.Now;
-                        else
-                            start = DateTime.ParseExact(value, "yyyy-M-d H:m", null);
-                        break;
+                        case "-start":
+                            if (value.ToLower() == "now")
+                                start = DateTime.Now;
+                            else
+                                start = DateTime.ParseExact(value, "yyyy-M-d H:m", null);
+                            break;
 
-                    case "-stop":
-                        stop = DateTime.ParseExact(value, "yyyy-M-d H:m", null);
-                        break;
+                        case "-stop":
+                            stop = DateTime.ParseExact(value, "yyyy-M-d H:m", null);
+                            break;
 
-                    case "-seconds":
-                        // Duration is added to whatever start holds when this flag is read, so
-                        // -start must come before -seconds or -minutes; otherwise it is added to
-                        // DateTime.MinValue. A later -stop, -seconds or -minutes overwrites an
-                        // earlier one.
-                        stop = start.AddSeconds(Int32.Parse(value));
-                        break;
+                        case "-seconds":
+                            // Duration is added to whatever start holds when this flag is read, so
+                            // -start must come before -seconds or -minutes; otherwise it is added to
+                            // DateTime.MinValue. A later -stop, -seconds or -minutes overwrites an
+                            // earlier one.
+                            stop = start.AddSeconds(Int32.Parse(value));
+                            break;
 
-                    case "-minutes":
-                        stop = start.AddMinutes(Int32.Parse(value));
-                        break;
+                        case "-minutes":
+                            stop = start.AddMinutes(Int32.Parse(value));
+                            break;
 
-                    case "-name":
-                        name = value;
-                        break;
+                        case "-name":
+                            name = value;
+                            break;
 
-                    case "-pre":
-                        pre = Int32.Parse(value);
-                        break;
+                        case "-pre":
+                            pre = Int32.Parse(value);
+                            break;
 
-                    case "-post":
-                        post = Int32.Parse(value);
-                        break;
+                        case "-post":
+                            post = Int32.Parse(value);
+                            break;
+                    }
                 }
-            } 
+            }
+            catch (Exception ex)
+            {
+                // A value that is no number or date is invalid input.
+                Console.WriteLine("Failed to schedule recording. " + ex.Message);
+                return -1;
+            }
 
             // Convert time to UTC.
             if (start != DateTime.MinValue)

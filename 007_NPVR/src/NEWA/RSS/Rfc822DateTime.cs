@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace NEWA.RSS
 {
@@ -24,7 +25,7 @@ namespace NEWA.RSS
             int offset = date.LastIndexOf(" ");
             try
             {
-                convertedDate = Convert.ToDateTime(date);
+                convertedDate = Convert.ToDateTime(date, CultureInfo.InvariantCulture);
                 // The zone token is whatever follows the last space; when there is no space offset
                 // is -1 and the whole string is compared.
                 if (date.Substring(offset + 1) == "Z")
@@ -47,7 +48,7 @@ namespace NEWA.RSS
             // We failed to convert it, and therefore must have a timezone which .Net doesn't understand,
             // instead convert the timezone ourselves
 
-            convertedDate = Convert.ToDateTime(date.Substring(0, offset));
+            convertedDate = Convert.ToDateTime(date.Substring(0, offset), CultureInfo.InvariantCulture);
             // A "+hhmm" offset is subtracted to reach UTC: "+0130" takes off 1 hour and 30
             // minutes. Fewer than four digits throws.
             if (date[offset + 1] == '+')
@@ -159,7 +160,7 @@ namespace NEWA.RSS
             }
 
             // PadRight fills the minutes with zeros: "+01" becomes "+0100".
-            return date.ToString("ddd, dd MMM yyyy HH:mm:ss " + timezone.PadRight(5, '0'));
+            return date.ToString("ddd, dd MMM yyyy HH:mm:ss " + timezone.PadRight(5, '0'), CultureInfo.InvariantCulture);
         }
     }
 }
