@@ -149,8 +149,9 @@ namespace NEWA.RSS
             int offset = 0;
             string timezone;
 
-            // Only whole hours are taken, so a +05:30 zone is written as "+0500".
+            // Hours and minutes are taken apart, so a +05:30 zone is written as "+0530".
             offset = System.TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours;
+            int minutes = Math.Abs(System.TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Minutes);
             timezone = "+" + offset.ToString().PadLeft(2, '0');
             if (offset < 0)
             {
@@ -159,8 +160,8 @@ namespace NEWA.RSS
                 timezone = "-" + calc.ToString().PadLeft(2, '0');
             }
 
-            // PadRight fills the minutes with zeros: "+01" becomes "+0100".
-            return date.ToString("ddd, dd MMM yyyy HH:mm:ss " + timezone.PadRight(5, '0'), CultureInfo.InvariantCulture);
+            // The minutes follow the hours: "+01" becomes "+0100".
+            return date.ToString("ddd, dd MMM yyyy HH:mm:ss " + timezone + minutes.ToString("00"), CultureInfo.InvariantCulture);
         }
     }
 }
