@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using LandaRia;
+using LandaRia.Players;
 using NShared;
 using NUtility;
 using Xunit;
@@ -92,6 +93,65 @@ namespace Tests
             Assert.Null(proxy);
             Assert.Equal(RecordingStatus.Available, Assert.Single(recorded).Status);
             Assert.DoesNotContain("<LiveTV", stopped);
+        }
+
+        [Fact]
+        public void Pause_beside_music_and_a_seek_with_nothing_playing_pass_and_a_missing_file_shows_its_error_and_fails()
+        {
+            IPluginHelper previous = PluginHelperFactory.GetPluginHelper();
+            string directory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            Exception error = null;
+            bool played = true;
+            int boxes = 0;
+            Timer timer = new Timer { Interval = 500 };
+            timer.Tick += delegate
+            {
+                timer.Dispose();
+                Form front = Application.OpenForms.Cast<Form>().Single(f => f.Text == "WinTV");
+                Timer closer = new Timer { Interval = 200 };
+                closer.Tick += delegate
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                    {
+                        boxes++;
+                        box.Close();
+                    }
+                };
+                try
+                {
+                    MusicPlaybackManager.GetInstance().QueueMusicFile(PlayerTests.Wav("song", 5));
+                    ((Button)front.Controls.Find("PausePlay-Down", true)[0]).PerformClick();
+                    MusicPlaybackManager.GetInstance().Stop();
+                    EventBus.GetInstance().Notify("WINTV_REQUEST_PERCENT", 50.0);
+                    closer.Start();
+                    played = PluginHelperFactory.GetPluginHelper().PlayVideoFile(System.IO.Path.Combine(Data.Root, "missing.avi"));
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                finally
+                {
+                    closer.Dispose();
+                    MusicPlaybackManager.GetInstance().Stop();
+                    front.Close();
+                }
+            };
+            timer.Start();
+            try
+            {
+                Data.Run("LandaRia", "-wintv");
+            }
+            finally
+            {
+                Environment.CurrentDirectory = directory;
+                EventBus.GetInstance().RemoveListener((IEventNotification)PluginHelperFactory.GetPluginHelper());
+                PluginHelperFactory.SetPluginHelper(previous);
+            }
+            Assert.Null(error);
+            Assert.False(played);
+            Assert.Equal(1, boxes);
         }
     }
 }

@@ -164,6 +164,7 @@ namespace LandaRia.Utility
           this.playerPIP.GetPlaybackProxy().Mute();
           return true;
         }
+        ShowMessage(error);
       }
       else
       {
@@ -187,7 +188,7 @@ namespace LandaRia.Utility
           ShowMessage(error);
         }
       }
-      return true;
+      return false;
     }
 
     /// <summary>
@@ -207,6 +208,11 @@ namespace LandaRia.Utility
       {
         player = videoPlayer;
         EventBus.GetInstance().Notify("WINDOW_RESIZE");
+      }
+      else
+      {
+        System.Windows.Forms.MessageBox.Show(error);
+        return false;
       }
       return true;
     }
@@ -461,9 +467,11 @@ namespace LandaRia.Utility
     /// </summary>
     public void ConvertSnapshotFormat(string sourceFilename, string targetFilename)
     {
+      System.Drawing.Image sourceImage = null;
+      System.Drawing.Image targetImage = null;
       try
       {
-        System.Drawing.Image sourceImage = System.Drawing.Image.FromFile(sourceFilename);
+        sourceImage = System.Drawing.Image.FromFile(sourceFilename);
         System.Drawing.Size newSize = sourceImage.Size;
         string snapShotResolution = SettingsHelper.GetInstance().GetSetting("/Settings/SnapshotVerticalResolution", "Native");
         if (snapShotResolution == "720")
@@ -487,7 +495,7 @@ namespace LandaRia.Utility
           double aspect = (double)sourceImage.Size.Width / (double)sourceImage.Size.Height;
           newSize = new System.Drawing.Size((int)(1080 * aspect), 1080);
         }
-        System.Drawing.Image targetImage = new System.Drawing.Bitmap(newSize.Width, newSize.Height);
+        targetImage = new System.Drawing.Bitmap(newSize.Width, newSize.Height);
         System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(targetImage);
         g.DrawImage(sourceImage, 0, 0, targetImage.Width, targetImage.Height);
         g.Dispose();
@@ -507,6 +515,13 @@ namespace LandaRia.Utility
       catch (Exception ex)
       {
         Logger.Error("Unexpected error converting snapshot image: " + ex.ToString());
+      }
+      finally
+      {
+        if (targetImage != null)
+          targetImage.Dispose();
+        if (sourceImage != null)
+          sourceImage.Dispose();
       }
     }
 
@@ -554,8 +569,8 @@ namespace LandaRia.Utility
             EventBus.GetInstance().Notify("TIMELINE1", timeline1);
             string timeline2 = string.Format("{0:d2}:{1:d2}:{2:d2}", (int)((dur / 60) / 60), (int)((dur / 60) % 60), (int)(dur % 60));
             EventBus.GetInstance().Notify("TIMELINE2", timeline2);
-            // Percent played; for example pos 30 of dur 120 gives 25.
-            double pos100 = 100.0 / dur * pos;
+            // Percent played; for example pos 30 of dur 120 gives 25, and 0 while the duration is unknown.
+            double pos100 = dur > 0 ? 100.0 / dur * pos : 0;
             EventBus.GetInstance().Notify("TIMELINE_PERCENT", pos100);
           }
         }
@@ -602,6 +617,8 @@ namespace LandaRia.Utility
         // The percent comes from the timeline control, 0 to 100.
         double percent = (double)eventArg;
         IPlaybackProxy playbackProxy = GetPlaybackProxy();
+        if (playbackProxy == null)
+          return;
         double pos = playbackProxy.GetPosition();
         double dur = playbackProxy.GetDuration();
         if (player != null)
@@ -745,12 +762,13 @@ namespace LandaRia.Utility
               player.Stop();
             break;
           case "PausePlay-Down":
-            // GetPlaybackProxy can be non-null from music playback while player is null.
-            if (GetPlaybackProxy() != null)
+            // player, not GetPlaybackProxy, is checked: that can be non-null from music playback
+            // while player is null.
+            if (player != null)
               player.HandleCommand("Pause");
             break;
           case "PausePlay-Up":
-            if (GetPlaybackProxy() != null)
+            if (player != null)
               player.HandleCommand("Pause");
             break;
           case "SkipForward":
