@@ -144,6 +144,7 @@ namespace Tests
             Data.Run("LandaRia", "-import", export);
             Data.Run("LandaRia", "-import", Path.Combine(Data.Directory, "missing.xml"));
             Data.Run("LandaRia", "-import", Path.Combine(Data.Directory, "xmltv.xml"));
+            Data.Run("LandaRia", "-import");
 
             List<RecurringRecording> rules = RecurringRecording.LoadAll();
             Assert.Single(rules);
@@ -245,7 +246,7 @@ namespace Tests
             AddRecording("The Zoo", news, RecordingStatus.Pending, 2);
             AddRecording("The Film", films, RecordingStatus.Pending, 3);
             RecordingService.RecordingService service = Data.StartRecordingService();
-            string tabs = "", tree = "";
+            string tabs = "", tree = "", unreachable = null;
             try
             {
                 SettingsForm form = new SettingsForm();
@@ -262,6 +263,13 @@ namespace Tests
                         Thread.Sleep(50);
                     }
                     tree = Lines(view.Nodes);
+                    service.Stop();
+                    for (int i = 0; i < 40 && view.Nodes.Count > 0; i++)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(50);
+                    }
+                    unreachable = Lines(view.Nodes);
                     Find<CheckBox>(form).Checked = true;
                     ((Button)form.AcceptButton).PerformClick();
                 };
@@ -278,6 +286,7 @@ namespace Tests
             Assert.Contains("DVB-T 41\n", tree);
             Assert.Contains("The Zoo (News: ", tree);
             Assert.Contains("The Film (Films: ", tree);
+            Assert.Equal("", unreachable);
             Assert.True(SettingsHelper.GetInstance().GetSetting("/Settings/Recording/AutoRemoveMissingRecordings", false));
         }
     }

@@ -12,6 +12,11 @@ namespace Tests
 {
     public class MainWindowTests
     {
+        private class Radio : LandaRia.Libraries.MusicLibrary
+        {
+            public override string GetName() { return "Radio"; }
+        }
+
         private static ControllerForm Start()
         {
             Data.Clear();
@@ -51,6 +56,8 @@ namespace Tests
                 Assert.Equal("Main Menu|", Press(form, Keys.Escape));
                 Assert.Equal("Videos|", Press(form, Keys.F3));
                 Assert.Equal("Main Menu|", Press(form, Keys.F9));
+                PluginRegistry.GetInstance().RegisterPlugin(new Radio());
+                Assert.Equal("Radio|", Press(form, Keys.F6));
             }
             finally
             {

@@ -14,6 +14,8 @@ namespace LandaRia
 {
     static class Program
     {
+        private static Mutex mutex;
+
         private static void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs args)
         {
             Exception e = (Exception)args.ExceptionObject;
@@ -109,7 +111,7 @@ namespace LandaRia
                     multi = true;
                 else if (arg.ToLower() == "-updatedb")
                     UpdateManager.DoDatabaseUpdates();
-                else if (arg.ToLower() == "-skin")
+                else if (arg.ToLower() == "-skin" && i + 1 < args.Length)
                 {
                     string newskin = args[i + 1];
                     SettingsHelper.GetInstance().SetOverride("/settings/skin", newskin);
@@ -122,7 +124,7 @@ namespace LandaRia
                 }
                 else if (arg.ToLower() == "-import")
                 {
-                    string impFile = args[i+1];
+                    string impFile = i + 1 < args.Length ? args[i+1] : "";
 
                     if (impFile.ToLower().EndsWith(".ts"))
                     {
@@ -319,7 +321,7 @@ namespace LandaRia
                 bool createdNew = false;
                 if (!webclient && !multi)
                 {
-                    Mutex mutex = new Mutex(true, "NPVR-instance-mutex", out createdNew);
+                    mutex = new Mutex(true, "NPVR-instance-mutex", out createdNew);
                     if (!createdNew)
                     {
                         Logger.Debug("Failed to create mutex. Other instance must be running.");

@@ -44,6 +44,7 @@ namespace LandaRia
                 if (m.WParam.ToInt32() == SC_SCREENSAVE)
                 {
                     m.Result = (IntPtr)0;
+                    return;
                 }
             }
             if (m.Msg == 0x0319) // WM_APPCOMMAND

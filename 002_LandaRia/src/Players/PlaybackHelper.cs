@@ -107,6 +107,8 @@ namespace LandaRia.Players
         /// </summary>
         void IPlaybackProxy.SetOSD(List<UiElement> renderList)
         {
+            foreach (UiElement element in this.renderList)
+                element.image.Dispose();
             if (renderList.Count > 0)
             {
                 this.renderList = new List<UiElement>();
@@ -133,6 +135,8 @@ namespace LandaRia.Players
 
         void IPlaybackProxy.HideOSD()
         {
+            foreach (UiElement element in renderList)
+                element.image.Dispose();
             renderList = new List<UiElement>();
             osdVisible = false;
         }

@@ -31,7 +31,7 @@ namespace LandaRia.Players
 
       // Blanks every unfilled slot up to fifteen so the skin's placeholders don't show as raw
       // text.
-      for (int i = 0; i < 15; i++)
+      for (int i = 1; i <= 15; i++)
       {
         String key = "@item" + i + "Name";
         if (!argHash.ContainsKey(key))

@@ -59,10 +59,15 @@ namespace LandaRia.Settings
         timer1.Interval = 8000;
       }
       // The tree is cleared and rebuilt only when the status text differs from what is shown, so
-      // identical polls leave it as it is.
+      // identical polls leave it as it is; an unreachable server leaves it empty.
       if (xmlStatus != lastStatus)
       {
         treeViewStatus.Nodes.Clear();
+        if (xmlStatus == "")
+        {
+          lastStatus = xmlStatus;
+          return;
+        }
         TreeNode deviceNode = treeViewStatus.Nodes.Add("Devices");
         XmlDocument doc = new XmlDocument();
         doc.LoadXml(xmlStatus);

@@ -49,8 +49,8 @@ namespace LandaRia.Subtitles {
 
     public override void Clear() {
       // Fills the bitmap with the transparent color so only caption pixels draw over video.
-      Graphics g = Graphics.FromImage(uiElement.image);
-      g.Clear(transparentColor);
+      using (Graphics g = Graphics.FromImage(uiElement.image))
+        g.Clear(transparentColor);
       uiElement.forceRefresh = true;
       updated = DateTime.Now;
     }

@@ -72,11 +72,14 @@ namespace LandaRia.Utility
                     FileStream fs = new FileStream(h, FileAccess.Read);
                     StreamReader sr = new StreamReader(fs);
                     logs = sr.ReadToEnd();
-                    h.Close();
                     return logs;
                 }
                 catch (Exception) 
                 {
+                }
+                finally
+                {
+                    h.Close();
                 }
 
             }
@@ -114,11 +117,14 @@ namespace LandaRia.Utility
                             lastLine = logs;
                         }
                     }
-                    h.Close();
                     return lastLine;
                 }
                 catch (Exception)
                 {
+                }
+                finally
+                {
+                    h.Close();
                 }
             }
             // If reading fails partway, the last non-empty line read before the failure is

@@ -27,12 +27,11 @@ namespace LandaRia.Utility
         /// </summary>
         public static bool IsChannelOpen(string ipAddress, int port, int timeout)
         {
-            IPEndPoint remoteServer = new IPEndPoint(IPAddress.Parse(ipAddress), port);
-
             // Declared outside the try so a throw before it is set still ends in false.
             SocketTestData data = null;
             try
             {
+                IPEndPoint remoteServer = new IPEndPoint(IPAddress.Parse(ipAddress), port);
                 using (Socket s = new Socket(remoteServer.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
                 {
                     data = new SocketTestData{Socket = s, ConnectDone = new ManualResetEvent(false)};

@@ -196,7 +196,7 @@ namespace LandaRia.Utility {
             element.overrides = null;
           }
         }
-        else if(zoomInRenderList != null) {
+        if(zoomInRenderList != null) {
           foreach(UiElement element in zoomInRenderList) {
             element.overrides = null;
           }

@@ -58,7 +58,7 @@ namespace LandaRia.Utility
                         SwitchToScreen(settings.GetSetting("/Settings/PluginSettings/DefaultPictures", "Pictures"));
                         break;
                     case System.Windows.Forms.Keys.F6:
-                        SwitchToScreen(settings.GetSetting("/Settings/PluginSettings/DefaultRadio", "Search"));
+                        SwitchToScreen(settings.GetSetting("/Settings/PluginSettings/DefaultRadio", "Radio"));
                         break;
                     case System.Windows.Forms.Keys.F8:
                         SwitchToScreen(settings.GetSetting("/Settings/PluginSettings/DefaultRecordings", "Recordings"));
