@@ -252,6 +252,7 @@ namespace Tests
             string root = Root("VideoLibrary");
             Video(root + "Dune/Dune.S01E01.Arrival.avi");
             Video(root + "Dune/Dune.S01E02.Desert.avi");
+            Video(root + "Dune/Dune.avi");
             string shows = Path.Combine(Data.Directory, "Media", "Shows");
             Directory.CreateDirectory(shows);
             File.WriteAllText(Path.Combine(shows, "Dune.xml"), "<OpenSearchDescription><movies><movie><name>Dune Saga</name><overview>Sand.</overview></movie></movies></OpenSearchDescription>");
@@ -266,8 +267,49 @@ namespace Tests
             Assert.Equal("Dune Saga", args["@name"]);
             Assert.NotNull(args["@image"]);
             UiList files = (UiList)typeof(NUtility.Base.NewStyleButtonListPlugin).GetField("uiList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen);
-            Assert.Equal(new List<string> { "S01E01 Arrival", "S01E02 Desert" }, files.GetListObjects().ConvertAll(o => (string)o["@name"]));
+            Assert.Equal(new List<string> { "Dune", "S01E01 Arrival", "S01E02 Desert" }, files.GetListObjects().ConvertAll(o => (string)o["@name"]));
             Assert.Equal("Dune Saga", MetaDataHelper.GetMetaData(root + "Dune/Dune.S01E01.Arrival.avi").Title);
+        }
+
+        [Fact]
+        public void Video_metadata_is_cached_per_path_with_its_image_and_a_failed_read_is_read_again()
+        {
+            string root = Root("VideoLibrary");
+            File.WriteAllText(root + "Caf\u00e9.xml", "<details><title>Coffee</title></details>");
+            File.WriteAllText(root + "Caf\u00e8.xml", "<details><title>Other</title></details>");
+            Assert.Equal("Coffee", MetaDataHelper.GetMetaData(Video(root + "Caf\u00e9.avi")).Title);
+            Assert.Equal("Other", MetaDataHelper.GetMetaData(Video(root + "Caf\u00e8.avi")).Title);
+
+            File.WriteAllText(root + "late.xml", "<details><title>Late");
+            Assert.Equal("", MetaDataHelper.GetMetaData(Video(root + "late.avi")).Title);
+            File.WriteAllText(root + "late.xml", "<details><title>Late</title></details>");
+            Assert.Equal("Late", MetaDataHelper.GetMetaData(root + "late.avi").Title);
+
+            Jpeg(root + "poster.jpg", 0);
+            MetaDataHelper.GetMetaData(Video(root + "poster.avi"));
+            // A restart empties the cache in memory; the cache on disk answers.
+            ((System.Collections.IDictionary)typeof(MetaDataHelper).GetField("metadataCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            MetaDataHelper poster = MetaDataHelper.GetMetaData(root + "poster.avi");
+            Assert.True(poster.HasImage);
+            Assert.Equal(root + "poster.jpg", poster.ImageFile);
+        }
+
+        [Fact]
+        public void The_details_screen_deletes_a_video_and_keeps_its_folder_while_a_subfolder_is_left()
+        {
+            string root = Root("VideoLibrary");
+            Video(root + "Old/old.avi");
+            Jpeg(root + "Old/extrafanart/1.jpg", 0);
+            string shows = Path.Combine(Data.Directory, "Media", "Shows");
+            Directory.CreateDirectory(shows);
+            File.WriteAllText(Path.Combine(shows, "Old.xml"), "<xml><movie><title>Old</title><outline>An old film.</outline></movie></xml>");
+            Start();
+            Press(Keys.F3);
+
+            Assert.Equal("LibraryDetailsScreenSingleFile||", Choose("Videos", "Old"));
+            Assert.Equal("Videos||", Button(1));
+            Assert.False(File.Exists(root + "Old/old.avi"));
+            Assert.True(File.Exists(root + "Old/extrafanart/1.jpg"));
         }
 
         [Fact]

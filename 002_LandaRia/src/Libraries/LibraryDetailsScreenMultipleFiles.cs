@@ -88,10 +88,11 @@ namespace LandaRia.Libraries
 					MetaDataHelper data = MetaDataHelper.GetMetaData(file);
 					if (data.Subtitle != null && data.Subtitle != "")
 						name = data.Subtitle;
-					else if (cleaned.StartsWith(previousDirectory.Replace(' ', '.')))
+					else if (cleaned.StartsWith(previousDirectory.Replace(' ', '.')) && cleaned.Length > previousDirectory.Length + 1)
 					{
 						// Skips the prefix and the separator after it: "My.Show.S01E02.Pilot"
-						// becomes "S01E02.Pilot".
+						// becomes "S01E02.Pilot". A name that is no longer than the prefix and
+						// its separator keeps its full text.
 						name = cleaned.Substring(previousDirectory.Length + 1);
 						// For an "SxxEyy." code, the dot after the code becomes a space:
 						// "S01E02.Pilot" becomes "S01E02 Pilot". Checking Length > 6 keeps name[6]
@@ -400,9 +401,9 @@ namespace LandaRia.Libraries
 				args["@image"] = null;
 				string directory   = Path.GetDirectoryName(files[0]);
 				string folderImage = directory + "\\folder.jpg";
-				// Replace swaps every match of the extension text, so an extension that also
-				// appears earlier in the path changes that part too.
-				string posterImage = files[0].Replace(Path.GetExtension(files[0]), "-poster.jpg");
+				// Only the file's own extension is swapped, so an extension that also appears
+				// earlier in the path leaves that part alone.
+				string posterImage = Path.ChangeExtension(files[0], null) + "-poster.jpg";
 				if (!File.Exists(folderImage))
 					folderImage = directory + "\\folder.png";
 
@@ -826,11 +827,11 @@ namespace LandaRia.Libraries
 
 				if (dataHelper.HasImage)
 				{
-					string jpgname   = filename.Replace(Path.GetExtension(filename), ".jpg");
-					string pngname   = filename.Replace(Path.GetExtension(filename), ".png");
-					string bmpname   = filename.Replace(Path.GetExtension(filename), ".bmp");
-					string thumbpng  = filename.Replace(Path.GetExtension(filename), ".thumb.png");
-					string thumbjpg  = filename.Replace(Path.GetExtension(filename), ".thumb.jpg");
+					string jpgname   = Path.ChangeExtension(filename, null) + ".jpg";
+					string pngname   = Path.ChangeExtension(filename, null) + ".png";
+					string bmpname   = Path.ChangeExtension(filename, null) + ".bmp";
+					string thumbpng  = Path.ChangeExtension(filename, null) + ".thumb.png";
+					string thumbjpg  = Path.ChangeExtension(filename, null) + ".thumb.jpg";
 					string folderjpg = Path.GetDirectoryName(filename) + "\\folder.jpg";
 					string folderpng = Path.GetDirectoryName(filename) + "\\folder.png";
 
@@ -894,8 +895,10 @@ namespace LandaRia.Libraries
 				MetaDataHelper.ClearMetaDataCacheFor(source);
 				MetaDataHelper.ClearMetaDataCacheFor(files[0]);
 				// LoadMetaData makes a new args table, so it is handed to the details panel
-				// straight away.
+				// straight away, keeping the count of list buttons.
+				string buttonCount = (string)args["@buttonCount"];
 				LoadMetaData();
+				args["@buttonCount"] = buttonCount;
 				detailsStatic.Args = args;
 			}
 		}
@@ -961,7 +964,7 @@ namespace LandaRia.Libraries
 										// Each sidecar swaps in a configured extension, e.g.
 										// "a.ts" becomes "a.srt". With a compound one like
 										// "logo.txt", "a.ts" becomes "a.logo.txt".
-										string tocurdel = filename.Replace(Path.GetExtension(filename), "." + ext);
+										string tocurdel = Path.ChangeExtension(filename, null) + "." + ext;
 										DeleteFile(tocurdel);
 									}
 									DeleteFile(filename + ".Timing.Info");

@@ -129,10 +129,10 @@ namespace LandaRia.Libraries {
 			
 			bool hasTrailer = false;
 			if (File.Exists(file)) {
-				// Replace swaps every occurrence of the extension text, not just the suffix.
+				// Only the file's own extension is swapped:
 				// "C:\Films\Up.mkv" becomes "C:\Films\Up-trailer.mkv". The same rule applies in
 				// HandleButtonCommand, so the button only appears when that exact path exists.
-				string trailerFile = file.Replace(Path.GetExtension(file), "-trailer" + Path.GetExtension(file));
+				string trailerFile = Path.ChangeExtension(file, null) + "-trailer" + Path.GetExtension(file);
 				if (File.Exists(trailerFile)) {
 					hasTrailer = true;
 				}
@@ -328,7 +328,7 @@ namespace LandaRia.Libraries {
                             // Each listed extension replaces the video's extension. With
                             // "logo.txt", "a.ts" maps to "a.logo.txt". Missing side files are
                             // skipped by DeleteFile.
-                            string srtfile = file.Replace(Path.GetExtension(file), "." + ext);
+                            string srtfile = Path.ChangeExtension(file, null) + "." + ext;
                             DeleteFile(srtfile);
                         }
                         // This side file keeps the full original name, for example
@@ -338,10 +338,9 @@ namespace LandaRia.Libraries {
 
                     // remove the folder if it is now empty
                     string filer = Path.GetDirectoryName(file);
-                    // GetFiles counts files only. A folder holding just subdirectories is passed
-                    // to Directory.Delete, which is non-recursive, so that call throws and the
-                    // catch reports it.
-                    if (Directory.GetFiles(filer).Length == 0)
+                    // Files and subdirectories both count, so a folder that still holds a
+                    // subdirectory is kept.
+                    if (Directory.GetFileSystemEntries(filer).Length == 0)
                     {
                         Directory.Delete(filer);
                     }
@@ -517,7 +516,7 @@ namespace LandaRia.Libraries {
 					break;
 
 				case "Trailer":
-					string trailerFile = file.Replace(Path.GetExtension(file), "-trailer" + Path.GetExtension(file));
+					string trailerFile = Path.ChangeExtension(file, null) + "-trailer" + Path.GetExtension(file);
 					callback.LibraryDetailsCallback(trailerFile, false);
 					break;
 
@@ -535,9 +534,11 @@ namespace LandaRia.Libraries {
 					dir = dir.Substring(0, dir.Length - 1);
 				}
 				MetaDataHelper.ClearMetaDataCacheFor(dir);
+				string buttonCount = (string)args["@buttonCount"];
 				LoadMetaData();
-				// LoadMetaData replaces args, so the static must be handed the new table.
-				// "@buttonCount" is left at "2" after a reload.
+				// LoadMetaData replaces args, so the static must be handed the new table, with
+				// the real count of list buttons in place of the placeholder.
+				args["@buttonCount"] = buttonCount;
 				detailsStatic.Args = args;
 			}
 		}

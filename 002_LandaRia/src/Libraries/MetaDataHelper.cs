@@ -134,17 +134,16 @@ namespace LandaRia.Libraries
             string hashedString = "";
             string[] sTemp = new string[16];
             MD5 md5 = new MD5CryptoServiceProvider();
-            // ASCII encoding turns every non-ASCII character into '?', so paths that differ only
-            // in such characters hash to the same cache file.
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(sDataToHash);
+            // UTF-8 keeps every character, so paths that differ only in non-ASCII characters hash
+            // to different cache files.
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(sDataToHash);
             byte[] result = md5.ComputeHash(bytes);
             for (int i = 0; i < result.Length; i++)
             {
-                // "X" gives no leading zero, so a byte of 0x0A becomes "A" rather than "0A". The
-                // hash string can therefore be shorter than 32 characters, and different inputs
-                // can in principle give the same text. Cache file names depend on this exact form,
-                // so changing the format orphans every existing cached entry.
-                sTemp[i] = result[i].ToString("X");
+                // "X2" keeps the leading zero, so a byte of 0x0A becomes "0A" and every hash
+                // string is 32 characters. Cache file names depend on this exact form, so changing
+                // the format orphans every existing cached entry.
+                sTemp[i] = result[i].ToString("X2");
                 hashedString = hashedString + sTemp[i];
             }
             return hashedString;
@@ -163,19 +162,18 @@ namespace LandaRia.Libraries
             StreamWriter sw = File.CreateText(dataDir + "Thumbs\\" + hashed + ".xml");
             if (sw != null)
             {
-                // Values are concatenated without escaping. A title containing '<' or '&' produces
-                // a file that fails to load later, which makes GetMetaData silently fall through
-                // and rebuild the entry.
+                // Values are escaped, so a title containing '<' or '&' still loads later.
                 sw.WriteLine("<MetaData>\n");
-                sw.WriteLine("  <Title>" + metadataHelper.Title + "</Title>\n");
-                sw.WriteLine("  <Subtitle>" + metadataHelper.Subtitle + "</Subtitle>\n");
-                sw.WriteLine("  <Description>" + metadataHelper.Description + "</Description>\n");
-                sw.WriteLine("  <Duration>" + metadataHelper.Duration + "</Duration>\n");
-                sw.WriteLine("  <Genre>" + metadataHelper.Genre + "</Genre>\n");
-                sw.WriteLine("  <Year>" + metadataHelper.Year + "</Year>\n");
-                sw.WriteLine("  <Rating>" + metadataHelper.Rating + "</Rating>\n");
+                sw.WriteLine("  <Title>" + System.Security.SecurityElement.Escape(metadataHelper.Title) + "</Title>\n");
+                sw.WriteLine("  <Subtitle>" + System.Security.SecurityElement.Escape(metadataHelper.Subtitle) + "</Subtitle>\n");
+                sw.WriteLine("  <Description>" + System.Security.SecurityElement.Escape(metadataHelper.Description) + "</Description>\n");
+                sw.WriteLine("  <Duration>" + System.Security.SecurityElement.Escape(metadataHelper.Duration) + "</Duration>\n");
+                sw.WriteLine("  <Genre>" + System.Security.SecurityElement.Escape(metadataHelper.Genre) + "</Genre>\n");
+                sw.WriteLine("  <Year>" + System.Security.SecurityElement.Escape(metadataHelper.Year) + "</Year>\n");
+                sw.WriteLine("  <Rating>" + System.Security.SecurityElement.Escape(metadataHelper.Rating) + "</Rating>\n");
                 sw.WriteLine("  <HasMetaData>" + metadataHelper.HasMetaData.ToString().ToLower() + "</HasMetaData>\n");
                 sw.WriteLine("  <HasImage>" + metadataHelper.HasImage.ToString().ToLower() + "</HasImage>\n");
+                sw.WriteLine("  <ImageFile>" + System.Security.SecurityElement.Escape(metadataHelper.ImageFile) + "</ImageFile>\n");
                 sw.WriteLine("</MetaData>\n");
                 sw.Close();
             }
@@ -193,8 +191,14 @@ namespace LandaRia.Libraries
                 FileStream fs = new FileStream(sfh, FileAccess.Read);
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
-                doc.Load(fs);
-                fs.Close();
+                try
+                {
+                    doc.Load(fs);
+                }
+                finally
+                {
+                    fs.Close();
+                }
                 xml = doc.OuterXml;
             }
             return xml;                
@@ -249,8 +253,7 @@ namespace LandaRia.Libraries
             string hashedFilename = dataDir + "Thumbs\\" + hashed + ".xml";
 
             // The disk cache is trusted before any sidecar file, so edits to nfo or xml files are
-            // not seen until ClearMetaDataCacheFor runs. imageFile is not persisted, so entries
-            // loaded from disk always report an empty ImageFile.
+            // not seen until ClearMetaDataCacheFor runs.
             if (System.IO.File.Exists(hashedFilename))
             {
                 try
@@ -259,7 +262,7 @@ namespace LandaRia.Libraries
                     xmlDoc.XmlResolver = null;
                     xmlDoc.Load(hashedFilename);
                     // Each of these nodes must exist, or InnerText throws and the whole cache file
-                    // is ignored. Genre alone is optional.
+                    // is ignored. Genre and ImageFile alone are optional.
                     metadataHelper.title = xmlDoc.SelectSingleNode("/MetaData/Title").InnerText;
                     metadataHelper.subtitle = xmlDoc.SelectSingleNode("/MetaData/Subtitle").InnerText;
                     metadataHelper.description = xmlDoc.SelectSingleNode("/MetaData/Description").InnerText;
@@ -283,8 +286,8 @@ namespace LandaRia.Libraries
                     {
                         metadataHelper.hasMetaData = false;
                     }
-                    // Genre is the only optional node, so cache files written without it still
-                    // load.
+                    // Genre and ImageFile are the only optional nodes, so cache files written
+                    // without them still load.
                     if (xmlDoc.SelectSingleNode("/MetaData/Genre") != null)
                     {
                         metadataHelper.genre = xmlDoc.SelectSingleNode("/MetaData/Genre").InnerText;
@@ -292,6 +295,10 @@ namespace LandaRia.Libraries
                     else
                     {
                         metadataHelper.genre = "";
+                    }
+                    if (xmlDoc.SelectSingleNode("/MetaData/ImageFile") != null)
+                    {
+                        metadataHelper.imageFile = xmlDoc.SelectSingleNode("/MetaData/ImageFile").InnerText;
                     }
                     // Returning here skips SaveToCache, so the in-memory cache is not filled from
                     // a disk hit and the file is reparsed on each call.
@@ -379,31 +386,28 @@ namespace LandaRia.Libraries
                 }
                 else
                 {
-                    // Replace swaps every occurrence of the extension text in the full path, not
-                    // just the suffix, so a folder name containing the same text is changed too. A
-                    // name with no extension makes GetExtension return an empty string, which
-                    // makes Replace throw; the outer catch then leaves the result empty apart from
-                    // caching it.
-                    imagetvsRecFile =  filename.Replace(Path.GetExtension(filename), ".jpg"); ;                    
+                    // Only the file's own extension is swapped, so a folder name containing the
+                    // same text is kept; a name with no extension just gets the suffix added.
+                    imagetvsRecFile =  Path.ChangeExtension(filename, null) + ".jpg"; ;                    
                     if (!System.IO.File.Exists(imagetvsRecFile))
                     {
-                        imagetvsRecFile =filename.Replace(Path.GetExtension(filename), ".png");
+                        imagetvsRecFile =Path.ChangeExtension(filename, null) + ".png";
                     }
                     if (!System.IO.File.Exists(imagetvsRecFile))
                     {
-                        imagetvsRecFile = filename.Replace(Path.GetExtension(filename), ".bmp");
+                        imagetvsRecFile = Path.ChangeExtension(filename, null) + ".bmp";
                     }
                     if (!System.IO.File.Exists(imagetvsRecFile))
                     {
-                        imagetvsRecFile = filename.Replace(Path.GetExtension(filename), ".thumb.png");
+                        imagetvsRecFile = Path.ChangeExtension(filename, null) + ".thumb.png";
                     }
                     if (!System.IO.File.Exists(imagetvsRecFile))
                     {
-                        imagetvsRecFile = filename.Replace(Path.GetExtension(filename), ".thumb.jpg");
+                        imagetvsRecFile = Path.ChangeExtension(filename, null) + ".thumb.jpg";
                     }
                     if (!System.IO.File.Exists(imagetvsRecFile))
                     {
-                        imagetvsRecFile = filename.Replace(Path.GetExtension(filename), "-poster.jpg");
+                        imagetvsRecFile = Path.ChangeExtension(filename, null) + "-poster.jpg";
                     }
                     if (!System.IO.File.Exists(imagetvsRecFile))
                     {
@@ -419,8 +423,8 @@ namespace LandaRia.Libraries
                         metadataHelper.imageFile = imagetvsRecFile;
                     }
 
-                    metaDataFilename = filename.Replace(Path.GetExtension(filename), ".nfo");
-                    tvsRecFile = filename.Replace(Path.GetExtension(filename), ".xml");
+                    metaDataFilename = Path.ChangeExtension(filename, null) + ".nfo";
+                    tvsRecFile = Path.ChangeExtension(filename, null) + ".xml";
                     if (!System.IO.File.Exists(tvsRecFile))
                     {
                         tvsRecFile = System.IO.Path.GetDirectoryName(filename) + "\\mymovies.xml";
@@ -547,20 +551,18 @@ namespace LandaRia.Libraries
                         {
                             metadataHelper.description = xmlDoc.SelectSingleNode("/media/description").InnerText;
                         }
-                        // The presence test uses /details/duration while the value read is
-                        // /details/runtime, inside a branch reached only when the root is /media.
-                        if (xmlDoc.SelectSingleNode("/details/duration") != null)
+                        if (xmlDoc.SelectSingleNode("/media/duration") != null)
                         {
                             try
                             {
-                                int mins = int.Parse(xmlDoc.SelectSingleNode("/details/runtime").InnerText);
-                                // A runtime of 125 gives "2" through integer division; any parse
+                                int mins = int.Parse(xmlDoc.SelectSingleNode("/media/duration").InnerText);
+                                // A duration of 125 gives "2" through integer division; any parse
                                 // failure falls back to the raw text.
                                 metadataHelper.duration = "" + (mins / 60);
                             }
                             catch (Exception)
                             {
-                                metadataHelper.duration = xmlDoc.SelectSingleNode("/details/runtime").InnerText;
+                                metadataHelper.duration = xmlDoc.SelectSingleNode("/media/duration").InnerText;
                             }
                         }
                         if (xmlDoc.SelectSingleNode("/media/published") != null)
@@ -607,13 +609,12 @@ namespace LandaRia.Libraries
                         {
                             metadataHelper.description = xmlDoc.SelectSingleNode("/recording/description").InnerText;
                         }
-                        if (xmlDoc.SelectSingleNode("/recording/startTime") != null)
+                        if (xmlDoc.SelectSingleNode("/recording/startTime") != null && xmlDoc.SelectSingleNode("/recording/endTime") != null)
                         {
                             string[] formats = new string[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd" };
-                            // ParseExact with a null provider uses the current culture. A missing
-                            // endTime node throws a NullReferenceException here, and the outer
-                            // catch then stops all further parsing. For example, 20:00:00 to
-                            // 21:30:00 gives "90 minutes".
+                            // ParseExact with a null provider uses the current culture. The
+                            // duration is read only when both times are given. For example,
+                            // 20:00:00 to 21:30:00 gives "90 minutes".
                             DateTime startTime = DateTime.ParseExact(xmlDoc.SelectSingleNode("/recording/startTime").InnerText, formats, null, System.Globalization.DateTimeStyles.None);
                             DateTime endTime = DateTime.ParseExact(xmlDoc.SelectSingleNode("/recording/endTime").InnerText, formats, null, System.Globalization.DateTimeStyles.None);
                             // If endTime is earlier than startTime, the span is negative, and
@@ -748,8 +749,14 @@ namespace LandaRia.Libraries
                         FileStream fs = new FileStream(sfh, FileAccess.Read);
                         XmlDocument doc = new XmlDocument();
                         doc.XmlResolver = null;
-                        doc.Load(fs);
-                        fs.Close();
+                        try
+                        {
+                            doc.Load(fs);
+                        }
+                        finally
+                        {
+                            fs.Close();
+                        }
 
                         metadataHelper.hasImage = hasImage;
 
@@ -765,7 +772,7 @@ namespace LandaRia.Libraries
                         {
                             metadataHelper.description = doc.SelectSingleNode("/recording/description").InnerText;
                         }
-                        if (doc.SelectSingleNode("/recording/startTime") != null)
+                        if (doc.SelectSingleNode("/recording/startTime") != null && doc.SelectSingleNode("/recording/endTime") != null)
                         {
                             string[] formats = new string[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd" };
                             DateTime startTime = DateTime.ParseExact(doc.SelectSingleNode("/recording/startTime").InnerText, formats, null, System.Globalization.DateTimeStyles.None);
@@ -877,11 +884,14 @@ namespace LandaRia.Libraries
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // A failed read is logged and not cached, so the next lookup reads the files again.
+                Logger.Error("Unable to read the metadata of '" + filename + "': " + e.Message);
+                return metadataHelper;
             }
-            // Every lookup, including failed ones, is written to the disk cache, so later calls
-            // see the same result until cleared.
+            // Every completed lookup is written to the disk cache, so later calls see the same
+            // result until cleared.
             SaveToCache(filename, metadataHelper);
             return metadataHelper;
         }

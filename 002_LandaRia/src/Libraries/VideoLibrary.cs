@@ -406,10 +406,9 @@ namespace LandaRia.Libraries
                                 if (firstFile.Contains("-trailer."))
                                 {
                                     firstFile = files[1];
-                                    // Replace swaps every occurrence of the extension text in the
-                                    // path, not only the suffix, so a path that contains the
-                                    // extension elsewhere gives a different name.
-                                    string trailerFile = firstFile.Replace(Path.GetExtension(firstFile), "-trailer" + Path.GetExtension(firstFile));
+                                    // Only the file's own extension is swapped, so a path that
+                                    // contains the extension elsewhere keeps that part.
+                                    string trailerFile = Path.ChangeExtension(firstFile, null) + "-trailer" + Path.GetExtension(firstFile);
                                     if (File.Exists(trailerFile))
                                     {
                                         files.RemoveAt(0);
@@ -418,7 +417,7 @@ namespace LandaRia.Libraries
                                 else
                                 {
                                     // deal with root directory case, where we can rely on file names at least
-                                    string trailerFile = firstFile.Replace(Path.GetExtension(firstFile), "-trailer" + Path.GetExtension(firstFile));
+                                    string trailerFile = Path.ChangeExtension(firstFile, null) + "-trailer" + Path.GetExtension(firstFile);
                                     if (File.Exists(trailerFile))
                                     {
                                         files.RemoveAt(1);
