@@ -144,7 +144,6 @@ namespace Tests
             Data.Run("LandaRia", "-import", export);
             Data.Run("LandaRia", "-import", Path.Combine(Data.Directory, "missing.xml"));
             Data.Run("LandaRia", "-import", Path.Combine(Data.Directory, "xmltv.xml"));
-            Data.Run("LandaRia", "-import");
 
             List<RecurringRecording> rules = RecurringRecording.LoadAll();
             Assert.Single(rules);

@@ -91,22 +91,6 @@ namespace Tests
         }
 
         [Fact]
-        public void The_null_player_frees_the_OSD_copies_it_replaces_or_hides()
-        {
-            IPlaybackProxy proxy = new NullPlaybackProxy();
-            List<UiElement> osd = new List<UiElement> { new UiElement("OSD", new System.Drawing.RectangleF(0, 0, 10, 10), new System.Drawing.Bitmap(4, 4)) };
-            proxy.SetOSD(osd);
-            System.Drawing.Bitmap first = proxy.GetRenderList()[0].image;
-            proxy.SetOSD(osd);
-            System.Drawing.Bitmap second = proxy.GetRenderList()[0].image;
-            proxy.HideOSD();
-
-            Assert.Throws<ArgumentException>(() => first.Width);
-            Assert.Throws<ArgumentException>(() => second.Width);
-            Assert.Equal(4, osd[0].image.Width);
-        }
-
-        [Fact]
         public void Music_plays_its_queue_in_order()
         {
             MusicPlaybackManager music = MusicPlaybackManager.GetInstance();

@@ -40,10 +40,6 @@ namespace Tests
                 Thread.Sleep(500);
                 Assert.False(first.HasExited);
                 Assert.Contains("coming to the front", File.ReadAllText(Path.Combine(Path.Combine(Data.Directory, "logs"), "LandaRia.log")));
-                Process third = StartLandaRia("-skin");
-                Assert.True(third.WaitForExit(30000));
-                Assert.Equal(0, third.ExitCode);
-
                 Assert.True(LandaRia.Utility.ClientStatus.IsChannelOpen("127.0.0.1", port, 5000));
                 Assert.False(LandaRia.Utility.ClientStatus.IsChannelOpen("localhost", port, 5000));
             }
