@@ -149,5 +149,48 @@ namespace Tests
                 service.Stop();
             }
         }
+
+        [Fact]
+        public void The_live_channels_are_worked_out_again_when_another_client_starts_live_TV()
+        {
+            Data.Clear();
+            Channel news = Channel.LoadByOID(Data.AddChannel("News", 40, "IPTV", Wav("news", 1)));
+            Data.AddChannel("Films", 41, "IPTV", Wav("films", 1));
+            ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetInstance());
+            RecordingService.RecordingService service = Data.StartRecordingService();
+            try
+            {
+                bool reloaded, reducedList;
+                Assert.Equal(2, AvailableLiveChannelHelper.GetAvailableChannels(0, out reloaded, out reducedList).Count);
+                Assert.False(reducedList);
+                int handle;
+                string error;
+                Assert.NotNull(RecordingServiceProxy.GetInstance().StartLiveTV(news.OID, out handle, out error));
+                Assert.Equal(2, AvailableLiveChannelHelper.GetAvailableChannels(0, out reloaded, out reducedList).Count);
+                Assert.True(reloaded);
+                Assert.True(reducedList);
+                RecordingServiceProxy.GetInstance().StopLiveTV(handle);
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        [Fact]
+        public void Now_and_next_are_looked_up_again_five_seconds_after_a_miss_however_often_asked()
+        {
+            Data.Clear();
+            Channel news = Channel.LoadByOID(Data.AddChannel("News", 40, "IPTV", "news.ts"));
+            NowNextHelper helper = new NowNextHelper();
+            EPGEvent next;
+            Assert.Null(helper.GetCachedNow(DateTime.UtcNow, news, out next));
+            Data.Sql("insert into EPG_EVENT (channel_oid, title, start_time, end_time) values (?, ?, ?, ?)",
+                news.OID, "Morning News", DateTime.UtcNow.AddMinutes(-10), DateTime.UtcNow.AddMinutes(20));
+            Thread.Sleep(3000);
+            Assert.Null(helper.GetCachedNow(DateTime.UtcNow, news, out next));
+            Thread.Sleep(2500);
+            Assert.Equal("Morning News", helper.GetCachedNow(DateTime.UtcNow, news, out next).Title);
+        }
     }
 }

@@ -111,6 +111,39 @@ namespace Tests
         }
 
         [Fact]
+        public void On_Demand_shows_a_failed_stream_once_and_stops_a_recording_removed_while_it_played()
+        {
+            RecordingService.RecordingService service = Channels("Harbour Lights S01E02");
+            Data.AddChannel("Lost S01E01", 2, "IPTV", Path.Combine(Data.Root, "missing.mp4"));
+            ControllerForm form = Start();
+            try
+            {
+                OnDemandScreen screen = new OnDemandScreen();
+                form.ActivateScreen(screen);
+                Press(form, Keys.Down);
+                Press(form, Keys.Return);
+                Press(form, Keys.Return);
+                Assert.True(Pump(form, () => (Message(form) ?? "").StartsWith("No tuner")));
+                form.ShowMessage("");
+                Pump(form, () => false, 20);
+                Assert.Null(Message(form));
+
+                Press(form, Keys.Escape);
+                Press(form, Keys.Return);
+                Press(form, Keys.Return);
+                Assert.True(Pump(form, () => ControllerForm.GetActivePlayer() is VideoPlayer));
+                ScheduledRecording.LoadAll().Find(r => r.Name == "Harbour Lights S01E02").Delete();
+                ControllerForm.GetActivePlayer().Stop();
+                Assert.Null(ScheduledRecording.LoadAll().Find(r => r.Name == "Harbour Lights S01E02"));
+            }
+            finally
+            {
+                form.Close();
+                service.Stop();
+            }
+        }
+
+        [Fact]
         public void TV_Center_lists_the_channels_and_Return_plays_one_live()
         {
             RecordingService.RecordingService service = Channels("News", "Films");

@@ -59,7 +59,7 @@ namespace LandaRia.Players
                     }
                     foreach (XmlNode r in source.SelectNodes("LiveTV"))
                     {
-                        if ((0 != existingHandle) && (r.Attributes["handle"].InnerText != existingHandle.ToString("X")))
+                        if ((0 == existingHandle) || (r.Attributes["handle"].InnerText != existingHandle.ToString("X")))
                         {
                             concat += "\r\n" + r.InnerXml;
                         }

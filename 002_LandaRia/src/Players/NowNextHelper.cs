@@ -52,12 +52,14 @@ namespace LandaRia.Players
                 {
                     DatabaseHelper dbHelper = DatabaseHelper.GetInstance();
                     DbConnection dbConnection = dbHelper.GetConnection();
+                    DbCommand dbCommand = null;
+                    DbDataReader dbReader = null;
 
                     try
                     {
                         // Both comparisons are strict, so an event starting exactly at the
                         // requested time is not matched by this query.
-                        DbCommand dbCommand = dbHelper.CreateCommand(dbConnection,
+                        dbCommand = dbHelper.CreateCommand(dbConnection,
                             "select * from EPG_EVENT where start_time<? and end_time>? and channel_oid=?");
                         dbCommand.Parameters.Add(dbHelper.GetDatabaseParameter("@start_time", DbType.DateTime));
                         dbCommand.Parameters.Add(dbHelper.GetDatabaseParameter("@end_time", DbType.DateTime));
@@ -71,7 +73,7 @@ namespace LandaRia.Players
                         dbCommand.Parameters[2].Value = channel.OID;
                         dbCommand.Parameters[2].DbType = DbType.Int32;
 
-                        DbDataReader dbReader = dbCommand.ExecuteReader();
+                        dbReader = dbCommand.ExecuteReader();
 
                         // Only the first row is used, and the query has no ordering, so
                         // overlapping events give no fixed choice.
@@ -126,10 +128,18 @@ namespace LandaRia.Players
                         // Errors are only logged. The caller gets null for now and next unless
                         // earlier results are still cached.
                         Logger.Error("Unexpected error loading now/next: " + ex.ToString());
+                        if (dbReader != null)
+                        {
+                            dbReader.Close();
+                        }
+                        if (dbCommand != null)
+                        {
+                            dbCommand.Dispose();
+                        }
                     }
                     dbHelper.FreeConnection(dbConnection);
+                    this.lastLoadAttempt[channel.OID] = DateTime.Now;
                 }
-                this.lastLoadAttempt[channel.OID] = DateTime.Now;
             }
 
             // Now and next come from the cache, which may hold results from an earlier call. Next

@@ -81,6 +81,8 @@ namespace LandaRia.Players
             Logger.Debug("GetChannelListings");
            DatabaseHelper instance = DatabaseHelper.GetInstance();
            DbConnection connection = instance.GetConnection();
+           DbCommand query = null;
+           DbDataReader rs = null;
            try
            {
                string sql = "select * from EPG_EVENT where (end_time>? and start_time<?)  order by channel_oid, start_time";
@@ -90,7 +92,7 @@ namespace LandaRia.Players
                {
                    sql = "select * from EPG_EVENT where (end_time>? and start_time<?) and channel_oid = ? order by channel_oid, start_time";
                }
-               DbCommand query = instance.CreateCommand(connection,sql);
+               query = instance.CreateCommand(connection,sql);
                query.Parameters.Add(instance.GetDatabaseParameter("@start_time", DbType.DateTime));
                query.Parameters.Add(instance.GetDatabaseParameter("@end_time", DbType.DateTime));
 
@@ -107,7 +109,7 @@ namespace LandaRia.Players
                    query.Parameters[2].DbType = DbType.Int32;
                }
 
-               DbDataReader rs = query.ExecuteReader();
+               rs = query.ExecuteReader();
 
 
                while (rs.Read())
@@ -131,6 +133,14 @@ namespace LandaRia.Players
            catch (Exception e)
            {
                Logger.Error("Unexpected error loading now/next: " + e.ToString());
+               if (rs != null)
+               {
+                   rs.Close();
+               }
+               if (query != null)
+               {
+                   query.Dispose();
+               }
            }
            // Reached after the catch too, so the connection is freed whether or not the query
            // failed.
@@ -150,16 +160,18 @@ namespace LandaRia.Players
             Logger.Debug("GetChannelListings");
             DatabaseHelper instance = DatabaseHelper.GetInstance();
             DbConnection connection = instance.GetConnection();
+            DbCommand query = null;
+            DbDataReader rs = null;
             try
             {
                 string sql = "select * from EPG_EVENT where channel_oid = ? order by start_time";
-                DbCommand query = instance.CreateCommand(connection, sql);
+                query = instance.CreateCommand(connection, sql);
                 query.Parameters.Add(instance.GetDatabaseParameter("@channel_oid", DbType.Int32));
 
                 query.Parameters[0].Value = channelOID;
                 query.Parameters[0].DbType = DbType.Int32;
                 channelListings[channelOID] = new List<EPGEvent>();
-                DbDataReader rs = query.ExecuteReader();
+                rs = query.ExecuteReader();
 
 
                 int startTimeOrdinal = rs.GetOrdinal("start_time");
@@ -184,6 +196,14 @@ namespace LandaRia.Players
             catch (Exception e)
             {
                 Logger.Error("Unexpected error loading now/next: " + e.ToString());
+                if (rs != null)
+                {
+                    rs.Close();
+                }
+                if (query != null)
+                {
+                    query.Dispose();
+                }
             }
             instance.FreeConnection(connection);
             Logger.Debug("GetChannelListings@exit");
@@ -355,6 +375,7 @@ namespace LandaRia.Players
                 // Changing group replaces the channel list, so the selection returns to the first
                 // item.
                 LoadList(0);
+                return true;
             }
             else if (e.KeyCode == Keys.Right)
             {
@@ -368,9 +389,8 @@ namespace LandaRia.Players
                 channelGroupStatic.Args = channelGroupArgs;
                 LoadCurrentListings();
                 LoadList(0);
+                return true;
             }
-            // Left and Right also reach the list after changing group, so the list can act on them
-            // too.
             if (uiList.OnKeyDown(e))
             {
                 return true;

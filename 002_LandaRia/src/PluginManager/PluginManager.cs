@@ -171,6 +171,7 @@ namespace LandaRia.PluginManager
             }
 
             this.uiList.SetListObjects(list, 0);
+            PluginHelperFactory.GetPluginHelper().ShowMessage("");
         }
 
         public override bool NeedsRendering()

@@ -20,15 +20,17 @@ namespace LandaRia.TV
       List<EPGEvent> events = new List<EPGEvent>();
       DatabaseHelper databaseHelper = DatabaseHelper.GetInstance();
       DbConnection connection = databaseHelper.GetConnection();
+      DbCommand command = null;
+      DbDataReader reader = null;
       try
       {
-        DbCommand command = connection.CreateCommand();
+        command = connection.CreateCommand();
         command.CommandText = "select * from EPG_EVENT where channel_oid = @channel_oid order by start_time";
         DbParameter channelParameter = command.CreateParameter();
         channelParameter.ParameterName = "@channel_oid";
         channelParameter.Value = channel.OID;
         command.Parameters.Add(channelParameter);
-        DbDataReader reader = command.ExecuteReader();
+        reader = command.ExecuteReader();
         int oidOrdinal = reader.GetOrdinal("oid");
         int channelOidOrdinal = reader.GetOrdinal("channel_oid");
         int titleOrdinal = reader.GetOrdinal("title");
@@ -112,6 +114,14 @@ namespace LandaRia.TV
         // On any read failure, the events read so far are kept. Placeholders are then added, and
         // the result is still cached for this channel.
         Logger.Error("Unexpected error emptying EPG: " + ex.ToString());
+        if (reader != null)
+        {
+          reader.Close();
+        }
+        if (command != null)
+        {
+          command.Dispose();
+        }
       }
       // The connection is released outside the try, so it is freed whether or not reading failed.
       databaseHelper.FreeConnection(connection);
@@ -188,7 +198,7 @@ namespace LandaRia.TV
         // The trailing fill goes eight days ahead of the current time in 30-minute slots. It
         // starts where the last event or placeholder ended, so it keeps that event's minute
         // offset. An end at 21:45 gives slots 21:45–22:15, and so on.
-        DateTime dtEndEpg = DateTime.Now.AddDays(8);
+        DateTime dtEndEpg = DateTime.UtcNow.AddDays(8);
         while (prevTime < dtEndEpg)
         {
           EPGEvent dummyEvent = new EPGEvent();

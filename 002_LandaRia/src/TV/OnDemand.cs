@@ -199,6 +199,7 @@ namespace LandaRia.TV {
                 if (autoplayRecording != null) {
                     if (autoplayRecording.Status == RecordingStatus.Failed) {
                         PluginHelperFactory.GetPluginHelper().ShowMessage(autoplayRecording.FailureReason);
+                        autoplayTime = DateTime.MinValue;
                     } else if (autoplayRecording.Status == RecordingStatus.InProgress && autoplayRecording.Filename != null) {
                         if (File.Exists(autoplayRecording.Filename)) {
                             FileInfo fi = new FileInfo(autoplayRecording.Filename);
@@ -267,11 +268,12 @@ namespace LandaRia.TV {
         /// because the UI thread writes it.
         /// </summary>
         public void WorkerThread() {
-            while (workerThread != null) {
+            while (workerThread == Thread.CurrentThread) {
                 if (lazyLoad != DateTime.MinValue && lazyLoad < DateTime.Now) {
                     string lazyTes = null;
                     lock (this) {
                         lazyTes = lazyText;
+                        lazyLoad = DateTime.MinValue;
                     }
                     if (lazyTes != null) {
                         lazyTes = lazyTes.Replace("(720)", "").Trim();
@@ -302,11 +304,12 @@ namespace LandaRia.TV {
                         } else if (endsWithYear2.IsMatch(lazyTes) && lazyTes.Length > 6) {
                             lazyTes = lazyTes.Substring(0, lazyTes.Length - 6).Trim();
                         }
+                        string lookupTitle = lazyTes;
                         if (lazyTes == "GOT") {
-                            lazyTes = "Game Of Thrones";
+                            lookupTitle = "Game Of Thrones";
                         }
                         
-                        MetadataEntity metadata = MetadataManager.GetInstance().GetMetadataEntity(lazyTes);
+                        MetadataEntity metadata = MetadataManager.GetInstance().GetMetadataEntity(lookupTitle);
                         // The result is applied only if the selection still contains the searched
                         // title, which drops lookups for items the user has already moved past.
                         if (lazyText.Contains(lazyTes)) {
@@ -315,7 +318,6 @@ namespace LandaRia.TV {
                         }
                         Logger.Debug("metadata");
                     }
-                    lazyLoad = DateTime.MinValue;
                 }
                 Thread.Sleep(100);
             }
@@ -414,8 +416,8 @@ namespace LandaRia.TV {
 			// Cached metadata with a catalog is used at once; otherwise the raw name is handed to
 			// the worker to look up after 700 ms.
 			if (met == null || !met.hasCatalog) {
-				lazyLoad = DateTime.Now.AddMilliseconds(700);
 				lock (this) {
+					lazyLoad = DateTime.Now.AddMilliseconds(700);
 					lazyText = (string)selectedObject["@name"];
 				}
 			} else {
@@ -504,12 +506,13 @@ namespace LandaRia.TV {
                   eventName == "PLAYBACK_STOPPED" &&
 				autoplayRecording != null) {
 					autoplayRecording = ScheduledRecording.LoadByOID(autoplayRecording.OID);
-					if (autoplayRecording.Status == RecordingStatus.InProgress) {
+					if (autoplayRecording != null && autoplayRecording.Status == RecordingStatus.InProgress) {
 						RecordingServiceProxy.GetInstance().CancelRecording(autoplayRecording);
 						Thread.Sleep(1500);
 						RecordingServiceProxy.GetInstance().DeleteRecording(autoplayRecording);
                 }
                 autoplayRecording = null;
+                playing = false;
             }
         }
     }

@@ -95,6 +95,7 @@ namespace LandaRia.TV {
     }
     
     public void Dispose() {
+      uiList.Dispose();
     }
 
     #endregion
