@@ -51,7 +51,7 @@ namespace LandaRia.Libraries
         /// DateTime.MinValue means no fade is running. Any other value is the moment the current
         /// fade began.
         /// </summary>
-        DateTime animationStartTime = DateTime.Now;
+        DateTime animationStartTime = DateTime.MinValue;
         #endregion
 
         //============================================================================================
@@ -67,6 +67,10 @@ namespace LandaRia.Libraries
             if(nextPictureElement != null)
             {
                 nextPictureElement.Dispose();
+            }
+            if (currentImage != null)
+            {
+                currentImage.Dispose();
             }
         }
 
@@ -297,8 +301,8 @@ namespace LandaRia.Libraries
             if ((string)selectedObject.properties["@type"] == "item")
             {
                 // Buffers are created lazily at the first picture and sized to the screen. When
-                // animation is turned on later through RELOAD_SETTINGS, nextPictureElement is not
-                // created here.
+                // animation is turned on later through RELOAD_SETTINGS, Notify creates
+                // nextPictureElement.
                 if (pictureElement == null)
                 {
                     // Initialise picture preview
@@ -533,8 +537,11 @@ namespace LandaRia.Libraries
                 if (e.KeyCode == Keys.Escape)
                 {
                     // Escape always leaves picture mode, and ends any slideshow, restoring the
-                    // saved list position if a folder slideshow replaced the list.
+                    // saved list position if a folder slideshow replaced the list. The decoded
+                    // picture is released; the next one shown is loaded again.
                     showingPicture = false;
+                    if (currentImage != null) currentImage.Dispose();
+                    currentImage = null;
                     if (doingSlideShow)
                     {
                         PluginHelperFactory.GetPluginHelper().UnBlockScreenSaver();
@@ -554,7 +561,9 @@ namespace LandaRia.Libraries
                 else if (e.KeyCode == Keys.Up)
                 {
                     // Rotation turns the decoded image itself, so the turn carries over to later
-                    // redraws, and with animation the result cross-fades in.
+                    // redraws, and with animation the result cross-fades in. A file that did not
+                    // load leaves nothing to turn.
+                    if (currentImage == null) return true;
                     currentImage.RotateFlip(RotateFlipType.Rotate90FlipNone);
                     UiElement element = pictureElement;
                     if (animationEnabled)
@@ -571,6 +580,7 @@ namespace LandaRia.Libraries
                 }
                 else if (e.KeyCode == Keys.Down)
                 {
+                    if (currentImage == null) return true;
                     currentImage.RotateFlip(RotateFlipType.Rotate270FlipNone);
                     UiElement element = pictureElement;
                     if (animationEnabled)
@@ -629,8 +639,8 @@ namespace LandaRia.Libraries
                 {
                     bool found = false;
                     bool doneSkipping = false;
-                    // Steps forward past videos until a picture opens. At the end of the list it
-                    // leaves picture mode, which also ends a slideshow.
+                    // Steps forward past videos until a picture opens. Reaching a non-item or the
+                    // end of the list leaves picture mode, which also ends a slideshow.
                     while (!doneSkipping)
                     {
                         List<ListObject> objects = uiList.GetListObjects();
@@ -649,6 +659,11 @@ namespace LandaRia.Libraries
                                     doneSkipping = true;
                                 }
                                 UpdateSlideshowPosition();
+                            }
+                            else
+                            {
+                                OnKeyDown(new KeyEventArgs(Keys.Escape));
+                                break;
                             }
                         }
                         else
@@ -678,6 +693,7 @@ namespace LandaRia.Libraries
             if (eventName == "RELOAD_SETTINGS")
             {
                 animationEnabled = SettingsHelper.GetInstance().GetSetting("/Settings/General/EnableAnimation", true);
+                if (animationEnabled && pictureElement != null && nextPictureElement == null) nextPictureElement = new UiElement("picture-preview", new System.Drawing.RectangleF(0, 0, 100, 100), new System.Drawing.Bitmap((int)SkinHelper.GetScreenSize().Width, (int)SkinHelper.GetScreenSize().Height));
             }
         }
         //============================================================================================
