@@ -186,12 +186,12 @@ namespace LandaRia.Libraries
                                 {
                                     List<string> playlist = new List<string>();
                                     int currentIndex = uiList.GetSelectionIndex();
-                                    // Unlike ActivateItem, this loop does not drop .m3u rows, so
-                                    // playlist files go into the queue as if they were tracks.
+                                    // As in ActivateItem, playlist rows are left out of the queue.
                                     for (int index = currentIndex; index < uiList.GetListObjects().Count; index++)
                                     {
                                         string path = (string)uiList.GetListObjects()[index].properties["@file"];
-                                        playlist.Add(path);
+                                        if (path.ToLower().EndsWith(".m3u") == false)
+                                            playlist.Add(path);
                                     }
                                     if (playlist.Count > 0)
                                     {
@@ -336,8 +336,7 @@ namespace LandaRia.Libraries
                     {
                         // Create the playlist buildng up the correct set of tracks
                         List<string> playlist = new List<string>();
-                        // The reader is never closed on any path, so the m3u file stays open until
-                        // the reader is finalised.
+                        // The reader is closed once every line is read.
                         StreamReader file = File.OpenText(filePath);
                         while (file.EndOfStream == false)
                         {
@@ -365,6 +364,11 @@ namespace LandaRia.Libraries
                                     // "\Pop\a.mp3" gives "D:\Pop\a.mp3".
                                     fullPath = currentDirectory.Substring(0, 2) + track;
                                 }
+                                else if (Path.IsPathRooted(track) == true)
+                                {
+                                    // a full path, such as "D:\Music\a.mp3" or "\\server\share\a.mp3"
+                                    fullPath = track;
+                                }
                                 else
                                 {
                                     // relative to the current directory
@@ -387,6 +391,7 @@ namespace LandaRia.Libraries
                                 }
                             }
                         }
+                        file.Close();
 
                         if (playlist.Count > 0)
                         {

@@ -61,7 +61,7 @@ namespace LandaRia.Libraries
 
             // The popup is built even with no playlist or an out-of-range index, just without
             // track details.
-            if (playlist != null && currentIndex < playlist.Count)
+            if (playlist != null && currentIndex >= 0 && currentIndex < playlist.Count)
             {
                 currentMediaFile = playlist[currentIndex];
                 // Any failure to read tags leaves args only partly filled, and the popup still
@@ -89,9 +89,11 @@ namespace LandaRia.Libraries
                         foreach (IPicture pic in MediaFile.Tag.Pictures)
                         {
                             // Only the first embedded picture is used. One that does not decode
-                            // leaves @hasPreviewImage false.
+                            // leaves @hasPreviewImage false. A copy is kept, as a bitmap needs its
+                            // stream for as long as it lives.
                             MemoryStream stream = new MemoryStream(pic.Data.Data);
-                            System.Drawing.Image bm = new System.Drawing.Bitmap(stream);
+                            System.Drawing.Image bm;
+                            using (System.Drawing.Image loaded = new System.Drawing.Bitmap(stream)) bm = new System.Drawing.Bitmap(loaded);
                             stream.Dispose();
                             args["@previewImage"] = bm;
                             args["@hasPreviewImage"] = true;
@@ -180,6 +182,8 @@ namespace LandaRia.Libraries
                 {
                     Hashtable args = new Hashtable();
                     currentMediaFile = playlist[currentIndex];
+                    // The previous track's cover art is replaced below, on either path.
+                    if (popupBackground.Args["@previewImage"] != null) ((System.Drawing.Image)popupBackground.Args["@previewImage"]).Dispose();
                     try
                     {
                         TagLib.File MediaFile = TagLib.File.Create(currentMediaFile);
@@ -204,7 +208,8 @@ namespace LandaRia.Libraries
                             foreach (IPicture pic in MediaFile.Tag.Pictures)
                             {
                                 MemoryStream stream = new MemoryStream(pic.Data.Data);
-                                System.Drawing.Image bm = new System.Drawing.Bitmap(stream);
+                                System.Drawing.Image bm;
+                                using (System.Drawing.Image loaded = new System.Drawing.Bitmap(stream)) bm = new System.Drawing.Bitmap(loaded);
                                 stream.Dispose();
                                 args["@previewImage"] = bm;
                                 args["@hasPreviewImage"] = true;
@@ -231,8 +236,9 @@ namespace LandaRia.Libraries
                     }
                     catch (Exception)
                     {
-                        // Tags that cannot be read skip this redraw. currentMediaFile has already
-                        // changed, so the read is not retried for this track.
+                        // Tags that cannot be read leave the details blank. currentMediaFile has
+                        // already changed, so the read is not retried for this track.
+                        popupBackground.Args = args;
                         return renderVis;
                     }
 
@@ -337,12 +343,15 @@ namespace LandaRia.Libraries
             else if (command == "Delete")
             {
                 // The same index is removed from the on-screen list and from the playback
-                // playlist, so both stay aligned.
+                // playlist, so both stay aligned. An empty list has nothing to remove.
                 List<ListObject> objects = uiList.GetListObjects();
                 int selectedIndex = uiList.GetSelectionIndex();
-                objects.RemoveAt(selectedIndex);
-                uiList.SetListObjects(objects, selectedIndex);
-                MusicPlaybackManager.GetInstance().RemovePlaylistIndex(selectedIndex);
+                if (selectedIndex >= 0 && selectedIndex < objects.Count)
+                {
+                    objects.RemoveAt(selectedIndex);
+                    uiList.SetListObjects(objects, selectedIndex);
+                    MusicPlaybackManager.GetInstance().RemovePlaylistIndex(selectedIndex);
+                }
             }
             else
             {
@@ -373,6 +382,7 @@ namespace LandaRia.Libraries
         #region Dispose
         public void Dispose()  // called when the plugin set to NULL
         {
+            if (popupBackground.Args["@previewImage"] != null) ((System.Drawing.Image)popupBackground.Args["@previewImage"]).Dispose();
             popupBackground.Dispose();
             NUtility.EventBus.GetInstance().RemoveListener(this);
         }
