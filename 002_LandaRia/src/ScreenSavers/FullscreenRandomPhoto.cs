@@ -100,7 +100,8 @@ namespace LandaRia.ScreenSavers
 
         /// <summary>
         /// Recurses depth-first, putting subfolder results before the files of the folder itself.
-        /// Any access error propagates to the caller, which drops that whole library directory.
+        /// A subfolder that cannot be read is skipped; an error on the folder itself propagates to
+        /// the caller, which drops that library directory.
         /// </summary>
         private List<String> GetNestedPhotos(string directory)
         {
@@ -110,7 +111,14 @@ namespace LandaRia.ScreenSavers
 
             foreach (string dir in directories)
             {
-                results.AddRange(GetNestedPhotos(dir));
+                try
+                {
+                    results.AddRange(GetNestedPhotos(dir));
+                }
+                catch (Exception ex)
+                {
+                    Logger.Debug("Skipping folder " + dir + ": " + ex.Message);
+                }
             }
 
             string[] files = Directory.GetFiles(directory);
@@ -131,9 +139,7 @@ namespace LandaRia.ScreenSavers
 
         private void PickNextPhoto()
         {
-            // The seed is the product of the current millisecond, second and minute, so it is 0
-            // whenever any of them is 0. The shuffle then comes out the same for every such time.
-            Random rand = new Random(DateTime.Now.Millisecond * DateTime.Now.Second * DateTime.Now.Minute);
+            Random rand = new Random();
 
             if (nextPhotoQueue.Count == 0)
             {
@@ -335,8 +341,9 @@ namespace LandaRia.ScreenSavers
                 if (span.TotalMilliseconds > animationDuration)
                 {
                     // At the end of a fade-out the next photo is loaded, and PickNextPhoto sets
-                    // showing and resets the clock to start the fade-in. At the end of a fade-in
-                    // the overrides are dropped so the photo draws fully opaque.
+                    // showing and resets the clock to start the fade-in, from which the elapsed
+                    // time is taken again. At the end of a fade-in the overrides are dropped so
+                    // the photo draws fully opaque.
                     if (hiding == true)
                     {
                         hiding = false;
@@ -345,6 +352,7 @@ namespace LandaRia.ScreenSavers
                         photoUiElement.relativeRect.Y = 0;
 
                         PickNextPhoto();
+                        span = new TimeSpan(DateTime.Now.Ticks - animationStartTime.Ticks);
                     }
                     else
                     {
