@@ -375,6 +375,54 @@ namespace Tests
         }
 
         [Fact]
+        public void An_m3u_takes_full_paths_and_is_let_go_and_Play_queues_no_playlist_file()
+        {
+            string root = Root("MusicLibrary");
+            File.Copy(PlayerTests.Wav("one", 60), root + "one.wav");
+            File.Copy(PlayerTests.Wav("two", 60), root + "two.wav");
+            File.WriteAllText(root + "party.m3u", "#EXTM3U\n" + root + "two.wav\n");
+            Start();
+            MusicPlaybackManager music = MusicPlaybackManager.GetInstance();
+            int current;
+            form.StopMusic();
+            Press(Keys.F4);
+
+            Assert.Equal("Music||two", Choose("Music", "party"));
+            Assert.Equal(new List<string> { root + "two.wav" }, music.GetPlayList(out current));
+            File.WriteAllText(root + "party.m3u", "");
+
+            form.StopMusic();
+            Select("Music", "one");
+            Assert.Equal("Music||one", Press(Keys.Control | Keys.P));
+            Assert.Equal(new List<string> { root + "one.wav", root + "two.wav" }, music.GetPlayList(out current));
+        }
+
+        [Fact]
+        public void The_playlist_popup_opens_with_no_track_playing_and_deletes_down_to_an_empty_list()
+        {
+            string root = Root("MusicLibrary");
+            File.Copy(PlayerTests.Wav("one", 60), root + "one.wav");
+            File.Copy(PlayerTests.Wav("two", 60), root + "two.wav");
+            Start();
+            form.StopMusic();
+            Press(Keys.F4);
+            Choose("Music", "one");
+            Assert.Equal("Music|Playlist|one", Button(2));
+            Press(Keys.Down);
+            Assert.Equal("Music|Playlist|two", Press(Keys.Return));
+            Assert.Equal("Music|Playlist|", Press(Keys.Delete));
+
+            // The playing track is gone and the next is not started: the playlist has no current track.
+            PlaylistPopup other = new PlaylistPopup();
+            other.Activate();
+            other.Dispose();
+
+            Press(Keys.Delete);
+            Assert.Equal("Music|Playlist|", Press(Keys.Delete));
+            Assert.Equal("Music||", Press(Keys.Escape));
+        }
+
+        [Fact]
         public void A_closed_playlist_popup_leaves_the_next_popup_open_when_the_music_ends()
         {
             File.Copy(PlayerTests.Wav("song", 60), Root("MusicLibrary") + "song.wav");
@@ -452,6 +500,46 @@ namespace Tests
             Assert.Equal(1, List("Pictures").GetSelectionIndex());
             Press(Keys.Escape);
             Assert.Equal("Trip", Names("Pictures")[1]);
+        }
+
+        [Fact]
+        public void Pictures_pass_a_file_that_does_not_load_fade_once_animation_is_on_and_step_on_after_a_slideshow_was_left()
+        {
+            SettingsHelper.GetInstance().SetOverride("/Settings/General/EnableAnimation", "false");
+            string root = Root("PictureLibrary");
+            Jpeg(root + "a.jpg", 0);
+            Jpeg(root + "b.jpg", 0);
+            File.WriteAllText(root + "x.jpg", "no picture");
+            Jpeg(root + "Trip/1.jpg", 0);
+            Start();
+            Press(Keys.F5);
+
+            Choose("Pictures", "b");
+            Press(Keys.Right);
+            Assert.Equal("Pictures||", Press(Keys.Up));
+            Assert.Equal("red blue", Colour(0.2f, 0.5f) + " " + Colour(0.8f, 0.5f));
+
+            Press(Keys.Left);
+            SettingsHelper.GetInstance().SetOverride("/Settings/General/EnableAnimation", "true");
+            NUtility.EventBus.GetInstance().Notify("RELOAD_SETTINGS");
+            Pump();
+            Assert.Equal("red blue", Colour(0.2f, 0.5f) + " " + Colour(0.8f, 0.5f));
+            Press(Keys.Left);
+            Press(Keys.Down);
+            Thread.Sleep(300);
+            Pump();
+            Assert.Equal("blue red", Colour(0.5f, 0.3f) + " " + Colour(0.5f, 0.7f));
+            Press(Keys.Escape);
+
+            Select("Pictures", "Trip");
+            Press(Keys.Space);
+            Press(Keys.F4);
+            Press(Keys.F5);
+            // On a thread of its own, so that a step that never ends fails the test instead of hanging it.
+            Thread right = new Thread(() => form.OnKeyDown(null, new KeyEventArgs(Keys.Right)));
+            right.IsBackground = true;
+            right.Start();
+            Assert.True(right.Join(10000));
         }
     }
 }
