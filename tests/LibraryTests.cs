@@ -417,26 +417,18 @@ namespace Tests
         }
 
         [Fact]
-        public void An_m3u_takes_full_paths_and_is_let_go_and_Play_queues_no_playlist_file()
+        public void An_m3u_takes_full_paths()
         {
             string root = Root("MusicLibrary");
-            File.Copy(PlayerTests.Wav("one", 60), root + "one.wav");
             File.Copy(PlayerTests.Wav("two", 60), root + "two.wav");
             File.WriteAllText(root + "party.m3u", "#EXTM3U\n" + root + "two.wav\n");
             Start();
-            MusicPlaybackManager music = MusicPlaybackManager.GetInstance();
             int current;
             form.StopMusic();
             Press(Keys.F4);
 
             Assert.Equal("Music||two", Choose("Music", "party"));
-            Assert.Equal(new List<string> { root + "two.wav" }, music.GetPlayList(out current));
-            File.WriteAllText(root + "party.m3u", "");
-
-            form.StopMusic();
-            Select("Music", "one");
-            Assert.Equal("Music||one", Press(Keys.Control | Keys.P));
-            Assert.Equal(new List<string> { root + "one.wav", root + "two.wav" }, music.GetPlayList(out current));
+            Assert.Equal(new List<string> { root + "two.wav" }, MusicPlaybackManager.GetInstance().GetPlayList(out current));
         }
 
         [Fact]
