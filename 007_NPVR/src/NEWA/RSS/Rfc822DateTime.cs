@@ -150,8 +150,9 @@ namespace NEWA.RSS
             string timezone;
 
             // Hours and minutes are taken apart, so a +05:30 zone is written as "+0530".
-            offset = System.TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours;
-            int minutes = Math.Abs(System.TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Minutes);
+            TimeSpan utcOffset = System.TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now);
+            offset = utcOffset.Hours;
+            int minutes = Math.Abs(utcOffset.Minutes);
             timezone = "+" + offset.ToString().PadLeft(2, '0');
             if (offset < 0)
             {
