@@ -137,7 +137,7 @@ namespace Schedule
             // Call schedule helper.
             try
             {
-                ScheduleHelperFactory.SetScheduleHelper((IScheduleHelper)RecordingServiceProxy.GetInstance());
+                ScheduleHelperFactory.SetScheduleHelper(RecordingServiceProxy.GetInstance());
                 ScheduledRecording scheduled = ScheduleHelperFactory.GetScheduleHelper().ScheduleRecording(name, chan.OID, start, stop, pre, post, RecordingQuality.Standard);
                 if (scheduled != null)
                 {
