@@ -1,7 +1,6 @@
 using System;
 using NShared;
 using NShared.Visible;
-using NUtility;
 
 namespace NDigitalHost
 {
@@ -24,11 +23,10 @@ namespace NDigitalHost
             }
 
             RecorderRemoteDigitalExtra.SetCaptureSource(source);
-            IGenericHost host = recorder;
-            host.StartHost(typeof(RecorderRemoteDigitalExtra), "RecorderDigitalExtra", null, null, null, null, null, null);
+            recorder.StartHost(typeof(RecorderRemoteDigitalExtra), "RecorderDigitalExtra", null, null, null, null, null, null);
             Console.WriteLine("Serving ipc://" + recorder.PortName + "/RecorderDigitalExtra");
             Console.ReadLine();
-            host.StopHost();
+            recorder.StopHost();
             return 0;
         }
     }
