@@ -18,13 +18,13 @@ namespace NPVR.RSS {
         }
         
         private IComparable getRecordingValue(Object obj, String key) {
-            ScheduledRecording ign = (ScheduledRecording) obj;
+            ScheduledRecording rec = (ScheduledRecording) obj;
             
             switch (key) {
                 case "status":
                     // Status sorts by the display text, alphabetically, not by the enum's numeric
                     // order.
-                    switch ((RecordingStatus) ign.Status) {
+                    switch (rec.Status) {
                         case RecordingStatus.Pending:
                             return "Pending";
                         case RecordingStatus.InProgress:
@@ -45,29 +45,29 @@ namespace NPVR.RSS {
                 case "datetime":
                     // A one-off recording sorts by full start ticks; one with a recurrence sorts
                     // by time of day only, so its date is ignored.
-                    if (ign.RecurrenceOID == 0)
-                        return ign.StartTime.Ticks;
-                    return ign.StartTime.TimeOfDay.Ticks;
+                    if (rec.RecurrenceOID == 0)
+                        return rec.StartTime.Ticks;
+                    return rec.StartTime.TimeOfDay.Ticks;
                 case "channel":
                     // A channel missing from the cache sorts as number 0, ahead of every positive
                     // channel number.
-                    Channel ch = (Channel) channelCache[ign.ChannelOID];
+                    Channel ch = (Channel) channelCache[rec.ChannelOID];
                     if (ch == null)
                         return 0;
                     return ch.Number;
                 case "title":
                     // The event is loaded from storage for every comparison, so title sorting
                     // costs two lookups per compare.
-                    EPGEvent ev = EPGEvent.LoadByOID(ign.EventOID);
+                    EPGEvent ev = EPGEvent.LoadByOID(rec.EventOID);
                     // A recording with a recurrence uses its own Name in place of the event title.
-                    if (ign.RecurrenceOID == 0) {
+                    if (rec.RecurrenceOID == 0) {
                     if (ev == null)
                         return "Manual Recording";
                     if (ev.Subtitle.Length > 0)
                         return ev.Title + ": " + ev.Subtitle;
                     return ev.Title;
                     }
-                    return ign.Name;
+                    return rec.Name;
                 default:
                     // An unknown key yields an empty string for both sides, so it never decides
                     // the order.
