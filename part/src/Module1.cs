@@ -6,10 +6,10 @@ using ATL.ATLImplementationDetails;
 internal partial class Module1
 {
     /// <summary>
-    /// This returns true when the slot does not hold pT. eqq is the matching equality test.
+    /// This returns true when the slot does not hold pT. IsEqual is the matching equality test.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eoz(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
+    internal static unsafe bool IsNotEqual(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
     {
         return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
     }
@@ -17,7 +17,7 @@ internal partial class Module1
     /// <summary>
     /// The stored pointer is returned as is, with no change to its reference count.
     /// </summary>
-    internal static unsafe NoAddRefINPVRTSReader2* epa(SafeINPVRTSReader2* c)
+    internal static unsafe NoAddRefINPVRTSReader2* GetNoAddRef(SafeINPVRTSReader2* c)
     {
         return *(NoAddRefINPVRTSReader2**)c;
     }
@@ -26,7 +26,7 @@ internal partial class Module1
     /// This returns the address of the slot, which sits at offset 0, for use as an out parameter.
     /// Writing through it replaces the slot without a release.
     /// </summary>
-    internal static unsafe INPVRTSReader2** epb(SafeINPVRTSReader2* c)
+    internal static unsafe INPVRTSReader2** AddressOf(SafeINPVRTSReader2* c)
     {
         return (INPVRTSReader2**)(void*)c;
     }
@@ -35,121 +35,121 @@ internal partial class Module1
     /// This stores null into the slot. Any pointer already there is dropped without release, so
     /// call it only on storage that is not yet initialised.
     /// </summary>
-    internal static unsafe SafeIUnknown* epd(SafeIUnknown* c)
+    internal static unsafe SafeIUnknown* Construct(SafeIUnknown* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe NoAddRefINPVRPESCollector* epe(SafeINPVRPESCollector* c)
+    internal static unsafe NoAddRefINPVRPESCollector* GetNoAddRef(SafeINPVRPESCollector* c)
     {
         return *(NoAddRefINPVRPESCollector**)c;
     }
 
-    internal static unsafe INPVRPESCollector** epf(SafeINPVRPESCollector* c)
+    internal static unsafe INPVRPESCollector** AddressOf(SafeINPVRPESCollector* c)
     {
         return (INPVRPESCollector**)(void*)c;
     }
 
-    internal static unsafe SafePESSink* eph(SafePESSink* c)
+    internal static unsafe SafePESSink* Construct(SafePESSink* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool epi(SafeIMediaSeeking* c, IMediaSeeking* pT)
+    internal static unsafe bool IsNotEqual(SafeIMediaSeeking* c, IMediaSeeking* pT)
     {
         return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
     }
 
-    internal static unsafe NoAddRefIMediaSeeking* epj(SafeIMediaSeeking* c)
+    internal static unsafe NoAddRefIMediaSeeking* GetNoAddRef(SafeIMediaSeeking* c)
     {
         return *(NoAddRefIMediaSeeking**)c;
     }
 
-    internal static unsafe SafePointer* epm(SafePointer* c)
+    internal static unsafe SafePointer* Construct(SafePointer* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe Source* epn(SourceStorage* c)
+    internal static unsafe Source* Get(SourceStorage* c)
     {
         return *(Source**)c;
     }
 
-    internal static unsafe NoAddRefIDvdInfo2* epq(SafeIDvdInfo2* c)
+    internal static unsafe NoAddRefIDvdInfo2* GetNoAddRef(SafeIDvdInfo2* c)
     {
         return *(NoAddRefIDvdInfo2**)c;
     }
 
-    internal static unsafe IDvdInfo2* epr(SafeIDvdInfo2* c)
+    internal static unsafe IDvdInfo2* Get(SafeIDvdInfo2* c)
     {
         return *(IDvdInfo2**)c;
     }
 
-    internal static unsafe Sink* epu(SinkStorage* c)
+    internal static unsafe Sink* Get(SinkStorage* c)
     {
         return *(Sink**)c;
     }
 
-    internal static unsafe NoAddRefISampleGrabber* epx(SafeISampleGrabber* c)
+    internal static unsafe NoAddRefISampleGrabber* GetNoAddRef(SafeISampleGrabber* c)
     {
         return *(NoAddRefISampleGrabber**)c;
     }
 
-    internal static unsafe ISampleGrabber** epy(SafeISampleGrabber* c)
+    internal static unsafe ISampleGrabber** AddressOf(SafeISampleGrabber* c)
     {
         return (ISampleGrabber**)(void*)c;
     }
 
-    internal static unsafe BaseClassFactory* eqa(BaseClassFactory* c)
+    internal static unsafe BaseClassFactory* Construct(BaseClassFactory* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqb(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
+    internal static unsafe bool IsNotEqual(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
     {
         return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
     }
 
-    internal static unsafe NoAddRefINPVRTSReader4* eqc(SafeINPVRTSReader4* c)
+    internal static unsafe NoAddRefINPVRTSReader4* GetNoAddRef(SafeINPVRTSReader4* c)
     {
         return *(NoAddRefINPVRTSReader4**)c;
     }
 
-    internal static unsafe Video* eqf(VideoDisplayStorage* c)
+    internal static unsafe Video* Get(VideoDisplayStorage* c)
     {
         return *(Video**)c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqi(SafeIReferenceClock* c, IReferenceClock* pT)
+    internal static unsafe bool IsNotEqual(SafeIReferenceClock* c, IReferenceClock* pT)
     {
         return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
     }
 
-    internal static unsafe IReferenceClock* eqj(SafeIReferenceClock* c)
+    internal static unsafe IReferenceClock* Get(SafeIReferenceClock* c)
     {
         return *(IReferenceClock**)c;
     }
 
-    internal static unsafe SafeCritSec* eqn(SafeCritSec* c)
+    internal static unsafe SafeCritSec* Construct(SafeCritSec* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe WaveForm* eqo(WaveForm* c)
+    internal static unsafe WaveForm* Construct(WaveForm* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe DvdInfoStorage* eqp(DvdInfoStorage* c)
+    internal static unsafe DvdInfoStorage* Construct(DvdInfoStorage* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
@@ -159,84 +159,84 @@ internal partial class Module1
     /// This returns true when the slot holds exactly pT. Only pointer identity is compared.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqq(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
+    internal static unsafe bool IsEqual(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
     {
         return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
     }
 
-    internal static unsafe SafeINPVRTSReader2* eqr(SafeINPVRTSReader2* c)
+    internal static unsafe SafeINPVRTSReader2* Construct(SafeINPVRTSReader2* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeINPVRPESCollector* eqs(SafeINPVRPESCollector* c)
+    internal static unsafe SafeINPVRPESCollector* Construct(SafeINPVRPESCollector* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqt(SafeIMediaSeeking* c, IMediaSeeking* pT)
+    internal static unsafe bool IsEqual(SafeIMediaSeeking* c, IMediaSeeking* pT)
     {
         return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
     }
 
-    internal static unsafe SafeGraphInterface* equ(SafeGraphInterface* c)
+    internal static unsafe SafeGraphInterface* Construct(SafeGraphInterface* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIBasicVideo* eqv(SafeIBasicVideo* c)
+    internal static unsafe SafeIBasicVideo* Construct(SafeIBasicVideo* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMediaEvent* eqw(SafeIMediaEvent* c)
+    internal static unsafe SafeIMediaEvent* Construct(SafeIMediaEvent* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIBasicAudio* eqx(SafeIBasicAudio* c)
+    internal static unsafe SafeIBasicAudio* Construct(SafeIBasicAudio* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeISampleGrabber* eqy(SafeISampleGrabber* c)
+    internal static unsafe SafeISampleGrabber* Construct(SafeISampleGrabber* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqz(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
+    internal static unsafe bool IsEqual(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
     {
         return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
     }
 
-    internal static unsafe SafeTSReader* era(SafeTSReader* c)
+    internal static unsafe SafeTSReader* Construct(SafeTSReader* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeClockHolder* erb(SafeClockHolder* c)
+    internal static unsafe SafeClockHolder* Construct(SafeClockHolder* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool erc(SafeIReferenceClock* c, IReferenceClock* pT)
+    internal static unsafe bool IsEqual(SafeIReferenceClock* c, IReferenceClock* pT)
     {
         return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
     }
 
-    internal static unsafe CFilePlayer* erd(CFilePlayer* c)
+    internal static unsafe CFilePlayer* Construct(CFilePlayer* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
@@ -246,55 +246,55 @@ internal partial class Module1
     /// This is true when duy returns 0 for str1 against str2's character buffer.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqm(CAtlString* str1, CAtlString* str2)
+    internal static unsafe bool IsEqual(CAtlString* str1, CAtlString* str2)
     {
         char* num = *(char**)str2;
         return (byte)(duy(str1, num) == 0 ? 1 : 0) != 0;
     }
 
-    internal static unsafe SafeINPVRMpeg4DevicePcr* erf(SafeINPVRMpeg4DevicePcr* c)
+    internal static unsafe SafeINPVRMpeg4DevicePcr* Construct(SafeINPVRMpeg4DevicePcr* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMediaSeeking* erg(SafeIMediaSeeking* c)
+    internal static unsafe SafeIMediaSeeking* Construct(SafeIMediaSeeking* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SourceStorage* erh(SourceStorage* c)
+    internal static unsafe SourceStorage* Construct(SourceStorage* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIDvdInfo2* eri(SafeIDvdInfo2* c)
+    internal static unsafe SafeIDvdInfo2* Construct(SafeIDvdInfo2* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SinkStorage* erj(SinkStorage* c)
+    internal static unsafe SinkStorage* Construct(SinkStorage* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeINPVRTSReader4* erk(SafeINPVRTSReader4* c)
+    internal static unsafe SafeINPVRTSReader4* Construct(SafeINPVRTSReader4* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe VideoDisplayStorage* erl(VideoDisplayStorage* c)
+    internal static unsafe VideoDisplayStorage* Construct(VideoDisplayStorage* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIReferenceClock* erm(SafeIReferenceClock* c)
+    internal static unsafe SafeIReferenceClock* Construct(SafeIReferenceClock* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
@@ -746,12 +746,12 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe IFilterMapper2** eub(DataDeviceFilters* c)
+    internal static unsafe IFilterMapper2** AddressOf(DataDeviceFilters* c)
     {
         return (IFilterMapper2**)(void*)c;
     }
 
-    internal static unsafe IEnumMoniker* eud(FilterList* c)
+    internal static unsafe IEnumMoniker* Get(FilterList* c)
     {
         return *(IEnumMoniker**)c;
     }
@@ -1318,141 +1318,141 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe VMR9_Player* eyj(VMR9PlayerPtr* c)
+    internal static unsafe VMR9_Player* Get(VMR9PlayerPtr* c)
     {
         return *(VMR9_Player**)c;
     }
 
-    internal static unsafe DefaultPresenter* eym(VMR9AP* c)
+    internal static unsafe DefaultPresenter* Get(VMR9AP* c)
     {
         return *(DefaultPresenter**)c;
     }
 
-    internal static unsafe SafeVMR9CritSec* eyp(SafeVMR9CritSec* c)
+    internal static unsafe SafeVMR9CritSec* Construct(SafeVMR9CritSec* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe UnknownPtr* eyq(UnknownPtr* c)
+    internal static unsafe UnknownPtr* Construct(UnknownPtr* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe VMR9PlayerPtr* eyr(VMR9PlayerPtr* c)
+    internal static unsafe VMR9PlayerPtr* Construct(VMR9PlayerPtr* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe VMR9AP* eys(VMR9AP* c)
+    internal static unsafe VMR9AP* Construct(VMR9AP* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe NoAddRefIMFVideoMixerControl* eza(SafeIMFVideoMixerControl* c)
+    internal static unsafe NoAddRefIMFVideoMixerControl* GetNoAddRef(SafeIMFVideoMixerControl* c)
     {
         return *(NoAddRefIMFVideoMixerControl**)c;
     }
 
-    internal static unsafe IMFVideoMixerControl** ezb(SafeIMFVideoMixerControl* c)
+    internal static unsafe IMFVideoMixerControl** AddressOf(SafeIMFVideoMixerControl* c)
     {
         return (IMFVideoMixerControl**)(void*)c;
     }
 
-    internal static unsafe SMSFilterUniquePtr* ezd(SMSFilterUniquePtr* c)
+    internal static unsafe SMSFilterUniquePtr* Construct(SMSFilterUniquePtr* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe NoAddRefIMFVideoMixerBitmap* eze(SafeIMFVideoMixerBitmap* c)
+    internal static unsafe NoAddRefIMFVideoMixerBitmap* GetNoAddRef(SafeIMFVideoMixerBitmap* c)
     {
         return *(NoAddRefIMFVideoMixerBitmap**)c;
     }
 
-    internal static unsafe IMFVideoMixerBitmap** ezf(SafeIMFVideoMixerBitmap* c)
+    internal static unsafe IMFVideoMixerBitmap** AddressOf(SafeIMFVideoMixerBitmap* c)
     {
         return (IMFVideoMixerBitmap**)(void*)c;
     }
 
-    internal static unsafe SafeSMSBitmap* ezh(SafeSMSBitmap* c)
+    internal static unsafe SafeSMSBitmap* Construct(SafeSMSBitmap* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ezi(SafeIMFVideoDisplayControl* c, IMFVideoDisplayControl* pT)
+    internal static unsafe bool IsEqual(SafeIMFVideoDisplayControl* c, IMFVideoDisplayControl* pT)
     {
         return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
     }
 
-    internal static unsafe NoAddRefIMFVideoDisplayControl* ezj(SafeIMFVideoDisplayControl* c)
+    internal static unsafe NoAddRefIMFVideoDisplayControl* GetNoAddRef(SafeIMFVideoDisplayControl* c)
     {
         return *(NoAddRefIMFVideoDisplayControl**)c;
     }
 
-    internal static unsafe IMFVideoDisplayControl** ezk(SafeIMFVideoDisplayControl* c)
+    internal static unsafe IMFVideoDisplayControl** AddressOf(SafeIMFVideoDisplayControl* c)
     {
         return (IMFVideoDisplayControl**)(void*)c;
     }
 
-    internal static unsafe SafeMFVideoRenderer* ezm(SafeMFVideoRenderer* c)
+    internal static unsafe SafeMFVideoRenderer* Construct(SafeMFVideoRenderer* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe NoAddRefAMMultiMediaStream* ezn(SafeAMMultiMediaStream* c)
+    internal static unsafe NoAddRefAMMultiMediaStream* GetNoAddRef(SafeAMMultiMediaStream* c)
     {
         return *(NoAddRefAMMultiMediaStream**)c;
     }
 
-    internal static unsafe NoAddRefIGraphBuilder* ezq(SafeIGraphBuilder* c)
+    internal static unsafe NoAddRefIGraphBuilder* GetNoAddRef(SafeIGraphBuilder* c)
     {
         return *(NoAddRefIGraphBuilder**)c;
     }
 
-    internal static unsafe SafeIMFVideoMixerControl* ezt(SafeIMFVideoMixerControl* c)
+    internal static unsafe SafeIMFVideoMixerControl* Construct(SafeIMFVideoMixerControl* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMFVideoMixerBitmap* ezu(SafeIMFVideoMixerBitmap* c)
+    internal static unsafe SafeIMFVideoMixerBitmap* Construct(SafeIMFVideoMixerBitmap* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMFVideoDisplayControl* ezv(SafeIMFVideoDisplayControl* c)
+    internal static unsafe SafeIMFVideoDisplayControl* Construct(SafeIMFVideoDisplayControl* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMFAudioStreamVolume* ezw(SafeIMFAudioStreamVolume* c)
+    internal static unsafe SafeIMFAudioStreamVolume* Construct(SafeIMFAudioStreamVolume* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMFSimpleAudioVolume* ezx(SafeIMFSimpleAudioVolume* c)
+    internal static unsafe SafeIMFSimpleAudioVolume* Construct(SafeIMFSimpleAudioVolume* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeAMMultiMediaStream* ezy(SafeAMMultiMediaStream* c)
+    internal static unsafe SafeAMMultiMediaStream* Construct(SafeAMMultiMediaStream* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIGraphBuilder* ezz(SafeIGraphBuilder* c)
+    internal static unsafe SafeIGraphBuilder* Construct(SafeIGraphBuilder* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
@@ -1493,35 +1493,35 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe NoAddRefIFilterGraph* fag(SafeIFilterGraph* c)
+    internal static unsafe NoAddRefIFilterGraph* GetNoAddRef(SafeIFilterGraph* c)
     {
         return *(NoAddRefIFilterGraph**)c;
     }
 
-    internal static unsafe NoAddRefDrmContentEnablerActivationState* faj(SafeDrmContentEnablerActivationState* c)
+    internal static unsafe NoAddRefDrmContentEnablerActivationState* GetNoAddRef(SafeDrmContentEnablerActivationState* c)
     {
         return *(NoAddRefDrmContentEnablerActivationState**)c;
     }
 
-    internal static unsafe SafeGraphControl* fam(SafeGraphControl* c)
+    internal static unsafe SafeGraphControl* Construct(SafeGraphControl* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIDrmEnablerOutput* fan(SafeIDrmEnablerOutput* c)
+    internal static unsafe SafeIDrmEnablerOutput* Construct(SafeIDrmEnablerOutput* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIFilterGraph* fao(SafeIFilterGraph* c)
+    internal static unsafe SafeIFilterGraph* Construct(SafeIFilterGraph* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeDrmContentEnablerActivationState* fap(SafeDrmContentEnablerActivationState* c)
+    internal static unsafe SafeDrmContentEnablerActivationState* Construct(SafeDrmContentEnablerActivationState* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
