@@ -303,7 +303,7 @@ internal partial class Module1
     /// <summary>
     /// The int base is widened to double before Math.Pow.
     /// </summary>
-    internal static double erp(int _Left, double _Right)
+    internal static double pow(int _Left, double _Right)
     {
         return Math.Pow(_Left, _Right);
     }
@@ -312,7 +312,7 @@ internal partial class Module1
     /// A zero source size succeeds before any pointer is checked, so empty copies with null
     /// pointers return 0. memmove tolerates overlapping ranges.
     /// </summary>
-    internal static unsafe int erq(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -346,7 +346,7 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe void dgy(char* pszDest, int nDestLength, sbyte* pszSrc, int nSrcLength)
+    internal static unsafe void ConvertToBaseType(char* pszDest, int nDestLength, sbyte* pszSrc, int nSrcLength)
     {
         // A terminator is written only if nSrcLength covers the source's terminating null, and the
         // result of the conversion is not checked.
@@ -357,7 +357,7 @@ internal partial class Module1
     /// With a length of -1, MultiByteToWideChar counts the terminating null, and subtracting 1
     /// removes it. A conversion failure returns -1. Code page 3 is the thread's ANSI code page.
     /// </summary>
-    internal static unsafe int dgv(sbyte* pszSrc)
+    internal static unsafe int GetBaseTypeLength(sbyte* pszSrc)
     {
         return MultiByteToWideChar(3u, 0u, pszSrc, -1, null, 0) - 1;
     }
@@ -560,9 +560,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int etr(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked2(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -595,9 +595,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int ett(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked3(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -767,9 +767,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int eug(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked4(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -802,9 +802,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int euh(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked5(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -842,9 +842,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int euk(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked6(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -1284,9 +1284,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int eyd(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked7(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -1459,9 +1459,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int faa(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked8(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
