@@ -373,10 +373,10 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This frees both blocks and zeros every field, so a later ery or erz returns 0 and a repeated
+    /// This frees both blocks and zeros every field, so a later UsedSpace or FreeSpace returns 0 and a repeated
     /// call does not free twice.
     /// </summary>
-    internal static unsafe void erw(CRingBuffer* c)
+    internal static unsafe void Free(CRingBuffer* c)
     {
         void* num = *(void**)((byte*)c + 4);
         if (num != null)
@@ -400,7 +400,7 @@ internal partial class Module1
     /// <summary>
     /// This empties the buffer but keeps its storage and capacity.
     /// </summary>
-    internal static unsafe void erx(CRingBuffer* c)
+    internal static unsafe void Clear(CRingBuffer* c)
     {
         *(int*)((byte*)c + 16) = 0;
         *(int*)((byte*)c + 20) = 0;
@@ -411,7 +411,7 @@ internal partial class Module1
     /// write index and offset 12 as the capacity. For example, with capacity 100, read 90 and write
     /// 10, it holds 100 - 90 + 10 = 20.
     /// </summary>
-    internal static unsafe int ery(CRingBuffer* c)
+    internal static unsafe int UsedSpace(CRingBuffer* c)
     {
         if (*(int*)((byte*)c + 4) != 0)
         {
@@ -438,10 +438,10 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This returns free space and is the complement of ery: the two always add up to the capacity
+    /// This returns free space and is the complement of UsedSpace: the two always add up to the capacity
     /// at offset 12. With no storage at offset 4, both return 0.
     /// </summary>
-    internal static unsafe int erz(CRingBuffer* c)
+    internal static unsafe int FreeSpace(CRingBuffer* c)
     {
         if (*(int*)((byte*)c + 4) != 0)
         {
@@ -467,18 +467,18 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe IUnknown* esd(CUnknown* c)
+    internal static unsafe IUnknown* GetOwner(CUnknown* c)
     {
         return *(IUnknown**)((byte*)c + 4);
     }
 
-    internal static unsafe CRefTime* ese(CRefTime* c)
+    internal static unsafe CRefTime* Construct(CRefTime* c)
     {
         *(long*)c = 0L;
         return c;
     }
 
-    internal static unsafe _AMOVIESETUP_FILTER* esf(CBaseFilter* c)
+    internal static unsafe _AMOVIESETUP_FILTER* GetSetupData(CBaseFilter* c)
     {
         return null;
     }
@@ -486,27 +486,27 @@ internal partial class Module1
     /// <summary>
     /// This returns E_NOTIMPL.
     /// </summary>
-    internal static unsafe int esj(CBasePin* c, IPin** apPin, uint* nPin)
+    internal static unsafe int QueryInternalConnections(CBasePin* c, IPin** apPin, uint* nPin)
     {
         return -2147467263;
     }
 
-    internal static unsafe CCritSec* esk(CSource* c)
+    internal static unsafe CCritSec* StateLock(CSource* c)
     {
         return (CCritSec*)((byte*)c + 88);
     }
 
-    internal static unsafe int esl(CSourceStream* c)
+    internal static unsafe int OnThreadCreate(CSourceStream* c)
     {
         return 0;
     }
 
-    internal static unsafe int esm(CSourceStream* c)
+    internal static unsafe int OnThreadDestroy(CSourceStream* c)
     {
         return 0;
     }
 
-    internal static unsafe int esn(CSourceStream* c)
+    internal static unsafe int OnThreadStartPlay(CSourceStream* c)
     {
         return 0;
     }
@@ -514,17 +514,17 @@ internal partial class Module1
     /// <summary>
     /// This returns E_FAIL.
     /// </summary>
-    internal static unsafe int eso(CPushCCPinTS* c, IBaseFilter* pSelf, tagQuality q)
+    internal static unsafe int Notify(CPushCCPinTS* c, IBaseFilter* pSelf, tagQuality q)
     {
         return -2147467259;
     }
 
-    internal static unsafe void esy(CPushCCPinTS* c, byte* data, uint length)
+    internal static unsafe void PushData(CPushCCPinTS* c, byte* data, uint length)
     {
         CRingBuffer* c2 = (CRingBuffer*)((byte*)c + 248);
         // When the new data does not fit, everything still buffered is thrown away, so the newest
         // bytes take priority over unread ones.
-        if ((uint)erz(c2) < length)
+        if ((uint)FreeSpace(c2) < length)
         {
             CRingBuffer* num = (CRingBuffer*)((byte*)c + 248);
             *(int*)((byte*)num + 16) = 0;
@@ -534,17 +534,17 @@ internal partial class Module1
         esa(c2, data, (int)length);
     }
 
-    internal static unsafe int etd(CPushCCSource* c, _GUID* iid, void** ppv)
+    internal static unsafe int QueryInterface(CPushCCSource* c, _GUID* iid, void** ppv)
     {
         return fgb((CBaseFilter*)c, iid, ppv);
     }
 
-    internal static unsafe void ete(CPushCCSource* c, byte* data, uint length)
+    internal static unsafe void PushData(CPushCCSource* c, byte* data, uint length)
     {
-        // This is the same discard-then-write as esy, but it reaches the ring buffer through the
+        // This is the same discard-then-write as the pin's PushData, but it reaches the ring buffer through the
         // object pointer at offset 4, at the same offset 248.
         CRingBuffer* c2 = (CRingBuffer*)(*(byte**)((byte*)c + 4) + 248);
-        if ((uint)erz(c2) < length)
+        if ((uint)FreeSpace(c2) < length)
         {
             CRingBuffer* num = c2;
             *(int*)((byte*)num + 16) = 0;
@@ -631,16 +631,16 @@ internal partial class Module1
 
     /// <summary>
     /// This puts the reader back into the waiting state and empties the ring buffer embedded at
-    /// offset 4, the same state eua enters on a continuity gap.
+    /// offset 4, the same state ProcessPacket enters on a continuity gap.
     /// </summary>
-    internal static unsafe void etz(SectionReader* c)
+    internal static unsafe void Reset(SectionReader* c)
     {
         *(sbyte*)((byte*)c + 36) = 1;
         *(int*)((byte*)c + 4 + 16) = 0;
         *(int*)((byte*)c + 4 + 20) = 0;
     }
 
-    internal static unsafe void eua(SectionReader* c, byte* ts_buf)
+    internal static unsafe void ProcessPacket(SectionReader* c, byte* ts_buf)
     {
         // Only a packet whose first byte is the transport stream sync byte (71, 0x47) and whose
         // transport-error bit is clear is parsed; any other packet is ignored without touching the
@@ -759,7 +759,7 @@ internal partial class Module1
     /// <summary>
     /// This swaps the two enumerators without changing either reference count.
     /// </summary>
-    internal static unsafe void eue(FilterList* c, FilterList* other)
+    internal static unsafe void Swap(FilterList* c, FilterList* other)
     {
         IEnumMoniker* num = *(IEnumMoniker**)c;
         *(IEnumMoniker**)c = *(IEnumMoniker**)other;
