@@ -367,7 +367,7 @@ internal partial class Module1
         return Math.Abs(_X);
     }
 
-    internal static unsafe uint ers(CComBSTR* c)
+    internal static unsafe uint Length(CComBSTR* c)
     {
         return SysStringLen(*(char**)c);
     }
@@ -876,19 +876,19 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe void eul(uint dwExceptionCode, uint dwExceptionFlags)
+    internal static unsafe void AtlRaiseException(uint dwExceptionCode, uint dwExceptionFlags)
     {
         RaiseException(dwExceptionCode, dwExceptionFlags, 0u, null);
     }
 
-    internal static unsafe void eun(CComCriticalSection* c)
+    internal static unsafe void Destruct(CComCriticalSection* c)
     {
     }
 
     /// <summary>
     /// A zero return from fgk is turned into an HRESULT built from GetLastError.
     /// </summary>
-    internal static unsafe int euo(CComCriticalSection* c)
+    internal static unsafe int Init(CComCriticalSection* c)
     {
         uint num = 0u;
         int num2 = 0;
@@ -915,20 +915,20 @@ internal partial class Module1
         return num2;
     }
 
-    internal static unsafe int eup(CComCriticalSection* c)
+    internal static unsafe int Term(CComCriticalSection* c)
     {
         DeleteCriticalSection((_RTL_CRITICAL_SECTION*)c);
         return 0;
     }
 
-    internal static unsafe HINSTANCE__* euq(CAtlBaseModule* c)
+    internal static unsafe HINSTANCE__* GetModuleInstance(CAtlBaseModule* c)
     {
         return *(HINSTANCE__**)((byte*)c + 4);
     }
 
-    internal static unsafe CComBSTR* dhk(CComBSTR* c, CComBSTR* src)
+    internal static unsafe CComBSTR* Construct(CComBSTR* c, CComBSTR* src)
     {
-        char* num = eut(src);
+        char* num = Copy(src);
         *(char**)c = num;
         // Failure is reported only when the source held a string but the copy came back null. A
         // null source yields a null copy without error.
@@ -940,7 +940,7 @@ internal partial class Module1
         return c;
     }
 
-    internal static unsafe char* eut(CComBSTR* c)
+    internal static unsafe char* Copy(CComBSTR* c)
     {
         char* num = *(char**)c;
         if ((byte)(num == null ? 1 : 0) != 0)
@@ -961,7 +961,7 @@ internal partial class Module1
     /// The type is set to VT_EMPTY first, because VariantCopy clears the destination before copying
     /// and needs a valid variant there.
     /// </summary>
-    internal static unsafe CComVariant* dhd(CComVariant* c, CComVariant* varSrc)
+    internal static unsafe CComVariant* Construct(CComVariant* c, CComVariant* varSrc)
     {
         *(short*)c = 0;
         int num = VariantCopy((tagVARIANT*)c, (tagVARIANT*)varSrc);
@@ -980,16 +980,16 @@ internal partial class Module1
     /// <summary>
     /// No initialisation is done here, so the destination must already hold a valid variant.
     /// </summary>
-    internal static unsafe int ewa(CComVariant* c, tagVARIANT* pSrc)
+    internal static unsafe int Copy(CComVariant* c, tagVARIANT* pSrc)
     {
         return VariantCopy((tagVARIANT*)c, pSrc);
     }
 
     /// <summary>
-    /// The error handling is the same as in dhd, but the destination must already hold a valid
+    /// The error handling is the same as in the CComVariant Construct, but the destination must already hold a valid
     /// variant.
     /// </summary>
-    internal static unsafe void ewb(CComVariant* c, tagVARIANT* pSrc)
+    internal static unsafe void InternalCopy(CComVariant* c, tagVARIANT* pSrc)
     {
         int num = VariantCopy((tagVARIANT*)c, pSrc);
         if (num < 0)
@@ -1004,7 +1004,7 @@ internal partial class Module1
     /// This moves the handle. The source is emptied first, and the destination's previous handle is
     /// not closed.
     /// </summary>
-    internal static unsafe CHandle* ewc(CHandle* c, CHandle* h)
+    internal static unsafe CHandle* Construct(CHandle* c, CHandle* h)
     {
         IntPtr intPtr = *(IntPtr*)h;
         *(IntPtr*)h = IntPtr.Zero;
@@ -1015,7 +1015,7 @@ internal partial class Module1
     /// <summary>
     /// Any handle already held is overwritten without being closed.
     /// </summary>
-    internal static unsafe void ewd(CHandle* c, void* h)
+    internal static unsafe void Attach(CHandle* c, void* h)
     {
         *(void**)c = h;
     }
@@ -1023,14 +1023,14 @@ internal partial class Module1
     /// <summary>
     /// After this call the caller owns the handle, and the object holds null.
     /// </summary>
-    internal static unsafe void* ewe(CHandle* c)
+    internal static unsafe void* Detach(CHandle* c)
     {
         void* result = *(void**)c;
         *(void**)c = null;
         return result;
     }
 
-    internal static unsafe CAtlReleaseManagedClassFactories* ewo(CAtlReleaseManagedClassFactories* c)
+    internal static unsafe CAtlReleaseManagedClassFactories* Construct(CAtlReleaseManagedClassFactories* c)
     {
         return c;
     }
@@ -1038,7 +1038,7 @@ internal partial class Module1
     /// <summary>
     /// This registers ewr with _atexit_m so that it runs during managed shutdown.
     /// </summary>
-    internal static unsafe void ewq()
+    internal static unsafe void RegisterAtExit()
     {
         _atexit_m((delegate*<void>)(&ewr));
     }
@@ -1047,7 +1047,7 @@ internal partial class Module1
     /// This moves the key, the value at offset 4 and the transaction manager at offset 8, and
     /// clears the source. Whatever the destination held before is overwritten without being closed.
     /// </summary>
-    internal static unsafe CRegKey* ews(CRegKey* c, CRegKey* key)
+    internal static unsafe CRegKey* Construct(CRegKey* c, CRegKey* key)
     {
         uint num = *(uint*)((byte*)key + 4);
         CAtlTransactionManager* ptr = *(CAtlTransactionManager**)((byte*)key + 8);
@@ -1064,7 +1064,7 @@ internal partial class Module1
     /// <summary>
     /// This detaches the key. The caller now owns it, and the object is left empty.
     /// </summary>
-    internal static unsafe HKEY__* ewt(CRegKey* c)
+    internal static unsafe HKEY__* Detach(CRegKey* c)
     {
         HKEY__* result = *(HKEY__**)c;
         *(IntPtr*)c = IntPtr.Zero;
@@ -1077,7 +1077,7 @@ internal partial class Module1
     /// This attaches a key and resets the other two fields. Any key already held is overwritten
     /// without being closed.
     /// </summary>
-    internal static unsafe void ewu(CRegKey* c, HKEY__* hKey)
+    internal static unsafe void Attach(CRegKey* c, HKEY__* hKey)
     {
         *(HKEY__**)c = hKey;
         *(int*)((byte*)c + 4) = 0;
@@ -1088,7 +1088,7 @@ internal partial class Module1
     /// Both a null module and a first field other than 44 return E_INVALIDARG before anything is
     /// written.
     /// </summary>
-    internal static unsafe int eww(_ATL_WIN_MODULE70* pWinModule)
+    internal static unsafe int AtlWinModuleInit(_ATL_WIN_MODULE70* pWinModule)
     {
         if (pWinModule == null)
         {
@@ -1103,16 +1103,16 @@ internal partial class Module1
         *(int*)((byte*)pWinModule + 28) = 0;
         // The field at offset 28 is cleared before the critical section at offset 4 is
         // initialised, and the result of that initialisation is returned.
-        return euo((CComCriticalSection*)((byte*)pWinModule + 4));
+        return Init((CComCriticalSection*)((byte*)pWinModule + 4));
     }
 
-    internal static unsafe CAtlStringMgrStaticInitializer* ewx(CAtlStringMgrStaticInitializer* c)
+    internal static unsafe CAtlStringMgrStaticInitializer* Construct(CAtlStringMgrStaticInitializer* c)
     {
         dcl();
         return c;
     }
 
-    internal static unsafe void ewy()
+    internal static unsafe void InitializeStringMgr()
     {
         dcl();
     }
@@ -1120,7 +1120,7 @@ internal partial class Module1
     /// <summary>
     /// Valid indices run from 0 to the count at offset 4 minus one, and elements are 2 bytes wide.
     /// </summary>
-    internal static unsafe ushort* ewz(AtlStringPtrTraits* c, int nIndex)
+    internal static unsafe ushort* GetAt(AtlStringPtrTraits* c, int nIndex)
     {
         if (nIndex >= 0 && nIndex < *(int*)((byte*)c + 4))
         {
@@ -1129,7 +1129,7 @@ internal partial class Module1
 
         // Out-of-range access raises a non-continuable array-bounds exception (0xC000008C). The
         // null return is reached only if RaiseException returns.
-        eul(3221225612u, 1u);
+        AtlRaiseException(3221225612u, 1u);
         return null;
     }
 
@@ -1137,7 +1137,7 @@ internal partial class Module1
     /// The buffer is released with free, so it must come from the matching C allocator. Count and
     /// capacity are zeroed even when the pointer is already null.
     /// </summary>
-    internal static unsafe void exa(AtlStringPtrTraits* c)
+    internal static unsafe void RemoveAll(AtlStringPtrTraits* c)
     {
         void* num = *(void**)c;
         if (num != null)
@@ -1150,12 +1150,12 @@ internal partial class Module1
         *(int*)((byte*)c + 8) = 0;
     }
 
-    internal static unsafe int exb(AtlStringPtrTraits* c)
+    internal static unsafe int GetSize(AtlStringPtrTraits* c)
     {
         return *(int*)((byte*)c + 4);
     }
 
-    internal static unsafe AtlStringPtrTraits* exc(AtlStringPtrTraits* c)
+    internal static unsafe AtlStringPtrTraits* Construct(AtlStringPtrTraits* c)
     {
         *(int*)c = 0;
         *(int*)((byte*)c + 4) = 0;
@@ -1278,9 +1278,9 @@ internal partial class Module1
         return c;
     }
 
-    internal static unsafe void eyc(AtlStringPtrTraits* c)
+    internal static unsafe void Destruct(AtlStringPtrTraits* c)
     {
-        exa(c);
+        RemoveAll(c);
     }
 
     /// <summary>
