@@ -1163,117 +1163,117 @@ internal partial class Module1
         return c;
     }
 
-    internal static unsafe CAuQueryAudioCategoryExtractor* exf(CAuQueryAudioCategoryExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryAudioCategoryExtractor* Construct(CAuQueryAudioCategoryExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryAudioCodecExtractor* exg(CAuQueryAudioCodecExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryAudioCodecExtractor* Construct(CAuQueryAudioCodecExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryAudioCompressorExtractor* exh(CAuQueryAudioCompressorExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryAudioCompressorExtractor* Construct(CAuQueryAudioCompressorExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryAudioRendererExtractor* exi(CAuQueryAudioRendererExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryAudioRendererExtractor* Construct(CAuQueryAudioRendererExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryDevExtractor* exj(CAuQueryDevExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryDevExtractor* Construct(CAuQueryDevExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncAudioExtractor* exk(CAuQueryEncAudioExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncAudioExtractor* Construct(CAuQueryEncAudioExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncAudioMuxExtractor* exl(CAuQueryEncAudioMuxExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncAudioMuxExtractor* Construct(CAuQueryEncAudioMuxExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncAudioVideoExtractor* exm(CAuQueryEncAudioVideoExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncAudioVideoExtractor* Construct(CAuQueryEncAudioVideoExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncAudioVideoInterleaveExtractor* exn(CAuQueryEncAudioVideoInterleaveExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncAudioVideoInterleaveExtractor* Construct(CAuQueryEncAudioVideoInterleaveExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncMuxExtractor* exo(CAuQueryEncMuxExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncMuxExtractor* Construct(CAuQueryEncMuxExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncTextExtractor* exp(CAuQueryEncTextExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncTextExtractor* Construct(CAuQueryEncTextExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncVideoExtractor* exq(CAuQueryEncVideoExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncVideoExtractor* Construct(CAuQueryEncVideoExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryKeyExtractor* exr(CAuQueryKeyExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryKeyExtractor* Construct(CAuQueryKeyExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryMPEG2_SPDIF_MicroExtractor* exs(CAuQueryMPEG2_SPDIF_MicroExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryMPEG2_SPDIF_MicroExtractor* Construct(CAuQueryMPEG2_SPDIF_MicroExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryMPEG2_VideoExtractor* ext(CAuQueryMPEG2_VideoExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryMPEG2_VideoExtractor* Construct(CAuQueryMPEG2_VideoExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryMuxHandlerExtractor* exu(CAuQueryMuxHandlerExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryMuxHandlerExtractor* Construct(CAuQueryMuxHandlerExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncAuxAudioConfigurationExtractor* exv(CAuQueryProEncAuxAudioConfigurationExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncAuxAudioConfigurationExtractor* Construct(CAuQueryProEncAuxAudioConfigurationExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncAuxAudioExtractor* exw(CAuQueryProEncAuxAudioExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncAuxAudioExtractor* Construct(CAuQueryProEncAuxAudioExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncAuxVideoConfigurationExtractor* exx(CAuQueryProEncAuxVideoConfigurationExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncAuxVideoConfigurationExtractor* Construct(CAuQueryProEncAuxVideoConfigurationExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncAuxVideoExtractor* exy(CAuQueryProEncAuxVideoExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncAuxVideoExtractor* Construct(CAuQueryProEncAuxVideoExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncContainerConfigurationExtractor* exz(CAuQueryProEncContainerConfigurationExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncContainerConfigurationExtractor* Construct(CAuQueryProEncContainerConfigurationExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncContainerExtractor* eya(CAuQueryProEncContainerExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncContainerExtractor* Construct(CAuQueryProEncContainerExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryVBICodecExtractor* eyb(CAuQueryVBICodecExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryVBICodecExtractor* Construct(CAuQueryVBICodecExtractor* c, char* pszCategoryName)
     {
         return c;
     }
