@@ -11,7 +11,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsNotEqual(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
     {
-        return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
+        return *(IntPtr*)c != (IntPtr)(void*)pT;
     }
 
     /// <summary>
@@ -60,7 +60,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsNotEqual(SafeIMediaSeeking* c, IMediaSeeking* pT)
     {
-        return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
+        return *(IntPtr*)c != (IntPtr)(void*)pT;
     }
 
     internal static unsafe NoAddRefIMediaSeeking* GetNoAddRef(SafeIMediaSeeking* c)
@@ -113,7 +113,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsNotEqual(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
     {
-        return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
+        return *(IntPtr*)c != (IntPtr)(void*)pT;
     }
 
     internal static unsafe NoAddRefINPVRTSReader4* GetNoAddRef(SafeINPVRTSReader4* c)
@@ -129,7 +129,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsNotEqual(SafeIReferenceClock* c, IReferenceClock* pT)
     {
-        return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
+        return *(IntPtr*)c != (IntPtr)(void*)pT;
     }
 
     internal static unsafe IReferenceClock* Get(SafeIReferenceClock* c)
@@ -161,7 +161,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsEqual(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
     internal static unsafe SafeINPVRTSReader2* Construct(SafeINPVRTSReader2* c)
@@ -179,7 +179,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsEqual(SafeIMediaSeeking* c, IMediaSeeking* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
     internal static unsafe SafeGraphInterface* Construct(SafeGraphInterface* c)
@@ -215,7 +215,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsEqual(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
     internal static unsafe SafeTSReader* Construct(SafeTSReader* c)
@@ -233,7 +233,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsEqual(SafeIReferenceClock* c, IReferenceClock* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
     internal static unsafe CFilePlayer* Construct(CFilePlayer* c)
@@ -248,8 +248,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsEqual(CAtlString* str1, CAtlString* str2)
     {
-        char* num = *(char**)str2;
-        return (byte)(duy(str1, num) == 0 ? 1 : 0) != 0;
+        return duy(str1, *(char**)str2) == 0;
     }
 
     internal static unsafe SafeINPVRMpeg4DevicePcr* Construct(SafeINPVRMpeg4DevicePcr* c)
@@ -932,7 +931,7 @@ internal partial class Module1
         *(char**)c = num;
         // Failure is reported only when the source held a string but the copy came back null. A
         // null source yields a null copy without error.
-        if ((byte)(*(IntPtr*)src == IntPtr.Zero ? 1 : 0) == 0 && (byte)((num == null) ? 1 : 0) != 0)
+        if (*(IntPtr*)src != IntPtr.Zero && num == null)
         {
             dcs(-2147024882);
         }
@@ -943,7 +942,7 @@ internal partial class Module1
     internal static unsafe char* Copy(CComBSTR* c)
     {
         char* num = *(char**)c;
-        if ((byte)(num == null ? 1 : 0) != 0)
+        if (num == null)
         {
             return null;
         }
@@ -1387,7 +1386,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsEqual(SafeIMFVideoDisplayControl* c, IMFVideoDisplayControl* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
     internal static unsafe NoAddRefIMFVideoDisplayControl* GetNoAddRef(SafeIMFVideoDisplayControl* c)
