@@ -889,29 +889,27 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int Init(CComCriticalSection* c)
     {
-        uint num = 0u;
-        int num2 = 0;
+        uint error = 0u;
+        int hr = 0;
         if (fgk((_RTL_CRITICAL_SECTION*)c, 0u, 0u) == 0)
         {
-            num = GetLastError();
-            uint num3;
+            error = GetLastError();
+            uint fromWin32;
             // Values that are zero or negative as an int pass through unchanged, and positive
             // Win32 codes get the 0x8007 prefix; for example, error 8 becomes 0x80070008.
-            if ((int)num <= 0)
+            if ((int)error <= 0)
             {
-                uint num2_ = num;
-                num3 = num2_;
+                fromWin32 = error;
             }
             else
             {
-                uint num2_ = num;
-                num3 = ((num2_ & 0xFFFF) | 0x80070000u);
+                fromWin32 = ((error & 0xFFFF) | 0x80070000u);
             }
 
-            num2 = (int)num3;
+            hr = (int)fromWin32;
         }
 
-        return num2;
+        return hr;
     }
 
     internal static unsafe int Term(CComCriticalSection* c)
