@@ -644,17 +644,17 @@ internal partial class Module1
         // Only a packet whose first byte is the transport stream sync byte (71, 0x47) and whose
         // transport-error bit is clear is parsed; any other packet is ignored without touching the
         // section state.
-        if (*(byte*)ts_buf == 71 && (byte)(*(byte*)((byte*)ts_buf + 1) & 128) == 0)
+        if (ts_buf[0] == 71 && (ts_buf[1] & 128) == 0)
         {
             // The expected continuity counter is the previous one plus one, modulo 16; for
             // example, a stored 15 expects 0. A repeated counter also differs from this value and
             // counts as a gap.
-            int num = *(int*)((byte*)c + 28) + 1 & 0xF;
-            int num2 = *(byte*)((byte*)ts_buf + 3) & 0xF;
-            *(int*)((byte*)c + 28) = num2;
+            int expectedCounter = *(int*)((byte*)c + 28) + 1 & 0xF;
+            int counter = ts_buf[3] & 0xF;
+            *(int*)((byte*)c + 28) = counter;
             // On a gap the partly gathered section is discarded, and the flag at offset 36 is set
             // so that no bytes are kept until a new section starts.
-            if (num != num2)
+            if (expectedCounter != counter)
             {
                 *(int*)((byte*)c + 4 + 16) = 0;
                 *(int*)((byte*)c + 4 + 20) = 0;
@@ -664,56 +664,55 @@ internal partial class Module1
             // Adaptation-field control 1 means payload only, and 3 means an adaptation field
             // followed by payload. Packets with 0 or 2 carry no payload and only update the
             // counter.
-            int num3 = *(byte*)((byte*)ts_buf + 3) >> 4 & 3;
+            int adaptationControl = ts_buf[3] >> 4 & 3;
             // The 13-bit PID is stored at offset 32 before the payload is examined.
-            if (num3 == 1 || num3 == 3)
+            if (adaptationControl == 1 || adaptationControl == 3)
             {
-                *(int*)((byte*)c + 32) = ((*(byte*)((byte*)ts_buf + 1) & 0x1F) << 8) | *(byte*)((byte*)ts_buf + 2);
-                byte* ptr;
+                *(int*)((byte*)c + 32) = ((ts_buf[1] & 0x1F) << 8) | ts_buf[2];
+                byte* payload;
                 // When the adaptation field is present, the payload begins after its length byte
                 // plus that many bytes; for example, a length of 7 gives a payload offset of 4 + 1
                 // + 7 = 12.
-                if ((byte)(*(byte*)((byte*)ts_buf + 3) & 0x20) != 0)
+                if ((ts_buf[3] & 0x20) != 0)
                 {
-                    ptr = (byte*)ts_buf + *(byte*)((byte*)ts_buf + 4) + 5;
+                    payload = ts_buf + ts_buf[4] + 5;
                 }
                 else
                 {
-                    ptr = (byte*)ts_buf + 4;
+                    payload = ts_buf + 4;
                 }
 
                 // An adaptation field that reaches the 188-byte packet end leaves no payload to
                 // read.
-                if (ptr >= (byte*)ts_buf + 188)
+                if (payload >= ts_buf + 188)
                 {
                     return;
                 }
 
                 // With payload-unit-start set, the first payload byte is a pointer field. Pointer
                 // values above 178 drop the packet.
-                if ((byte)(*(byte*)((byte*)ts_buf + 1) & 0x40) != 0)
+                if ((ts_buf[1] & 0x40) != 0)
                 {
-                    int num4 = *ptr;
-                    if (num4 <= 178)
+                    int pointerField = *payload;
+                    if (pointerField <= 178)
                     {
-                        byte* ptr2 = (byte*)ptr + num4 + 1;
-                        ptr = (byte*)ptr + 1;
-                        byte* ptr4;
+                        byte* sectionStart = payload + pointerField + 1;
+                        payload++;
+                        byte* next;
                         // While a section is already being gathered (flag clear), the bytes before
                         // the new section start are kept, because they finish the previous
                         // section. While waiting (flag set), parsing jumps straight to the new
                         // section start.
                         if (*(byte*)((byte*)c + 36) == 0)
                         {
-                            byte* ptr3 = ptr;
-                            ptr4 = ptr3;
+                            next = payload;
                         }
                         else
                         {
-                            ptr4 = ptr2;
+                            next = sectionStart;
                         }
 
-                        ptr = ptr4;
+                        payload = next;
                         *(sbyte*)((byte*)c + 36) = 0;
                     }
                     else
@@ -730,12 +729,12 @@ internal partial class Module1
                     // with no adaptation field and a pointer of 0, 188 - 5 = 183. If a pointer
                     // field points past the packet end, this value is negative and the bytes are
                     // skipped.
-                    int num5 = (int)((byte*)ts_buf - ptr + 188);
+                    int remaining = (int)(ts_buf - payload + 188);
                     // Fewer than 4 bytes are not appended; ety runs only after new data has been
                     // added.
-                    if (num5 >= 4)
+                    if (remaining >= 4)
                     {
-                        esa((CRingBuffer*)((byte*)c + 4), ptr, num5);
+                        esa((CRingBuffer*)((byte*)c + 4), payload, remaining);
                         ety(c);
                     }
 
