@@ -520,17 +520,16 @@ internal partial class Module1
 
     internal static unsafe void PushData(CPushCCPinTS* c, byte* data, uint length)
     {
-        CRingBuffer* c2 = (CRingBuffer*)((byte*)c + 248);
+        CRingBuffer* ringBuffer = (CRingBuffer*)((byte*)c + 248);
         // When the new data does not fit, everything still buffered is thrown away, so the newest
         // bytes take priority over unread ones.
-        if ((uint)FreeSpace(c2) < length)
+        if ((uint)FreeSpace(ringBuffer) < length)
         {
-            CRingBuffer* num = (CRingBuffer*)((byte*)c + 248);
-            *(int*)((byte*)num + 16) = 0;
-            *(int*)((byte*)num + 20) = 0;
+            *(int*)((byte*)ringBuffer + 16) = 0;
+            *(int*)((byte*)ringBuffer + 20) = 0;
         }
 
-        esa(c2, data, (int)length);
+        esa(ringBuffer, data, (int)length);
     }
 
     internal static unsafe int QueryInterface(CPushCCSource* c, _GUID* iid, void** ppv)
@@ -542,15 +541,14 @@ internal partial class Module1
     {
         // This is the same discard-then-write as the pin's PushData, but it reaches the ring buffer through the
         // object pointer at offset 4, at the same offset 248.
-        CRingBuffer* c2 = (CRingBuffer*)(*(byte**)((byte*)c + 4) + 248);
-        if ((uint)FreeSpace(c2) < length)
+        CRingBuffer* ringBuffer = (CRingBuffer*)(*(byte**)((byte*)c + 4) + 248);
+        if ((uint)FreeSpace(ringBuffer) < length)
         {
-            CRingBuffer* num = c2;
-            *(int*)((byte*)num + 16) = 0;
-            *(int*)((byte*)num + 20) = 0;
+            *(int*)((byte*)ringBuffer + 16) = 0;
+            *(int*)((byte*)ringBuffer + 20) = 0;
         }
 
-        esa(c2, data, (int)length);
+        esa(ringBuffer, data, (int)length);
     }
 
     internal static unsafe uint etf(CPushCCSource* c)
