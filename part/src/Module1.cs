@@ -414,22 +414,22 @@ internal partial class Module1
     {
         if (*(int*)((byte*)c + 4) != 0)
         {
-            int num = *(int*)((byte*)c + 16);
-            int num2 = *(int*)((byte*)c + 20);
+            int readIndex = *(int*)((byte*)c + 16);
+            int writeIndex = *(int*)((byte*)c + 20);
             // Equal indices always mean empty, never full.
-            if (num == num2)
+            if (readIndex == writeIndex)
             {
                 return 0;
             }
 
-            if (num < num2)
+            if (readIndex < writeIndex)
             {
-                return num2 - num;
+                return writeIndex - readIndex;
             }
 
-            if (num > num2)
+            if (readIndex > writeIndex)
             {
-                return *(int*)((byte*)c + 12) - num + num2;
+                return *(int*)((byte*)c + 12) - readIndex + writeIndex;
             }
         }
 
@@ -444,22 +444,22 @@ internal partial class Module1
     {
         if (*(int*)((byte*)c + 4) != 0)
         {
-            int num = *(int*)((byte*)c + 16);
-            int num2 = *(int*)((byte*)c + 20);
-            if (num == num2)
+            int readIndex = *(int*)((byte*)c + 16);
+            int writeIndex = *(int*)((byte*)c + 20);
+            if (readIndex == writeIndex)
             {
                 // Equal indices report the whole capacity as free.
                 return *(int*)((byte*)c + 12);
             }
 
-            if (num2 < num)
+            if (writeIndex < readIndex)
             {
-                return num - num2;
+                return readIndex - writeIndex;
             }
 
-            if (num2 > num)
+            if (writeIndex > readIndex)
             {
-                return *(int*)((byte*)c + 12) - num2 + num;
+                return *(int*)((byte*)c + 12) - writeIndex + readIndex;
             }
         }
 
