@@ -922,11 +922,11 @@ internal partial class Module1
 
     internal static unsafe CComBSTR* Construct(CComBSTR* c, CComBSTR* src)
     {
-        char* num = Copy(src);
-        *(char**)c = num;
+        char* copy = Copy(src);
+        *(char**)c = copy;
         // Failure is reported only when the source held a string but the copy came back null. A
         // null source yields a null copy without error.
-        if (*(IntPtr*)src != IntPtr.Zero && num == null)
+        if (*(IntPtr*)src != IntPtr.Zero && copy == null)
         {
             dcs(-2147024882);
         }
@@ -936,16 +936,16 @@ internal partial class Module1
 
     internal static unsafe char* Copy(CComBSTR* c)
     {
-        char* num = *(char**)c;
-        if (num == null)
+        char* str = *(char**)c;
+        if (str == null)
         {
             return null;
         }
 
-        if (num != null)
+        if (str != null)
         {
             // The copy uses the byte length, so embedded nulls and odd byte counts are kept.
-            return SysAllocStringByteLen((sbyte*)num, SysStringByteLen(num));
+            return SysAllocStringByteLen((sbyte*)str, SysStringByteLen(str));
         }
 
         return SysAllocStringByteLen(null, 0u);
@@ -958,14 +958,14 @@ internal partial class Module1
     internal static unsafe CComVariant* Construct(CComVariant* c, CComVariant* varSrc)
     {
         *(short*)c = 0;
-        int num = VariantCopy((tagVARIANT*)c, (tagVARIANT*)varSrc);
+        int hr = VariantCopy((tagVARIANT*)c, (tagVARIANT*)varSrc);
         // On failure the destination becomes VT_ERROR, carrying the failing HRESULT at offset 8,
         // before dcs is called.
-        if (num < 0)
+        if (hr < 0)
         {
             *(short*)c = 10;
-            *(int*)((byte*)c + 8) = num;
-            dcs(num);
+            *(int*)((byte*)c + 8) = hr;
+            dcs(hr);
         }
 
         return c;
@@ -985,12 +985,12 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void InternalCopy(CComVariant* c, tagVARIANT* pSrc)
     {
-        int num = VariantCopy((tagVARIANT*)c, pSrc);
-        if (num < 0)
+        int hr = VariantCopy((tagVARIANT*)c, pSrc);
+        if (hr < 0)
         {
             *(short*)c = 10;
-            *(int*)((byte*)c + 8) = num;
-            dcs(num);
+            *(int*)((byte*)c + 8) = hr;
+            dcs(hr);
         }
     }
 
