@@ -6,18 +6,18 @@ using ATL.ATLImplementationDetails;
 internal partial class Module1
 {
     /// <summary>
-    /// This returns true when the slot does not hold pT. eqq is the matching equality test.
+    /// This returns true when the slot does not hold pT. IsEqual is the matching equality test.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eoz(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
+    internal static unsafe bool IsNotEqual(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
     {
-        return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
+        return *(IntPtr*)c != (IntPtr)(void*)pT;
     }
 
     /// <summary>
     /// The stored pointer is returned as is, with no change to its reference count.
     /// </summary>
-    internal static unsafe NoAddRefINPVRTSReader2* epa(SafeINPVRTSReader2* c)
+    internal static unsafe NoAddRefINPVRTSReader2* GetNoAddRef(SafeINPVRTSReader2* c)
     {
         return *(NoAddRefINPVRTSReader2**)c;
     }
@@ -26,7 +26,7 @@ internal partial class Module1
     /// This returns the address of the slot, which sits at offset 0, for use as an out parameter.
     /// Writing through it replaces the slot without a release.
     /// </summary>
-    internal static unsafe INPVRTSReader2** epb(SafeINPVRTSReader2* c)
+    internal static unsafe INPVRTSReader2** AddressOf(SafeINPVRTSReader2* c)
     {
         return (INPVRTSReader2**)(void*)c;
     }
@@ -35,121 +35,121 @@ internal partial class Module1
     /// This stores null into the slot. Any pointer already there is dropped without release, so
     /// call it only on storage that is not yet initialised.
     /// </summary>
-    internal static unsafe SafeIUnknown* epd(SafeIUnknown* c)
+    internal static unsafe SafeIUnknown* Construct(SafeIUnknown* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe NoAddRefINPVRPESCollector* epe(SafeINPVRPESCollector* c)
+    internal static unsafe NoAddRefINPVRPESCollector* GetNoAddRef(SafeINPVRPESCollector* c)
     {
         return *(NoAddRefINPVRPESCollector**)c;
     }
 
-    internal static unsafe INPVRPESCollector** epf(SafeINPVRPESCollector* c)
+    internal static unsafe INPVRPESCollector** AddressOf(SafeINPVRPESCollector* c)
     {
         return (INPVRPESCollector**)(void*)c;
     }
 
-    internal static unsafe SafePESSink* eph(SafePESSink* c)
+    internal static unsafe SafePESSink* Construct(SafePESSink* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool epi(SafeIMediaSeeking* c, IMediaSeeking* pT)
+    internal static unsafe bool IsNotEqual(SafeIMediaSeeking* c, IMediaSeeking* pT)
     {
-        return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
+        return *(IntPtr*)c != (IntPtr)(void*)pT;
     }
 
-    internal static unsafe NoAddRefIMediaSeeking* epj(SafeIMediaSeeking* c)
+    internal static unsafe NoAddRefIMediaSeeking* GetNoAddRef(SafeIMediaSeeking* c)
     {
         return *(NoAddRefIMediaSeeking**)c;
     }
 
-    internal static unsafe SafePointer* epm(SafePointer* c)
+    internal static unsafe SafePointer* Construct(SafePointer* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe Source* epn(SourceStorage* c)
+    internal static unsafe Source* Get(SourceStorage* c)
     {
         return *(Source**)c;
     }
 
-    internal static unsafe NoAddRefIDvdInfo2* epq(SafeIDvdInfo2* c)
+    internal static unsafe NoAddRefIDvdInfo2* GetNoAddRef(SafeIDvdInfo2* c)
     {
         return *(NoAddRefIDvdInfo2**)c;
     }
 
-    internal static unsafe IDvdInfo2* epr(SafeIDvdInfo2* c)
+    internal static unsafe IDvdInfo2* Get(SafeIDvdInfo2* c)
     {
         return *(IDvdInfo2**)c;
     }
 
-    internal static unsafe Sink* epu(SinkStorage* c)
+    internal static unsafe Sink* Get(SinkStorage* c)
     {
         return *(Sink**)c;
     }
 
-    internal static unsafe NoAddRefISampleGrabber* epx(SafeISampleGrabber* c)
+    internal static unsafe NoAddRefISampleGrabber* GetNoAddRef(SafeISampleGrabber* c)
     {
         return *(NoAddRefISampleGrabber**)c;
     }
 
-    internal static unsafe ISampleGrabber** epy(SafeISampleGrabber* c)
+    internal static unsafe ISampleGrabber** AddressOf(SafeISampleGrabber* c)
     {
         return (ISampleGrabber**)(void*)c;
     }
 
-    internal static unsafe BaseClassFactory* eqa(BaseClassFactory* c)
+    internal static unsafe BaseClassFactory* Construct(BaseClassFactory* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqb(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
+    internal static unsafe bool IsNotEqual(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
     {
-        return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
+        return *(IntPtr*)c != (IntPtr)(void*)pT;
     }
 
-    internal static unsafe NoAddRefINPVRTSReader4* eqc(SafeINPVRTSReader4* c)
+    internal static unsafe NoAddRefINPVRTSReader4* GetNoAddRef(SafeINPVRTSReader4* c)
     {
         return *(NoAddRefINPVRTSReader4**)c;
     }
 
-    internal static unsafe Video* eqf(VideoDisplayStorage* c)
+    internal static unsafe Video* Get(VideoDisplayStorage* c)
     {
         return *(Video**)c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqi(SafeIReferenceClock* c, IReferenceClock* pT)
+    internal static unsafe bool IsNotEqual(SafeIReferenceClock* c, IReferenceClock* pT)
     {
-        return (byte)((*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) == 0 ? 1 : 0) != 0;
+        return *(IntPtr*)c != (IntPtr)(void*)pT;
     }
 
-    internal static unsafe IReferenceClock* eqj(SafeIReferenceClock* c)
+    internal static unsafe IReferenceClock* Get(SafeIReferenceClock* c)
     {
         return *(IReferenceClock**)c;
     }
 
-    internal static unsafe SafeCritSec* eqn(SafeCritSec* c)
+    internal static unsafe SafeCritSec* Construct(SafeCritSec* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe WaveForm* eqo(WaveForm* c)
+    internal static unsafe WaveForm* Construct(WaveForm* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe DvdInfoStorage* eqp(DvdInfoStorage* c)
+    internal static unsafe DvdInfoStorage* Construct(DvdInfoStorage* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
@@ -159,84 +159,84 @@ internal partial class Module1
     /// This returns true when the slot holds exactly pT. Only pointer identity is compared.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqq(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
+    internal static unsafe bool IsEqual(SafeINPVRTSReader2* c, INPVRTSReader2* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
-    internal static unsafe SafeINPVRTSReader2* eqr(SafeINPVRTSReader2* c)
-    {
-        *(IntPtr*)c = IntPtr.Zero;
-        return c;
-    }
-
-    internal static unsafe SafeINPVRPESCollector* eqs(SafeINPVRPESCollector* c)
+    internal static unsafe SafeINPVRTSReader2* Construct(SafeINPVRTSReader2* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqt(SafeIMediaSeeking* c, IMediaSeeking* pT)
-    {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
-    }
-
-    internal static unsafe SafeGraphInterface* equ(SafeGraphInterface* c)
-    {
-        *(IntPtr*)c = IntPtr.Zero;
-        return c;
-    }
-
-    internal static unsafe SafeIBasicVideo* eqv(SafeIBasicVideo* c)
-    {
-        *(IntPtr*)c = IntPtr.Zero;
-        return c;
-    }
-
-    internal static unsafe SafeIMediaEvent* eqw(SafeIMediaEvent* c)
-    {
-        *(IntPtr*)c = IntPtr.Zero;
-        return c;
-    }
-
-    internal static unsafe SafeIBasicAudio* eqx(SafeIBasicAudio* c)
-    {
-        *(IntPtr*)c = IntPtr.Zero;
-        return c;
-    }
-
-    internal static unsafe SafeISampleGrabber* eqy(SafeISampleGrabber* c)
+    internal static unsafe SafeINPVRPESCollector* Construct(SafeINPVRPESCollector* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqz(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
+    internal static unsafe bool IsEqual(SafeIMediaSeeking* c, IMediaSeeking* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
-    internal static unsafe SafeTSReader* era(SafeTSReader* c)
+    internal static unsafe SafeGraphInterface* Construct(SafeGraphInterface* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeClockHolder* erb(SafeClockHolder* c)
+    internal static unsafe SafeIBasicVideo* Construct(SafeIBasicVideo* c)
+    {
+        *(IntPtr*)c = IntPtr.Zero;
+        return c;
+    }
+
+    internal static unsafe SafeIMediaEvent* Construct(SafeIMediaEvent* c)
+    {
+        *(IntPtr*)c = IntPtr.Zero;
+        return c;
+    }
+
+    internal static unsafe SafeIBasicAudio* Construct(SafeIBasicAudio* c)
+    {
+        *(IntPtr*)c = IntPtr.Zero;
+        return c;
+    }
+
+    internal static unsafe SafeISampleGrabber* Construct(SafeISampleGrabber* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool erc(SafeIReferenceClock* c, IReferenceClock* pT)
+    internal static unsafe bool IsEqual(SafeINPVRTSReader4* c, INPVRTSReader4* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
-    internal static unsafe CFilePlayer* erd(CFilePlayer* c)
+    internal static unsafe SafeTSReader* Construct(SafeTSReader* c)
+    {
+        *(IntPtr*)c = IntPtr.Zero;
+        return c;
+    }
+
+    internal static unsafe SafeClockHolder* Construct(SafeClockHolder* c)
+    {
+        *(IntPtr*)c = IntPtr.Zero;
+        return c;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool IsEqual(SafeIReferenceClock* c, IReferenceClock* pT)
+    {
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
+    }
+
+    internal static unsafe CFilePlayer* Construct(CFilePlayer* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
@@ -246,55 +246,54 @@ internal partial class Module1
     /// This is true when duy returns 0 for str1 against str2's character buffer.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool eqm(CAtlString* str1, CAtlString* str2)
+    internal static unsafe bool IsEqual(CAtlString* str1, CAtlString* str2)
     {
-        char* num = *(char**)str2;
-        return (byte)(duy(str1, num) == 0 ? 1 : 0) != 0;
+        return duy(str1, *(char**)str2) == 0;
     }
 
-    internal static unsafe SafeINPVRMpeg4DevicePcr* erf(SafeINPVRMpeg4DevicePcr* c)
-    {
-        *(IntPtr*)c = IntPtr.Zero;
-        return c;
-    }
-
-    internal static unsafe SafeIMediaSeeking* erg(SafeIMediaSeeking* c)
+    internal static unsafe SafeINPVRMpeg4DevicePcr* Construct(SafeINPVRMpeg4DevicePcr* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SourceStorage* erh(SourceStorage* c)
+    internal static unsafe SafeIMediaSeeking* Construct(SafeIMediaSeeking* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIDvdInfo2* eri(SafeIDvdInfo2* c)
+    internal static unsafe SourceStorage* Construct(SourceStorage* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SinkStorage* erj(SinkStorage* c)
+    internal static unsafe SafeIDvdInfo2* Construct(SafeIDvdInfo2* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeINPVRTSReader4* erk(SafeINPVRTSReader4* c)
+    internal static unsafe SinkStorage* Construct(SinkStorage* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe VideoDisplayStorage* erl(VideoDisplayStorage* c)
+    internal static unsafe SafeINPVRTSReader4* Construct(SafeINPVRTSReader4* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIReferenceClock* erm(SafeIReferenceClock* c)
+    internal static unsafe VideoDisplayStorage* Construct(VideoDisplayStorage* c)
+    {
+        *(IntPtr*)c = IntPtr.Zero;
+        return c;
+    }
+
+    internal static unsafe SafeIReferenceClock* Construct(SafeIReferenceClock* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
@@ -303,7 +302,7 @@ internal partial class Module1
     /// <summary>
     /// The int base is widened to double before Math.Pow.
     /// </summary>
-    internal static double erp(int _Left, double _Right)
+    internal static double pow(int _Left, double _Right)
     {
         return Math.Pow(_Left, _Right);
     }
@@ -312,7 +311,7 @@ internal partial class Module1
     /// A zero source size succeeds before any pointer is checked, so empty copies with null
     /// pointers return 0. memmove tolerates overlapping ranges.
     /// </summary>
-    internal static unsafe int erq(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -346,7 +345,7 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe void dgy(char* pszDest, int nDestLength, sbyte* pszSrc, int nSrcLength)
+    internal static unsafe void ConvertToBaseType(char* pszDest, int nDestLength, sbyte* pszSrc, int nSrcLength)
     {
         // A terminator is written only if nSrcLength covers the source's terminating null, and the
         // result of the conversion is not checked.
@@ -357,7 +356,7 @@ internal partial class Module1
     /// With a length of -1, MultiByteToWideChar counts the terminating null, and subtracting 1
     /// removes it. A conversion failure returns -1. Code page 3 is the thread's ANSI code page.
     /// </summary>
-    internal static unsafe int dgv(sbyte* pszSrc)
+    internal static unsafe int GetBaseTypeLength(sbyte* pszSrc)
     {
         return MultiByteToWideChar(3u, 0u, pszSrc, -1, null, 0) - 1;
     }
@@ -367,16 +366,16 @@ internal partial class Module1
         return Math.Abs(_X);
     }
 
-    internal static unsafe uint ers(CComBSTR* c)
+    internal static unsafe uint Length(CComBSTR* c)
     {
         return SysStringLen(*(char**)c);
     }
 
     /// <summary>
-    /// This frees both blocks and zeros every field, so a later ery or erz returns 0 and a repeated
+    /// This frees both blocks and zeros every field, so a later UsedSpace or FreeSpace returns 0 and a repeated
     /// call does not free twice.
     /// </summary>
-    internal static unsafe void erw(CRingBuffer* c)
+    internal static unsafe void Free(CRingBuffer* c)
     {
         void* num = *(void**)((byte*)c + 4);
         if (num != null)
@@ -400,7 +399,7 @@ internal partial class Module1
     /// <summary>
     /// This empties the buffer but keeps its storage and capacity.
     /// </summary>
-    internal static unsafe void erx(CRingBuffer* c)
+    internal static unsafe void Clear(CRingBuffer* c)
     {
         *(int*)((byte*)c + 16) = 0;
         *(int*)((byte*)c + 20) = 0;
@@ -411,26 +410,26 @@ internal partial class Module1
     /// write index and offset 12 as the capacity. For example, with capacity 100, read 90 and write
     /// 10, it holds 100 - 90 + 10 = 20.
     /// </summary>
-    internal static unsafe int ery(CRingBuffer* c)
+    internal static unsafe int UsedSpace(CRingBuffer* c)
     {
         if (*(int*)((byte*)c + 4) != 0)
         {
-            int num = *(int*)((byte*)c + 16);
-            int num2 = *(int*)((byte*)c + 20);
+            int readIndex = *(int*)((byte*)c + 16);
+            int writeIndex = *(int*)((byte*)c + 20);
             // Equal indices always mean empty, never full.
-            if (num == num2)
+            if (readIndex == writeIndex)
             {
                 return 0;
             }
 
-            if (num < num2)
+            if (readIndex < writeIndex)
             {
-                return num2 - num;
+                return writeIndex - readIndex;
             }
 
-            if (num > num2)
+            if (readIndex > writeIndex)
             {
-                return *(int*)((byte*)c + 12) - num + num2;
+                return *(int*)((byte*)c + 12) - readIndex + writeIndex;
             }
         }
 
@@ -438,47 +437,47 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This returns free space and is the complement of ery: the two always add up to the capacity
+    /// This returns free space and is the complement of UsedSpace: the two always add up to the capacity
     /// at offset 12. With no storage at offset 4, both return 0.
     /// </summary>
-    internal static unsafe int erz(CRingBuffer* c)
+    internal static unsafe int FreeSpace(CRingBuffer* c)
     {
         if (*(int*)((byte*)c + 4) != 0)
         {
-            int num = *(int*)((byte*)c + 16);
-            int num2 = *(int*)((byte*)c + 20);
-            if (num == num2)
+            int readIndex = *(int*)((byte*)c + 16);
+            int writeIndex = *(int*)((byte*)c + 20);
+            if (readIndex == writeIndex)
             {
                 // Equal indices report the whole capacity as free.
                 return *(int*)((byte*)c + 12);
             }
 
-            if (num2 < num)
+            if (writeIndex < readIndex)
             {
-                return num - num2;
+                return readIndex - writeIndex;
             }
 
-            if (num2 > num)
+            if (writeIndex > readIndex)
             {
-                return *(int*)((byte*)c + 12) - num2 + num;
+                return *(int*)((byte*)c + 12) - writeIndex + readIndex;
             }
         }
 
         return 0;
     }
 
-    internal static unsafe IUnknown* esd(CUnknown* c)
+    internal static unsafe IUnknown* GetOwner(CUnknown* c)
     {
         return *(IUnknown**)((byte*)c + 4);
     }
 
-    internal static unsafe CRefTime* ese(CRefTime* c)
+    internal static unsafe CRefTime* Construct(CRefTime* c)
     {
         *(long*)c = 0L;
         return c;
     }
 
-    internal static unsafe _AMOVIESETUP_FILTER* esf(CBaseFilter* c)
+    internal static unsafe _AMOVIESETUP_FILTER* GetSetupData(CBaseFilter* c)
     {
         return null;
     }
@@ -486,27 +485,27 @@ internal partial class Module1
     /// <summary>
     /// This returns E_NOTIMPL.
     /// </summary>
-    internal static unsafe int esj(CBasePin* c, IPin** apPin, uint* nPin)
+    internal static unsafe int QueryInternalConnections(CBasePin* c, IPin** apPin, uint* nPin)
     {
         return -2147467263;
     }
 
-    internal static unsafe CCritSec* esk(CSource* c)
+    internal static unsafe CCritSec* StateLock(CSource* c)
     {
         return (CCritSec*)((byte*)c + 88);
     }
 
-    internal static unsafe int esl(CSourceStream* c)
+    internal static unsafe int OnThreadCreate(CSourceStream* c)
     {
         return 0;
     }
 
-    internal static unsafe int esm(CSourceStream* c)
+    internal static unsafe int OnThreadDestroy(CSourceStream* c)
     {
         return 0;
     }
 
-    internal static unsafe int esn(CSourceStream* c)
+    internal static unsafe int OnThreadStartPlay(CSourceStream* c)
     {
         return 0;
     }
@@ -514,44 +513,42 @@ internal partial class Module1
     /// <summary>
     /// This returns E_FAIL.
     /// </summary>
-    internal static unsafe int eso(CPushCCPinTS* c, IBaseFilter* pSelf, tagQuality q)
+    internal static unsafe int Notify(CPushCCPinTS* c, IBaseFilter* pSelf, tagQuality q)
     {
         return -2147467259;
     }
 
-    internal static unsafe void esy(CPushCCPinTS* c, byte* data, uint length)
+    internal static unsafe void PushData(CPushCCPinTS* c, byte* data, uint length)
     {
-        CRingBuffer* c2 = (CRingBuffer*)((byte*)c + 248);
+        CRingBuffer* ringBuffer = (CRingBuffer*)((byte*)c + 248);
         // When the new data does not fit, everything still buffered is thrown away, so the newest
         // bytes take priority over unread ones.
-        if ((uint)erz(c2) < length)
+        if ((uint)FreeSpace(ringBuffer) < length)
         {
-            CRingBuffer* num = (CRingBuffer*)((byte*)c + 248);
-            *(int*)((byte*)num + 16) = 0;
-            *(int*)((byte*)num + 20) = 0;
+            *(int*)((byte*)ringBuffer + 16) = 0;
+            *(int*)((byte*)ringBuffer + 20) = 0;
         }
 
-        esa(c2, data, (int)length);
+        esa(ringBuffer, data, (int)length);
     }
 
-    internal static unsafe int etd(CPushCCSource* c, _GUID* iid, void** ppv)
+    internal static unsafe int QueryInterface(CPushCCSource* c, _GUID* iid, void** ppv)
     {
         return fgb((CBaseFilter*)c, iid, ppv);
     }
 
-    internal static unsafe void ete(CPushCCSource* c, byte* data, uint length)
+    internal static unsafe void PushData(CPushCCSource* c, byte* data, uint length)
     {
-        // This is the same discard-then-write as esy, but it reaches the ring buffer through the
+        // This is the same discard-then-write as the pin's PushData, but it reaches the ring buffer through the
         // object pointer at offset 4, at the same offset 248.
-        CRingBuffer* c2 = (CRingBuffer*)(*(byte**)((byte*)c + 4) + 248);
-        if ((uint)erz(c2) < length)
+        CRingBuffer* ringBuffer = (CRingBuffer*)(*(byte**)((byte*)c + 4) + 248);
+        if ((uint)FreeSpace(ringBuffer) < length)
         {
-            CRingBuffer* num = c2;
-            *(int*)((byte*)num + 16) = 0;
-            *(int*)((byte*)num + 20) = 0;
+            *(int*)((byte*)ringBuffer + 16) = 0;
+            *(int*)((byte*)ringBuffer + 20) = 0;
         }
 
-        esa(c2, data, (int)length);
+        esa(ringBuffer, data, (int)length);
     }
 
     internal static unsafe uint etf(CPushCCSource* c)
@@ -560,9 +557,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int etr(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked2(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -595,9 +592,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int ett(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked3(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -631,31 +628,31 @@ internal partial class Module1
 
     /// <summary>
     /// This puts the reader back into the waiting state and empties the ring buffer embedded at
-    /// offset 4, the same state eua enters on a continuity gap.
+    /// offset 4, the same state ProcessPacket enters on a continuity gap.
     /// </summary>
-    internal static unsafe void etz(SectionReader* c)
+    internal static unsafe void Reset(SectionReader* c)
     {
         *(sbyte*)((byte*)c + 36) = 1;
         *(int*)((byte*)c + 4 + 16) = 0;
         *(int*)((byte*)c + 4 + 20) = 0;
     }
 
-    internal static unsafe void eua(SectionReader* c, byte* ts_buf)
+    internal static unsafe void ProcessPacket(SectionReader* c, byte* ts_buf)
     {
         // Only a packet whose first byte is the transport stream sync byte (71, 0x47) and whose
         // transport-error bit is clear is parsed; any other packet is ignored without touching the
         // section state.
-        if (*(byte*)ts_buf == 71 && (byte)(*(byte*)((byte*)ts_buf + 1) & 128) == 0)
+        if (ts_buf[0] == 71 && (ts_buf[1] & 128) == 0)
         {
             // The expected continuity counter is the previous one plus one, modulo 16; for
             // example, a stored 15 expects 0. A repeated counter also differs from this value and
             // counts as a gap.
-            int num = *(int*)((byte*)c + 28) + 1 & 0xF;
-            int num2 = *(byte*)((byte*)ts_buf + 3) & 0xF;
-            *(int*)((byte*)c + 28) = num2;
+            int expectedCounter = *(int*)((byte*)c + 28) + 1 & 0xF;
+            int counter = ts_buf[3] & 0xF;
+            *(int*)((byte*)c + 28) = counter;
             // On a gap the partly gathered section is discarded, and the flag at offset 36 is set
             // so that no bytes are kept until a new section starts.
-            if (num != num2)
+            if (expectedCounter != counter)
             {
                 *(int*)((byte*)c + 4 + 16) = 0;
                 *(int*)((byte*)c + 4 + 20) = 0;
@@ -665,56 +662,55 @@ internal partial class Module1
             // Adaptation-field control 1 means payload only, and 3 means an adaptation field
             // followed by payload. Packets with 0 or 2 carry no payload and only update the
             // counter.
-            int num3 = *(byte*)((byte*)ts_buf + 3) >> 4 & 3;
+            int adaptationControl = ts_buf[3] >> 4 & 3;
             // The 13-bit PID is stored at offset 32 before the payload is examined.
-            if (num3 == 1 || num3 == 3)
+            if (adaptationControl == 1 || adaptationControl == 3)
             {
-                *(int*)((byte*)c + 32) = ((*(byte*)((byte*)ts_buf + 1) & 0x1F) << 8) | *(byte*)((byte*)ts_buf + 2);
-                byte* ptr;
+                *(int*)((byte*)c + 32) = ((ts_buf[1] & 0x1F) << 8) | ts_buf[2];
+                byte* payload;
                 // When the adaptation field is present, the payload begins after its length byte
                 // plus that many bytes; for example, a length of 7 gives a payload offset of 4 + 1
                 // + 7 = 12.
-                if ((byte)(*(byte*)((byte*)ts_buf + 3) & 0x20) != 0)
+                if ((ts_buf[3] & 0x20) != 0)
                 {
-                    ptr = (byte*)ts_buf + *(byte*)((byte*)ts_buf + 4) + 5;
+                    payload = ts_buf + ts_buf[4] + 5;
                 }
                 else
                 {
-                    ptr = (byte*)ts_buf + 4;
+                    payload = ts_buf + 4;
                 }
 
                 // An adaptation field that reaches the 188-byte packet end leaves no payload to
                 // read.
-                if (ptr >= (byte*)ts_buf + 188)
+                if (payload >= ts_buf + 188)
                 {
                     return;
                 }
 
                 // With payload-unit-start set, the first payload byte is a pointer field. Pointer
                 // values above 178 drop the packet.
-                if ((byte)(*(byte*)((byte*)ts_buf + 1) & 0x40) != 0)
+                if ((ts_buf[1] & 0x40) != 0)
                 {
-                    int num4 = *ptr;
-                    if (num4 <= 178)
+                    int pointerField = *payload;
+                    if (pointerField <= 178)
                     {
-                        byte* ptr2 = (byte*)ptr + num4 + 1;
-                        ptr = (byte*)ptr + 1;
-                        byte* ptr4;
+                        byte* sectionStart = payload + pointerField + 1;
+                        payload++;
+                        byte* next;
                         // While a section is already being gathered (flag clear), the bytes before
                         // the new section start are kept, because they finish the previous
                         // section. While waiting (flag set), parsing jumps straight to the new
                         // section start.
                         if (*(byte*)((byte*)c + 36) == 0)
                         {
-                            byte* ptr3 = ptr;
-                            ptr4 = ptr3;
+                            next = payload;
                         }
                         else
                         {
-                            ptr4 = ptr2;
+                            next = sectionStart;
                         }
 
-                        ptr = ptr4;
+                        payload = next;
                         *(sbyte*)((byte*)c + 36) = 0;
                     }
                     else
@@ -731,12 +727,12 @@ internal partial class Module1
                     // with no adaptation field and a pointer of 0, 188 - 5 = 183. If a pointer
                     // field points past the packet end, this value is negative and the bytes are
                     // skipped.
-                    int num5 = (int)((byte*)ts_buf - ptr + 188);
+                    int remaining = (int)(ts_buf - payload + 188);
                     // Fewer than 4 bytes are not appended; ety runs only after new data has been
                     // added.
-                    if (num5 >= 4)
+                    if (remaining >= 4)
                     {
-                        esa((CRingBuffer*)((byte*)c + 4), ptr, num5);
+                        esa((CRingBuffer*)((byte*)c + 4), payload, remaining);
                         ety(c);
                     }
 
@@ -746,12 +742,12 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe IFilterMapper2** eub(DataDeviceFilters* c)
+    internal static unsafe IFilterMapper2** AddressOf(DataDeviceFilters* c)
     {
         return (IFilterMapper2**)(void*)c;
     }
 
-    internal static unsafe IEnumMoniker* eud(FilterList* c)
+    internal static unsafe IEnumMoniker* Get(FilterList* c)
     {
         return *(IEnumMoniker**)c;
     }
@@ -759,7 +755,7 @@ internal partial class Module1
     /// <summary>
     /// This swaps the two enumerators without changing either reference count.
     /// </summary>
-    internal static unsafe void eue(FilterList* c, FilterList* other)
+    internal static unsafe void Swap(FilterList* c, FilterList* other)
     {
         IEnumMoniker* num = *(IEnumMoniker**)c;
         *(IEnumMoniker**)c = *(IEnumMoniker**)other;
@@ -767,9 +763,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int eug(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked4(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -802,9 +798,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int euh(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked5(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -842,9 +838,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int euk(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked6(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -876,63 +872,61 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe void eul(uint dwExceptionCode, uint dwExceptionFlags)
+    internal static unsafe void AtlRaiseException(uint dwExceptionCode, uint dwExceptionFlags)
     {
         RaiseException(dwExceptionCode, dwExceptionFlags, 0u, null);
     }
 
-    internal static unsafe void eun(CComCriticalSection* c)
+    internal static unsafe void Destruct(CComCriticalSection* c)
     {
     }
 
     /// <summary>
     /// A zero return from fgk is turned into an HRESULT built from GetLastError.
     /// </summary>
-    internal static unsafe int euo(CComCriticalSection* c)
+    internal static unsafe int Init(CComCriticalSection* c)
     {
-        uint num = 0u;
-        int num2 = 0;
+        uint error = 0u;
+        int hr = 0;
         if (fgk((_RTL_CRITICAL_SECTION*)c, 0u, 0u) == 0)
         {
-            num = GetLastError();
-            uint num3;
+            error = GetLastError();
+            uint fromWin32;
             // Values that are zero or negative as an int pass through unchanged, and positive
             // Win32 codes get the 0x8007 prefix; for example, error 8 becomes 0x80070008.
-            if ((int)num <= 0)
+            if ((int)error <= 0)
             {
-                uint num2_ = num;
-                num3 = num2_;
+                fromWin32 = error;
             }
             else
             {
-                uint num2_ = num;
-                num3 = ((num2_ & 0xFFFF) | 0x80070000u);
+                fromWin32 = ((error & 0xFFFF) | 0x80070000u);
             }
 
-            num2 = (int)num3;
+            hr = (int)fromWin32;
         }
 
-        return num2;
+        return hr;
     }
 
-    internal static unsafe int eup(CComCriticalSection* c)
+    internal static unsafe int Term(CComCriticalSection* c)
     {
         DeleteCriticalSection((_RTL_CRITICAL_SECTION*)c);
         return 0;
     }
 
-    internal static unsafe HINSTANCE__* euq(CAtlBaseModule* c)
+    internal static unsafe HINSTANCE__* GetModuleInstance(CAtlBaseModule* c)
     {
         return *(HINSTANCE__**)((byte*)c + 4);
     }
 
-    internal static unsafe CComBSTR* dhk(CComBSTR* c, CComBSTR* src)
+    internal static unsafe CComBSTR* Construct(CComBSTR* c, CComBSTR* src)
     {
-        char* num = eut(src);
-        *(char**)c = num;
+        char* copy = Copy(src);
+        *(char**)c = copy;
         // Failure is reported only when the source held a string but the copy came back null. A
         // null source yields a null copy without error.
-        if ((byte)(*(IntPtr*)src == IntPtr.Zero ? 1 : 0) == 0 && (byte)((num == null) ? 1 : 0) != 0)
+        if (*(IntPtr*)src != IntPtr.Zero && copy == null)
         {
             dcs(-2147024882);
         }
@@ -940,18 +934,18 @@ internal partial class Module1
         return c;
     }
 
-    internal static unsafe char* eut(CComBSTR* c)
+    internal static unsafe char* Copy(CComBSTR* c)
     {
-        char* num = *(char**)c;
-        if ((byte)(num == null ? 1 : 0) != 0)
+        char* str = *(char**)c;
+        if (str == null)
         {
             return null;
         }
 
-        if (num != null)
+        if (str != null)
         {
             // The copy uses the byte length, so embedded nulls and odd byte counts are kept.
-            return SysAllocStringByteLen((sbyte*)num, SysStringByteLen(num));
+            return SysAllocStringByteLen((sbyte*)str, SysStringByteLen(str));
         }
 
         return SysAllocStringByteLen(null, 0u);
@@ -961,17 +955,17 @@ internal partial class Module1
     /// The type is set to VT_EMPTY first, because VariantCopy clears the destination before copying
     /// and needs a valid variant there.
     /// </summary>
-    internal static unsafe CComVariant* dhd(CComVariant* c, CComVariant* varSrc)
+    internal static unsafe CComVariant* Construct(CComVariant* c, CComVariant* varSrc)
     {
         *(short*)c = 0;
-        int num = VariantCopy((tagVARIANT*)c, (tagVARIANT*)varSrc);
+        int hr = VariantCopy((tagVARIANT*)c, (tagVARIANT*)varSrc);
         // On failure the destination becomes VT_ERROR, carrying the failing HRESULT at offset 8,
         // before dcs is called.
-        if (num < 0)
+        if (hr < 0)
         {
             *(short*)c = 10;
-            *(int*)((byte*)c + 8) = num;
-            dcs(num);
+            *(int*)((byte*)c + 8) = hr;
+            dcs(hr);
         }
 
         return c;
@@ -980,23 +974,23 @@ internal partial class Module1
     /// <summary>
     /// No initialisation is done here, so the destination must already hold a valid variant.
     /// </summary>
-    internal static unsafe int ewa(CComVariant* c, tagVARIANT* pSrc)
+    internal static unsafe int Copy(CComVariant* c, tagVARIANT* pSrc)
     {
         return VariantCopy((tagVARIANT*)c, pSrc);
     }
 
     /// <summary>
-    /// The error handling is the same as in dhd, but the destination must already hold a valid
+    /// The error handling is the same as in the CComVariant Construct, but the destination must already hold a valid
     /// variant.
     /// </summary>
-    internal static unsafe void ewb(CComVariant* c, tagVARIANT* pSrc)
+    internal static unsafe void InternalCopy(CComVariant* c, tagVARIANT* pSrc)
     {
-        int num = VariantCopy((tagVARIANT*)c, pSrc);
-        if (num < 0)
+        int hr = VariantCopy((tagVARIANT*)c, pSrc);
+        if (hr < 0)
         {
             *(short*)c = 10;
-            *(int*)((byte*)c + 8) = num;
-            dcs(num);
+            *(int*)((byte*)c + 8) = hr;
+            dcs(hr);
         }
     }
 
@@ -1004,7 +998,7 @@ internal partial class Module1
     /// This moves the handle. The source is emptied first, and the destination's previous handle is
     /// not closed.
     /// </summary>
-    internal static unsafe CHandle* ewc(CHandle* c, CHandle* h)
+    internal static unsafe CHandle* Construct(CHandle* c, CHandle* h)
     {
         IntPtr intPtr = *(IntPtr*)h;
         *(IntPtr*)h = IntPtr.Zero;
@@ -1015,7 +1009,7 @@ internal partial class Module1
     /// <summary>
     /// Any handle already held is overwritten without being closed.
     /// </summary>
-    internal static unsafe void ewd(CHandle* c, void* h)
+    internal static unsafe void Attach(CHandle* c, void* h)
     {
         *(void**)c = h;
     }
@@ -1023,14 +1017,14 @@ internal partial class Module1
     /// <summary>
     /// After this call the caller owns the handle, and the object holds null.
     /// </summary>
-    internal static unsafe void* ewe(CHandle* c)
+    internal static unsafe void* Detach(CHandle* c)
     {
         void* result = *(void**)c;
         *(void**)c = null;
         return result;
     }
 
-    internal static unsafe CAtlReleaseManagedClassFactories* ewo(CAtlReleaseManagedClassFactories* c)
+    internal static unsafe CAtlReleaseManagedClassFactories* Construct(CAtlReleaseManagedClassFactories* c)
     {
         return c;
     }
@@ -1038,7 +1032,7 @@ internal partial class Module1
     /// <summary>
     /// This registers ewr with _atexit_m so that it runs during managed shutdown.
     /// </summary>
-    internal static unsafe void ewq()
+    internal static unsafe void RegisterAtExit()
     {
         _atexit_m((delegate*<void>)(&ewr));
     }
@@ -1047,7 +1041,7 @@ internal partial class Module1
     /// This moves the key, the value at offset 4 and the transaction manager at offset 8, and
     /// clears the source. Whatever the destination held before is overwritten without being closed.
     /// </summary>
-    internal static unsafe CRegKey* ews(CRegKey* c, CRegKey* key)
+    internal static unsafe CRegKey* Construct(CRegKey* c, CRegKey* key)
     {
         uint num = *(uint*)((byte*)key + 4);
         CAtlTransactionManager* ptr = *(CAtlTransactionManager**)((byte*)key + 8);
@@ -1064,7 +1058,7 @@ internal partial class Module1
     /// <summary>
     /// This detaches the key. The caller now owns it, and the object is left empty.
     /// </summary>
-    internal static unsafe HKEY__* ewt(CRegKey* c)
+    internal static unsafe HKEY__* Detach(CRegKey* c)
     {
         HKEY__* result = *(HKEY__**)c;
         *(IntPtr*)c = IntPtr.Zero;
@@ -1077,7 +1071,7 @@ internal partial class Module1
     /// This attaches a key and resets the other two fields. Any key already held is overwritten
     /// without being closed.
     /// </summary>
-    internal static unsafe void ewu(CRegKey* c, HKEY__* hKey)
+    internal static unsafe void Attach(CRegKey* c, HKEY__* hKey)
     {
         *(HKEY__**)c = hKey;
         *(int*)((byte*)c + 4) = 0;
@@ -1088,7 +1082,7 @@ internal partial class Module1
     /// Both a null module and a first field other than 44 return E_INVALIDARG before anything is
     /// written.
     /// </summary>
-    internal static unsafe int eww(_ATL_WIN_MODULE70* pWinModule)
+    internal static unsafe int AtlWinModuleInit(_ATL_WIN_MODULE70* pWinModule)
     {
         if (pWinModule == null)
         {
@@ -1103,16 +1097,16 @@ internal partial class Module1
         *(int*)((byte*)pWinModule + 28) = 0;
         // The field at offset 28 is cleared before the critical section at offset 4 is
         // initialised, and the result of that initialisation is returned.
-        return euo((CComCriticalSection*)((byte*)pWinModule + 4));
+        return Init((CComCriticalSection*)((byte*)pWinModule + 4));
     }
 
-    internal static unsafe CAtlStringMgrStaticInitializer* ewx(CAtlStringMgrStaticInitializer* c)
+    internal static unsafe CAtlStringMgrStaticInitializer* Construct(CAtlStringMgrStaticInitializer* c)
     {
         dcl();
         return c;
     }
 
-    internal static unsafe void ewy()
+    internal static unsafe void InitializeStringMgr()
     {
         dcl();
     }
@@ -1120,7 +1114,7 @@ internal partial class Module1
     /// <summary>
     /// Valid indices run from 0 to the count at offset 4 minus one, and elements are 2 bytes wide.
     /// </summary>
-    internal static unsafe ushort* ewz(AtlStringPtrTraits* c, int nIndex)
+    internal static unsafe ushort* GetAt(AtlStringPtrTraits* c, int nIndex)
     {
         if (nIndex >= 0 && nIndex < *(int*)((byte*)c + 4))
         {
@@ -1129,7 +1123,7 @@ internal partial class Module1
 
         // Out-of-range access raises a non-continuable array-bounds exception (0xC000008C). The
         // null return is reached only if RaiseException returns.
-        eul(3221225612u, 1u);
+        AtlRaiseException(3221225612u, 1u);
         return null;
     }
 
@@ -1137,7 +1131,7 @@ internal partial class Module1
     /// The buffer is released with free, so it must come from the matching C allocator. Count and
     /// capacity are zeroed even when the pointer is already null.
     /// </summary>
-    internal static unsafe void exa(AtlStringPtrTraits* c)
+    internal static unsafe void RemoveAll(AtlStringPtrTraits* c)
     {
         void* num = *(void**)c;
         if (num != null)
@@ -1150,12 +1144,12 @@ internal partial class Module1
         *(int*)((byte*)c + 8) = 0;
     }
 
-    internal static unsafe int exb(AtlStringPtrTraits* c)
+    internal static unsafe int GetSize(AtlStringPtrTraits* c)
     {
         return *(int*)((byte*)c + 4);
     }
 
-    internal static unsafe AtlStringPtrTraits* exc(AtlStringPtrTraits* c)
+    internal static unsafe AtlStringPtrTraits* Construct(AtlStringPtrTraits* c)
     {
         *(int*)c = 0;
         *(int*)((byte*)c + 4) = 0;
@@ -1163,130 +1157,130 @@ internal partial class Module1
         return c;
     }
 
-    internal static unsafe CAuQueryAudioCategoryExtractor* exf(CAuQueryAudioCategoryExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryAudioCategoryExtractor* Construct(CAuQueryAudioCategoryExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryAudioCodecExtractor* exg(CAuQueryAudioCodecExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryAudioCodecExtractor* Construct(CAuQueryAudioCodecExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryAudioCompressorExtractor* exh(CAuQueryAudioCompressorExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryAudioCompressorExtractor* Construct(CAuQueryAudioCompressorExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryAudioRendererExtractor* exi(CAuQueryAudioRendererExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryAudioRendererExtractor* Construct(CAuQueryAudioRendererExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryDevExtractor* exj(CAuQueryDevExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryDevExtractor* Construct(CAuQueryDevExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncAudioExtractor* exk(CAuQueryEncAudioExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncAudioExtractor* Construct(CAuQueryEncAudioExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncAudioMuxExtractor* exl(CAuQueryEncAudioMuxExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncAudioMuxExtractor* Construct(CAuQueryEncAudioMuxExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncAudioVideoExtractor* exm(CAuQueryEncAudioVideoExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncAudioVideoExtractor* Construct(CAuQueryEncAudioVideoExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncAudioVideoInterleaveExtractor* exn(CAuQueryEncAudioVideoInterleaveExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncAudioVideoInterleaveExtractor* Construct(CAuQueryEncAudioVideoInterleaveExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncMuxExtractor* exo(CAuQueryEncMuxExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncMuxExtractor* Construct(CAuQueryEncMuxExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncTextExtractor* exp(CAuQueryEncTextExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncTextExtractor* Construct(CAuQueryEncTextExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryEncVideoExtractor* exq(CAuQueryEncVideoExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryEncVideoExtractor* Construct(CAuQueryEncVideoExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryKeyExtractor* exr(CAuQueryKeyExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryKeyExtractor* Construct(CAuQueryKeyExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryMPEG2_SPDIF_MicroExtractor* exs(CAuQueryMPEG2_SPDIF_MicroExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryMPEG2_SPDIF_MicroExtractor* Construct(CAuQueryMPEG2_SPDIF_MicroExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryMPEG2_VideoExtractor* ext(CAuQueryMPEG2_VideoExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryMPEG2_VideoExtractor* Construct(CAuQueryMPEG2_VideoExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryMuxHandlerExtractor* exu(CAuQueryMuxHandlerExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryMuxHandlerExtractor* Construct(CAuQueryMuxHandlerExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncAuxAudioConfigurationExtractor* exv(CAuQueryProEncAuxAudioConfigurationExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncAuxAudioConfigurationExtractor* Construct(CAuQueryProEncAuxAudioConfigurationExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncAuxAudioExtractor* exw(CAuQueryProEncAuxAudioExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncAuxAudioExtractor* Construct(CAuQueryProEncAuxAudioExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncAuxVideoConfigurationExtractor* exx(CAuQueryProEncAuxVideoConfigurationExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncAuxVideoConfigurationExtractor* Construct(CAuQueryProEncAuxVideoConfigurationExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncAuxVideoExtractor* exy(CAuQueryProEncAuxVideoExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncAuxVideoExtractor* Construct(CAuQueryProEncAuxVideoExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncContainerConfigurationExtractor* exz(CAuQueryProEncContainerConfigurationExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncContainerConfigurationExtractor* Construct(CAuQueryProEncContainerConfigurationExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryProEncContainerExtractor* eya(CAuQueryProEncContainerExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryProEncContainerExtractor* Construct(CAuQueryProEncContainerExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe CAuQueryVBICodecExtractor* eyb(CAuQueryVBICodecExtractor* c, char* pszCategoryName)
+    internal static unsafe CAuQueryVBICodecExtractor* Construct(CAuQueryVBICodecExtractor* c, char* pszCategoryName)
     {
         return c;
     }
 
-    internal static unsafe void eyc(AtlStringPtrTraits* c)
+    internal static unsafe void Destruct(AtlStringPtrTraits* c)
     {
-        exa(c);
+        RemoveAll(c);
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int eyd(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked7(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -1318,150 +1312,150 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe VMR9_Player* eyj(VMR9PlayerPtr* c)
+    internal static unsafe VMR9_Player* Get(VMR9PlayerPtr* c)
     {
         return *(VMR9_Player**)c;
     }
 
-    internal static unsafe DefaultPresenter* eym(VMR9AP* c)
+    internal static unsafe DefaultPresenter* Get(VMR9AP* c)
     {
         return *(DefaultPresenter**)c;
     }
 
-    internal static unsafe SafeVMR9CritSec* eyp(SafeVMR9CritSec* c)
+    internal static unsafe SafeVMR9CritSec* Construct(SafeVMR9CritSec* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe UnknownPtr* eyq(UnknownPtr* c)
+    internal static unsafe UnknownPtr* Construct(UnknownPtr* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe VMR9PlayerPtr* eyr(VMR9PlayerPtr* c)
+    internal static unsafe VMR9PlayerPtr* Construct(VMR9PlayerPtr* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe VMR9AP* eys(VMR9AP* c)
+    internal static unsafe VMR9AP* Construct(VMR9AP* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe NoAddRefIMFVideoMixerControl* eza(SafeIMFVideoMixerControl* c)
+    internal static unsafe NoAddRefIMFVideoMixerControl* GetNoAddRef(SafeIMFVideoMixerControl* c)
     {
         return *(NoAddRefIMFVideoMixerControl**)c;
     }
 
-    internal static unsafe IMFVideoMixerControl** ezb(SafeIMFVideoMixerControl* c)
+    internal static unsafe IMFVideoMixerControl** AddressOf(SafeIMFVideoMixerControl* c)
     {
         return (IMFVideoMixerControl**)(void*)c;
     }
 
-    internal static unsafe SMSFilterUniquePtr* ezd(SMSFilterUniquePtr* c)
+    internal static unsafe SMSFilterUniquePtr* Construct(SMSFilterUniquePtr* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe NoAddRefIMFVideoMixerBitmap* eze(SafeIMFVideoMixerBitmap* c)
+    internal static unsafe NoAddRefIMFVideoMixerBitmap* GetNoAddRef(SafeIMFVideoMixerBitmap* c)
     {
         return *(NoAddRefIMFVideoMixerBitmap**)c;
     }
 
-    internal static unsafe IMFVideoMixerBitmap** ezf(SafeIMFVideoMixerBitmap* c)
+    internal static unsafe IMFVideoMixerBitmap** AddressOf(SafeIMFVideoMixerBitmap* c)
     {
         return (IMFVideoMixerBitmap**)(void*)c;
     }
 
-    internal static unsafe SafeSMSBitmap* ezh(SafeSMSBitmap* c)
+    internal static unsafe SafeSMSBitmap* Construct(SafeSMSBitmap* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ezi(SafeIMFVideoDisplayControl* c, IMFVideoDisplayControl* pT)
+    internal static unsafe bool IsEqual(SafeIMFVideoDisplayControl* c, IMFVideoDisplayControl* pT)
     {
-        return (byte)(*(IntPtr*)c == (IntPtr)(void*)pT ? 1 : 0) != 0;
+        return *(IntPtr*)c == (IntPtr)(void*)pT;
     }
 
-    internal static unsafe NoAddRefIMFVideoDisplayControl* ezj(SafeIMFVideoDisplayControl* c)
+    internal static unsafe NoAddRefIMFVideoDisplayControl* GetNoAddRef(SafeIMFVideoDisplayControl* c)
     {
         return *(NoAddRefIMFVideoDisplayControl**)c;
     }
 
-    internal static unsafe IMFVideoDisplayControl** ezk(SafeIMFVideoDisplayControl* c)
+    internal static unsafe IMFVideoDisplayControl** AddressOf(SafeIMFVideoDisplayControl* c)
     {
         return (IMFVideoDisplayControl**)(void*)c;
     }
 
-    internal static unsafe SafeMFVideoRenderer* ezm(SafeMFVideoRenderer* c)
+    internal static unsafe SafeMFVideoRenderer* Construct(SafeMFVideoRenderer* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe NoAddRefAMMultiMediaStream* ezn(SafeAMMultiMediaStream* c)
+    internal static unsafe NoAddRefAMMultiMediaStream* GetNoAddRef(SafeAMMultiMediaStream* c)
     {
         return *(NoAddRefAMMultiMediaStream**)c;
     }
 
-    internal static unsafe NoAddRefIGraphBuilder* ezq(SafeIGraphBuilder* c)
+    internal static unsafe NoAddRefIGraphBuilder* GetNoAddRef(SafeIGraphBuilder* c)
     {
         return *(NoAddRefIGraphBuilder**)c;
     }
 
-    internal static unsafe SafeIMFVideoMixerControl* ezt(SafeIMFVideoMixerControl* c)
+    internal static unsafe SafeIMFVideoMixerControl* Construct(SafeIMFVideoMixerControl* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMFVideoMixerBitmap* ezu(SafeIMFVideoMixerBitmap* c)
+    internal static unsafe SafeIMFVideoMixerBitmap* Construct(SafeIMFVideoMixerBitmap* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMFVideoDisplayControl* ezv(SafeIMFVideoDisplayControl* c)
+    internal static unsafe SafeIMFVideoDisplayControl* Construct(SafeIMFVideoDisplayControl* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMFAudioStreamVolume* ezw(SafeIMFAudioStreamVolume* c)
+    internal static unsafe SafeIMFAudioStreamVolume* Construct(SafeIMFAudioStreamVolume* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIMFSimpleAudioVolume* ezx(SafeIMFSimpleAudioVolume* c)
+    internal static unsafe SafeIMFSimpleAudioVolume* Construct(SafeIMFSimpleAudioVolume* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeAMMultiMediaStream* ezy(SafeAMMultiMediaStream* c)
+    internal static unsafe SafeAMMultiMediaStream* Construct(SafeAMMultiMediaStream* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIGraphBuilder* ezz(SafeIGraphBuilder* c)
+    internal static unsafe SafeIGraphBuilder* Construct(SafeIGraphBuilder* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
     /// <summary>
-    /// This has the same contract as erq.
+    /// This has the same contract as MemMoveChecked.
     /// </summary>
-    internal static unsafe int faa(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
+    internal static unsafe int MemMoveChecked8(void* _Destination, uint _DestinationSize, void* _Source, uint _SourceSize)
     {
         if (_SourceSize == 0u)
         {
@@ -1493,35 +1487,35 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe NoAddRefIFilterGraph* fag(SafeIFilterGraph* c)
+    internal static unsafe NoAddRefIFilterGraph* GetNoAddRef(SafeIFilterGraph* c)
     {
         return *(NoAddRefIFilterGraph**)c;
     }
 
-    internal static unsafe NoAddRefDrmContentEnablerActivationState* faj(SafeDrmContentEnablerActivationState* c)
+    internal static unsafe NoAddRefDrmContentEnablerActivationState* GetNoAddRef(SafeDrmContentEnablerActivationState* c)
     {
         return *(NoAddRefDrmContentEnablerActivationState**)c;
     }
 
-    internal static unsafe SafeGraphControl* fam(SafeGraphControl* c)
+    internal static unsafe SafeGraphControl* Construct(SafeGraphControl* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIDrmEnablerOutput* fan(SafeIDrmEnablerOutput* c)
+    internal static unsafe SafeIDrmEnablerOutput* Construct(SafeIDrmEnablerOutput* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeIFilterGraph* fao(SafeIFilterGraph* c)
+    internal static unsafe SafeIFilterGraph* Construct(SafeIFilterGraph* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
     }
 
-    internal static unsafe SafeDrmContentEnablerActivationState* fap(SafeDrmContentEnablerActivationState* c)
+    internal static unsafe SafeDrmContentEnablerActivationState* Construct(SafeDrmContentEnablerActivationState* c)
     {
         *(IntPtr*)c = IntPtr.Zero;
         return c;
