@@ -19,9 +19,9 @@ namespace NUtility.EXIF
         private Dictionary<string, string> tags = new Dictionary<string, string>();
 
         /// <summary>
-        /// Text values are split at the separator and their parts joined with msp.
+        /// Text values are split at the separator and their parts joined with joiner.
         /// </summary>
-        public EXIFextractor(string file, string separator, string msp)
+        public EXIFextractor(string file, string separator, string joiner)
         {
             using (Image image = Image.FromFile(file))
             {
@@ -34,7 +34,7 @@ namespace NUtility.EXIF
                     if (item.Type == 3)
                         tags[tag.Key] = (motorola ? item.Value[0] << 8 | item.Value[1] : BitConverter.ToUInt16(item.Value, 0)).ToString();
                     else if (item.Type == 2)
-                        tags[tag.Key] = string.Join(msp, Encoding.ASCII.GetString(item.Value).TrimEnd('\0').Split(new string[] { separator }, StringSplitOptions.None));
+                        tags[tag.Key] = string.Join(joiner, Encoding.ASCII.GetString(item.Value).TrimEnd('\0').Split(new string[] { separator }, StringSplitOptions.None));
                 }
             }
         }
