@@ -34,10 +34,10 @@ namespace NUtility
 
         private SettingsHelper()
         {
-            RegistryKey k = Registry.LocalMachine.OpenSubKey("Software\\npvr");
-            if (k == null)
-                k = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\npvr");
-            string dir = k == null ? null : (string)k.GetValue("DataDirectory", null);
+            RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\npvr");
+            if (key == null)
+                key = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\npvr");
+            string dir = key == null ? null : (string)key.GetValue("DataDirectory", null);
             if (dir == null)
                 dir = AppDomain.CurrentDomain.BaseDirectory;
             if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()) && !dir.EndsWith("\\"))
