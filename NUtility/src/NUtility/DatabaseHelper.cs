@@ -32,8 +32,7 @@ namespace NUtility
             {
                 if (!checkedSchema)
                 {
-                    DbCommand command = CreateCommand(connection, GetSchema());
-                    command.ExecuteNonQuery();
+                    CreateCommand(connection, GetSchema()).ExecuteNonQuery();
                     checkedSchema = true;
                 }
             }

@@ -93,8 +93,7 @@ namespace NUtility
                     Flag(Red), Flag(Green), Flag(Yellow), Flag(Blue), OID };
                 if (OID == 0)
                     Array.Resize(ref values, values.Length - 1);
-                DbCommand command = db.CreateCommand(connection, sql, values);
-                command.ExecuteNonQuery();
+                db.CreateCommand(connection, sql, values).ExecuteNonQuery();
                 if (OID == 0)
                     OID = Convert.ToInt32(db.CreateCommand(connection, "select last_insert_rowid()").ExecuteScalar());
             }
