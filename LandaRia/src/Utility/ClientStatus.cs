@@ -68,7 +68,7 @@ namespace LandaRia.Utility
                 // Read before EndConnect, so a failed connect leaves Connected false instead of
                 // throwing first.
                 data.Connected = data.Socket.Connected; //Tests the socket to see if it got opened correctly.
-                ((Socket)data.Socket).EndConnect(ar); //EndConnect so it cleans up properly.
+                data.Socket.EndConnect(ar); //EndConnect so it cleans up properly.
             }
             catch (SocketException)
             {
