@@ -71,7 +71,7 @@ namespace LandaRia.Menu
 			}
 			// Runs on every path, including after a failed start, so the entry never stays as the
 			// current screen; passing null is taken here to return to the previous screen.
-			PluginHelperFactory.GetPluginHelper().ActivateScreen((IScreenPlugin)null);
+			PluginHelperFactory.GetPluginHelper().ActivateScreen(null);
 		}		
 
 		public void Deactivate()
