@@ -775,11 +775,11 @@ namespace LandaRia.Utility
             // The skip buttons are sent as synthetic key combinations that the player's key
             // handler maps to skips.
             if (player != null)
-              player.OnKeyDown(new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.LButton | System.Windows.Forms.Keys.MButton | System.Windows.Forms.Keys.RButton | System.Windows.Forms.Keys.Space));
+              player.OnKeyDown(new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Right));
             break;
           case "SkipBack":
             if (player != null)
-              player.OnKeyDown(new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.LButton | System.Windows.Forms.Keys.MButton | System.Windows.Forms.Keys.Space));
+              player.OnKeyDown(new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Left));
             break;
           case "Mute-Down":
             SettingsHelper.GetInstance().SetSetting("/Settings/Playback/VolumeMuted", true);
