@@ -57,12 +57,8 @@ namespace LandaRia.MVP
       keyMappings[28] = GetNamedMapping("PAUSE", Keys.Q | Keys.Control);
       keyMappings[25] = GetNamedMapping("PLAY", Keys.P | Keys.Control);
       keyMappings[27] = GetNamedMapping("STOP", Keys.S | Keys.Control);
-      // Keys.LButton | Keys.MButton | Keys.Space is 1 + 4 + 32 = 37, the same value as Keys.Left,
-      // so this sends Ctrl+Left. Spelling it with the named member would not change the value.
-      keyMappings[42] = GetNamedMapping("SKIPREV", Keys.LButton | Keys.MButton | Keys.Space | Keys.Control);
-      // Keys.LButton | Keys.RButton | Keys.MButton | Keys.Space is 1 + 2 + 4 + 32 = 39, the same
-      // value as Keys.Right, so this sends Ctrl+Right.
-      keyMappings[43] = GetNamedMapping("SKIPFWD", Keys.LButton | Keys.RButton | Keys.MButton | Keys.Space | Keys.Control);
+      keyMappings[42] = GetNamedMapping("SKIPREV", Keys.Left | Keys.Control);
+      keyMappings[43] = GetNamedMapping("SKIPFWD", Keys.Right | Keys.Control);
       keyMappings[15] = GetNamedMapping("FASTFWD", Keys.F | Keys.Control);
       keyMappings[14] = GetNamedMapping("REWIND", Keys.R | Keys.Control);
       keyMappings[36] = GetNamedMapping("RED", Keys.R | Keys.Alt);
