@@ -231,11 +231,8 @@ namespace LandaRia.ScreenSavers
                     int original_height = image.Height;
                     int original_width = image.Width;
 
-                    // These names are swapped: perfect_height holds the target width and
-                    // perfect_width holds the target height. The comparisons below rely on that
-                    // swap.
-                    int perfect_height = photoUiElement.image.Width;
-                    int perfect_width = photoUiElement.image.Height;
+                    int perfect_width = photoUiElement.image.Width;
+                    int perfect_height = photoUiElement.image.Height;
                     float aspectRatio = ((float)original_height) / ((float)original_width);
 
                     // Fits the photo to the screen width first. For example, a 1000x1500 photo on
@@ -245,22 +242,22 @@ namespace LandaRia.ScreenSavers
                     int new_stretched_height = (int)(photoUiElement.image.Width * aspectRatio);
 
                     //make sure it will fit
-                    if (new_stretched_height> perfect_width)
+                    if (new_stretched_height> perfect_height)
                     {
-                        new_stretched_height = perfect_width;
+                        new_stretched_height = perfect_height;
                         new_stretched_width = (int)(new_stretched_height / aspectRatio);
                     }
 
                     int x = 0;
-                    if (new_stretched_width < perfect_height)
+                    if (new_stretched_width < perfect_width)
                     {
-                        x = (int)((perfect_height - new_stretched_width) / 2.0);
+                        x = (int)((perfect_width - new_stretched_width) / 2.0);
                     }
 
                     int y = 0;
-                    if (new_stretched_height < perfect_width)
+                    if (new_stretched_height < perfect_height)
                     {
-                        y = (int)((perfect_width - new_stretched_height) / 2.0);
+                        y = (int)((perfect_height - new_stretched_height) / 2.0);
                     }
 
                     graph.DrawImage(image, new Rectangle(x, y, new_stretched_width, new_stretched_height));
