@@ -60,7 +60,7 @@ namespace LandaRia.Utility
         public static string GetADS(string filename)
         {
             // Open the filename name in read mode
-            SafeFileHandle h = CreateFile(filename, GENERIC_READ, OPEN_EXISTING, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+            SafeFileHandle h = CreateFile(filename, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
 
             // Make sure the handle isn't bad
             if (!h.IsInvalid)
@@ -95,7 +95,7 @@ namespace LandaRia.Utility
         {
             string lastLine = null;
             // Open the filename name in read mode
-            SafeFileHandle h = CreateFile(filename, GENERIC_READ, OPEN_EXISTING, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+            SafeFileHandle h = CreateFile(filename, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
 
             // Make sure the handle isn't bad
             if (!h.IsInvalid)
