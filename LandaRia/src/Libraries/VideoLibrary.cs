@@ -75,13 +75,13 @@ namespace LandaRia.Libraries
             skinHelper = new SkinHelper("Videos\\Videos.xml");
             uiList = new UiList(this, "View", "Item", new Hashtable(), skinHelper, UiList.ViewMode.LIST);
 
-            XmlNode n = SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/VideoLibrary");
-            foreach (XmlNode x in n)
+            XmlNode node = SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/VideoLibrary");
+            foreach (XmlNode directoryNode in node)
             {
-                if (x.Name == "Directory")
+                if (directoryNode.Name == "Directory")
                 {
-                    String directoryName = x.Attributes["name"].InnerText;
-                    String directoryRoot = x.InnerText;
+                    String directoryName = directoryNode.Attributes["name"].InnerText;
+                    String directoryRoot = directoryNode.InnerText;
                     
                     // Roots are stored with a trailing backslash so paths can be joined to them by
                     // plain concatenation.
@@ -101,7 +101,7 @@ namespace LandaRia.Libraries
                 currentDirectory = directoryRoots[directoryRootNames[0]];
             }
 
-            String extensionsInRegEx = n.Attributes["extensions"].InnerText;
+            String extensionsInRegEx = node.Attributes["extensions"].InnerText;
             // The extensions setting is expected to be a regex with a parenthesised alternation.
             // Inserting "|lnk" before every ")" makes shortcut files match too. A pattern with no
             // ")" is left unchanged.
