@@ -359,23 +359,23 @@ namespace LandaRia.Libraries
                         // Any subfolder other than the disc or artwork folders makes this a mixed
                         // collection, and it falls through to normal browsing.
                         string[] directories = Directory.GetDirectories(directory);
-                        List<string> specialDirectories = new List<string>();
+                        List<string> otherDirectories = new List<string>();
                         if (directories.Length > 0)
                         {
                             foreach (string dir in directories)
                             {
-                                // Matching is case-sensitive, so a lowercase "video_ts" counts as
-                                // a special directory.
-                                string parent = dir.Substring(dir.LastIndexOf('\\') + 1);
+                                // Matching is case-sensitive, so a lowercase "video_ts" is one of the
+                                // other directories.
+                                string name = dir.Substring(dir.LastIndexOf('\\') + 1);
 
-                                if (!parent.Contains("VIDEO_TS") && !parent.Contains("AUDIO_TS") && !parent.Contains("extrafanart") && !parent.Contains("extrathumbs"))
+                                if (!name.Contains("VIDEO_TS") && !name.Contains("AUDIO_TS") && !name.Contains("extrafanart") && !name.Contains("extrathumbs"))
                                 {
-                                    specialDirectories.Add(parent.ToUpper());
+                                    otherDirectories.Add(name.ToUpper());
                                 }
                             }
                         }
 
-                        if (specialDirectories.Count == 0)
+                        if (otherDirectories.Count == 0)
                         {
 
                             string[] baseFiles = Directory.GetFiles(directory);
@@ -604,7 +604,7 @@ namespace LandaRia.Libraries
 
                             if (File.Exists(directory + "folder.jpg") || File.Exists(directory + "folder.png"))
                             {
-                                parameters["@hasImage"] = (bool)true;
+                                parameters["@hasImage"] = true;
                             }
                     }
 
@@ -644,29 +644,29 @@ namespace LandaRia.Libraries
                                     directory += "\\";
                                 }
                                 string[] files = Directory.GetFiles(directory);
-                                List<string> files2 = new List<string>();
+                                List<string> mediaFiles = new List<string>();
                                 foreach (string f in files)
                                 {
                                     if (extensionRegEx.IsMatch(f.ToLower()))
                                     {
-                                        files2.Add(f);
+                                        mediaFiles.Add(f);
                                     }
                                 }
 
                                 string metaFile = null;
-                                if (files2.Count == 1)
+                                if (mediaFiles.Count == 1)
                                 {
-                                    metaFile = files2[0];
+                                    metaFile = mediaFiles[0];
                                 }
-                                else if (files2.Count == 2)
+                                else if (mediaFiles.Count == 2)
                                 {
-                                    if (files2[0].Contains("-trailer"))
+                                    if (mediaFiles[0].Contains("-trailer"))
                                     {
-                                        metaFile = files2[1];
+                                        metaFile = mediaFiles[1];
                                     }
                                     else
                                     {
-                                        metaFile = files2[0];
+                                        metaFile = mediaFiles[0];
                                     }
                                 }
 
@@ -746,8 +746,7 @@ namespace LandaRia.Libraries
 
         public override bool OnClick(PointF location)
         {
-            bool b = base.OnClick(location);
-            return b;
+            return base.OnClick(location);
         }
 
         public override bool NeedsRendering()
