@@ -233,8 +233,8 @@ namespace LandaRia.Libraries
 
             // Get pictures and video extensions
             string extensionsPicture = root.Attributes["extensions"].InnerText;
-            System.Xml.XmlNode temp2 = NUtility.SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/VideoLibrary");
-            string extensionsVideo = temp2.Attributes["extensions"].InnerText;
+            System.Xml.XmlNode videoNode = NUtility.SettingsHelper.GetInstance().GetSettingsNode("/Settings/LibraryDirectories/VideoLibrary");
+            string extensionsVideo = videoNode.Attributes["extensions"].InnerText;
             videoExtensionRegEx = new System.Text.RegularExpressions.Regex(extensionsVideo);
             // Splices the video extensions into the picture pattern so videos show in the list as
             // well. This relies on the picture pattern ending in ")$" and the video pattern
@@ -332,14 +332,14 @@ namespace LandaRia.Libraries
                         {
                             NUtility.EXIF.EXIFextractor exif = new NUtility.EXIF.EXIFextractor(file, "\r", "");
                             Logger.Debug("File: " + file + "  Orientation: " + exif["Orientation"]);
-                            string result = exif["Orientation"].ToString();
+                            string orientation = exif["Orientation"].ToString();
                             // EXIF orientation 6 and 8 are the two 90° camera rotations. Others,
                             // including mirrored values, are left as stored.
-                            if (result == "6")
+                            if (orientation == "6")
                             {
                                 currentImage.RotateFlip(RotateFlipType.Rotate90FlipNone);
                             }
-                            else if (result == "8")
+                            else if (orientation == "8")
                             {
                                 currentImage.RotateFlip(RotateFlipType.Rotate270FlipNone);
                             }
