@@ -345,8 +345,8 @@ namespace LandaRia.Libraries
                         // The folder's last path segment picks the saved show data under
                         // Media\Shows, but this happens only when no nfo exists. A trailing
                         // backslash gives an empty name here.
-                        string rootDir = filename.Substring(filename.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
-                        showsRecFile = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\" + rootDir + ".xml";
+                        string folderName = filename.Substring(filename.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+                        showsRecFile = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\" + folderName + ".xml";
                     }
                     imageRecordingFile = filename + "\\folder.jpg";
                     if (!System.IO.File.Exists(imageRecordingFile))
