@@ -60,10 +60,10 @@ namespace LandaRia.Libraries {
 			initialised = true;
 
 			this.skinHelper = GetSkinHelper();
-			int resumePosition = 0;
+			int duration = 0;
 			// Only the sign of position is used. A positive value offers Resume and Restart
-			// instead of Play; resumePosition is not read.
-			int position = PlaybackPositionHelper.GetPlaybackPosition(file, out resumePosition);
+			// instead of Play; duration is not read.
+			int position = PlaybackPositionHelper.GetPlaybackPosition(file, out duration);
 
 			if (fanArtElement == null) {
 				string dir = Path.GetDirectoryName(file);
@@ -173,8 +173,8 @@ namespace LandaRia.Libraries {
 		}
 
 		void LoadMetaData() {
-			int resumePosition = 0;
-			int position = PlaybackPositionHelper.GetPlaybackPosition(this.file, out resumePosition);
+			int duration = 0;
+			int position = PlaybackPositionHelper.GetPlaybackPosition(this.file, out duration);
 
 			// Directory-level metadata takes priority. Per-file metadata is tried only when the
 			// folder has none. EPG details from the recording fill in the rest only when the title
@@ -328,8 +328,8 @@ namespace LandaRia.Libraries {
                             // Each listed extension replaces the video's extension. With
                             // "logo.txt", "a.ts" maps to "a.logo.txt". Missing side files are
                             // skipped by DeleteFile.
-                            string srtfile = Path.ChangeExtension(file, null) + "." + ext;
-                            DeleteFile(srtfile);
+                            string sideFile = Path.ChangeExtension(file, null) + "." + ext;
+                            DeleteFile(sideFile);
                         }
                         // This side file keeps the full original name, for example
                         // "a.ts.Timing.Info".
@@ -337,12 +337,12 @@ namespace LandaRia.Libraries {
                     }
 
                     // remove the folder if it is now empty
-                    string filer = Path.GetDirectoryName(file);
+                    string folder = Path.GetDirectoryName(file);
                     // Files and subdirectories both count, so a folder that still holds a
                     // subdirectory is kept.
-                    if (Directory.GetFileSystemEntries(filer).Length == 0)
+                    if (Directory.GetFileSystemEntries(folder).Length == 0)
                     {
-                        Directory.Delete(filer);
+                        Directory.Delete(folder);
                     }
                     // The recording record is removed only after the files are gone, and only for
                     // the recordings screen.
