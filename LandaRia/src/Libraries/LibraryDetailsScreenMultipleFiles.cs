@@ -65,11 +65,11 @@ namespace LandaRia.Libraries
 				// Only the first file's folder is used to strip the series prefix from every file
 				// name, so files from other folders keep their full names.
 				string directory = Path.GetDirectoryName(files[0]);
-				string previousDirectory = directory;
-				if (previousDirectory.EndsWith("\\") || previousDirectory.EndsWith("/"))
-					previousDirectory = previousDirectory.Substring(0, previousDirectory.Length - 1);
+				string folderName = directory;
+				if (folderName.EndsWith("\\") || folderName.EndsWith("/"))
+					folderName = folderName.Substring(0, folderName.Length - 1);
 				// Keeps only the last path segment, e.g. "D:\TV\My Show\" becomes "My Show".
-				previousDirectory = previousDirectory.Substring(previousDirectory.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+				folderName = folderName.Substring(folderName.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
 				foreach (string file in files)
 				{
@@ -88,12 +88,12 @@ namespace LandaRia.Libraries
 					MetaDataHelper data = MetaDataHelper.GetMetaData(file);
 					if (data.Subtitle != null && data.Subtitle != "")
 						name = data.Subtitle;
-					else if (cleaned.StartsWith(previousDirectory.Replace(' ', '.')) && cleaned.Length > previousDirectory.Length + 1)
+					else if (cleaned.StartsWith(folderName.Replace(' ', '.')) && cleaned.Length > folderName.Length + 1)
 					{
 						// Skips the prefix and the separator after it: "My.Show.S01E02.Pilot"
 						// becomes "S01E02.Pilot". A name that is no longer than the prefix and
 						// its separator keeps its full text.
-						name = cleaned.Substring(previousDirectory.Length + 1);
+						name = cleaned.Substring(folderName.Length + 1);
 						// For an "SxxEyy." code, the dot after the code becomes a space:
 						// "S01E02.Pilot" becomes "S01E02 Pilot". Checking Length > 6 keeps name[6]
 						// in range.
@@ -235,10 +235,10 @@ namespace LandaRia.Libraries
 
 			Logger.Debug("SelectedItem@mid");
 
-			int resumeFrom=0;
+			int duration=0;
 			// The return value is the stored position; any non-zero value offers Resume and
 			// Restart instead of Play.
-			int position = PlaybackPositionHelper.GetPlaybackPosition(file,out resumeFrom);
+			int position = PlaybackPositionHelper.GetPlaybackPosition(file,out duration);
 
 			if (recording != null)
 			{
@@ -349,15 +349,15 @@ namespace LandaRia.Libraries
 		/// </summary>
 		private void LoadMetaData()
 		{
-			MetaDataHelper temp = MetaDataHelper.GetMetaData(files[0]);
+			MetaDataHelper metaData = MetaDataHelper.GetMetaData(files[0]);
 			// If the file has no metadata, the folder's metadata is used. Otherwise, when the file
 			// has no image of its own, the code looks for show art in the data directory and marks
 			// one as present.
-			if ((temp == null || !temp.HasMetaData))
+			if ((metaData == null || !metaData.HasMetaData))
 			{
-				temp                  = MetaDataHelper.GetMetaData(Path.GetDirectoryName(files[0]));
+				metaData              = MetaDataHelper.GetMetaData(Path.GetDirectoryName(files[0]));
 			}
-			else if (!temp.HasImage)
+			else if (!metaData.HasImage)
 			{
 				string showName = Path.GetDirectoryName(files[0]);
 				if (showName.EndsWith("\\") || showName.EndsWith("/"))
@@ -370,9 +370,9 @@ namespace LandaRia.Libraries
 					showName = showName.Substring(showName.LastIndexOfAny(new char[] { '\\', '/' }));
 					string showsDirectory = SettingsHelper.GetInstance().GetDataDirectory() + "Media\\Shows\\";
 					if (File.Exists(showsDirectory + showName + ".png"))
-						temp.HasImage = true;
+						metaData.HasImage = true;
 					else if (File.Exists(showsDirectory + showName + ".jpg"))
-						temp.HasImage = true;
+						metaData.HasImage = true;
 				}
 			}
 
@@ -387,16 +387,16 @@ namespace LandaRia.Libraries
 			// Changes on every load, so each reload gives a different table even when the metadata
 			// is the same.
 			args["@timestamp"]   = DateTime.Now.ToLongTimeString();
-			args["@name"]        = temp.Title;
-			args["@description"] = temp.Description;
+			args["@name"]        = metaData.Title;
+			args["@description"] = metaData.Description;
 			// A non-short-circuit OR; true if either local art or a recording poster exists.
-			args["@hasImage"]    = temp.HasImage | (entity != null && entity.posterURL != null);
+			args["@hasImage"]    = metaData.HasImage | (entity != null && entity.posterURL != null);
 			if (fanArtElement == null)
 				args["@hasFanArt"] = false;
 			else
 				args["@hasFanArt"] = true;
 
-			if (temp.HasImage)
+			if (metaData.HasImage)
 			{
 				args["@image"] = null;
 				string directory   = Path.GetDirectoryName(files[0]);
@@ -576,9 +576,9 @@ namespace LandaRia.Libraries
 					if (selected != null && selected is ListItem)
 					{
 						string filename = (string)selected.properties["@file"];
-                        Hashtable t = new Hashtable();
-                        t["@message"] = this.skinHelper.GetTranslation("Are you sure you want to delete:") + " " + Path.GetFileName(filename);
-                        SimpleMessageBox question = new SimpleMessageBox(t, "OK", "Cancel", this);
+                        Hashtable messageArgs = new Hashtable();
+                        messageArgs["@message"] = this.skinHelper.GetTranslation("Are you sure you want to delete:") + " " + Path.GetFileName(filename);
+                        SimpleMessageBox question = new SimpleMessageBox(messageArgs, "OK", "Cancel", this);
                         PluginHelperFactory.GetPluginHelper().ActivatePopup(question);
 					}
 					break;
@@ -854,13 +854,13 @@ namespace LandaRia.Libraries
 					}
 				}
 
-				int seek;
+				int duration;
 				if (PlaybackPositionHelper.GetLastPlaybackDate(filename) != DateTime.MinValue)
 				{
-					seek = 0;
+					duration = 0;
 					// An item counts as watched only once it has been played and its saved
 					// position is over 60.
-					if (PlaybackPositionHelper.GetPlaybackPosition(filename, out seek) > 60)
+					if (PlaybackPositionHelper.GetPlaybackPosition(filename, out duration) > 60)
 					{
 						parameters["@alreadyViewed"] = true;
 					}
@@ -964,8 +964,8 @@ namespace LandaRia.Libraries
 										// Each sidecar swaps in a configured extension, e.g.
 										// "a.ts" becomes "a.srt". With a compound one like
 										// "logo.txt", "a.ts" becomes "a.logo.txt".
-										string tocurdel = Path.ChangeExtension(filename, null) + "." + ext;
-										DeleteFile(tocurdel);
+										string sideFile = Path.ChangeExtension(filename, null) + "." + ext;
+										DeleteFile(sideFile);
 									}
 									DeleteFile(filename + ".Timing.Info");
 								}
@@ -1019,11 +1019,11 @@ namespace LandaRia.Libraries
 			DbConnection connection = helper.GetConnection();
 			try
 			{
-				string attr = "update SCHEDULED_RECORDING set red=null where oid=@oid";
+				string sql = "update SCHEDULED_RECORDING set red=null where oid=@oid";
 				if (recording.Red)
-					attr = "update SCHEDULED_RECORDING set red='Y' where oid=@oid";
+					sql = "update SCHEDULED_RECORDING set red='Y' where oid=@oid";
 
-				DbCommand command = helper.CreateCommand(connection, attr);
+				DbCommand command = helper.CreateCommand(connection, sql);
 				DbParameter oid = command.CreateParameter();
 				oid.ParameterName = "@oid";
 				oid.Value = recording.OID;
@@ -1046,11 +1046,11 @@ namespace LandaRia.Libraries
 			DbConnection connection = helper.GetConnection();
 			try
 			{
-				string attr = "update SCHEDULED_RECORDING set green=null where oid=@oid";
+				string sql = "update SCHEDULED_RECORDING set green=null where oid=@oid";
 				if (recording.Green)
-					attr = "update SCHEDULED_RECORDING set green='Y' where oid=@oid";
+					sql = "update SCHEDULED_RECORDING set green='Y' where oid=@oid";
 
-				DbCommand command = helper.CreateCommand(connection, attr);
+				DbCommand command = helper.CreateCommand(connection, sql);
 				DbParameter oid = command.CreateParameter();
 				oid.ParameterName = "@oid";
 				oid.Value = recording.OID;
@@ -1072,11 +1072,11 @@ namespace LandaRia.Libraries
 			DbConnection connection = helper.GetConnection();
 			try
 			{
-				string attr = "update SCHEDULED_RECORDING set yellow=null where oid=@oid";
+				string sql = "update SCHEDULED_RECORDING set yellow=null where oid=@oid";
 				if (recording.Yellow)
-					attr = "update SCHEDULED_RECORDING set yellow='Y' where oid=@oid";
+					sql = "update SCHEDULED_RECORDING set yellow='Y' where oid=@oid";
 
-				DbCommand command = helper.CreateCommand(connection, attr);
+				DbCommand command = helper.CreateCommand(connection, sql);
 				DbParameter oid = command.CreateParameter();
 				oid.ParameterName = "@oid";
 				oid.Value = recording.OID;
@@ -1097,11 +1097,11 @@ namespace LandaRia.Libraries
 			DbConnection connection = helper.GetConnection();
 			try
 			{
-				string attr = "update SCHEDULED_RECORDING set blue=null where oid=@oid";
+				string sql = "update SCHEDULED_RECORDING set blue=null where oid=@oid";
 				if (recording.Blue)
-					attr = "update SCHEDULED_RECORDING set blue='Y' where oid=@oid";
+					sql = "update SCHEDULED_RECORDING set blue='Y' where oid=@oid";
 
-				DbCommand command = helper.CreateCommand(connection, attr);
+				DbCommand command = helper.CreateCommand(connection, sql);
 				DbParameter oid = command.CreateParameter();
 				oid.ParameterName = "@oid";
 				oid.Value = recording.OID;
@@ -1131,9 +1131,9 @@ namespace LandaRia.Libraries
 					break;
 				case "Resume":
 					string file = (string)uiList.GetSelectedObject().properties["@file"];
-					int position = 0;
+					int duration = 0;
 					// The return value is the seek position; the out value is not used.
-					int seek     = PlaybackPositionHelper.GetPlaybackPosition(file, out position);
+					int seek     = PlaybackPositionHelper.GetPlaybackPosition(file, out duration);
 					Hashtable resume_ht = new Hashtable();
 					resume_ht["RESUME_FROM"] = seek;
 					PluginHelperFactory.GetPluginHelper().PlayVideoFile(file, resume_ht);
