@@ -673,8 +673,6 @@ namespace LandaRia.Libraries
 					else if (buttonList.Selected)
 					{
 						buttonList.Selected = false;
-						// Home is sent to the base screen so it brings up the menu bar, as the
-						// existing comment says.
 						return base.OnKeyDown(new KeyEventArgs(Keys.Home)); // home is used to bring up the menu bar
 					}
 					else if (uiButtonStrip.Visible)
@@ -805,7 +803,7 @@ namespace LandaRia.Libraries
 		{
 			bool needsRendering = base.NeedsRendering();
 
-			if (((UiControl)uiList).NeedsRendering())
+			if (uiList.NeedsRendering())
 				needsRendering = true;
 
 			if (buttonList.NeedsRendering())
