@@ -186,7 +186,7 @@ namespace LandaRia.TV {
 					} else {
 						args["@hasShortDescription"] = false;
 					}
-					((NUtility.Controls.UiStatic)lazyLoadStatic).Args = args;
+					lazyLoadStatic.Args = args;
                     base.NeedsRendering();
                     ((ListItem)uiList.GetSelectedObject())["@hash"] = description;
                     return true;
@@ -270,50 +270,50 @@ namespace LandaRia.TV {
         public void WorkerThread() {
             while (workerThread == Thread.CurrentThread) {
                 if (lazyLoad != DateTime.MinValue && lazyLoad < DateTime.Now) {
-                    string lazyTes = null;
+                    string title = null;
                     lock (this) {
-                        lazyTes = lazyText;
+                        title = lazyText;
                         lazyLoad = DateTime.MinValue;
                     }
-                    if (lazyTes != null) {
-                        lazyTes = lazyTes.Replace("(720)", "").Trim();
-                        lazyTes = lazyTes.Replace("(1080)", "").Trim();
+                    if (title != null) {
+                        title = title.Replace("(720)", "").Trim();
+                        title = title.Replace("(1080)", "").Trim();
 
                         Match match;
                         // The pattern is not anchored, so everything from the episode tag on is
                         // dropped. For example, "Show - S01E02 (720)" becomes "Show - S01E02",
                         // then "Show -", then "Show".
-                        if (seasonEpisodeRegex.IsMatch(lazyTes)) {
-                            match = seasonEpisodeRegex.Match(lazyTes);
+                        if (seasonEpisodeRegex.IsMatch(title)) {
+                            match = seasonEpisodeRegex.Match(title);
                             var season = match.Groups["season"].Value;
                             var episode = match.Groups["episode"].Value;
-                            lazyTes = lazyTes.Substring(0, match.Index).Trim();
-                            if (lazyTes.EndsWith(" -")) {
-                                lazyTes = lazyTes.Substring(0, lazyTes.Length - 2);
-                                lazyTes = lazyTes.Trim();
+                            title = title.Substring(0, match.Index).Trim();
+                            if (title.EndsWith(" -")) {
+                                title = title.Substring(0, title.Length - 2);
+                                title = title.Trim();
                             }                            
                         }
                         // Case-sensitive: only an uppercase trailing "SEASON n" is cut, so "Show
                         // SEASON 2" becomes "Show".
-                        if (endsWithSeasonRegex.IsMatch(lazyTes)) {
-                            if (lazyTes.Contains("SEASON")) {
-                                lazyTes = lazyTes.Substring(0, lazyTes.IndexOf("SEASON")).Trim(); 
+                        if (endsWithSeasonRegex.IsMatch(title)) {
+                            if (title.Contains("SEASON")) {
+                                title = title.Substring(0, title.IndexOf("SEASON")).Trim(); 
                             }
-                        } else if (endsWithYear1.IsMatch(lazyTes) && lazyTes.Length > 4) {
-                            lazyTes = lazyTes.Substring(0, lazyTes.Length - 4).Trim();
-                        } else if (endsWithYear2.IsMatch(lazyTes) && lazyTes.Length > 6) {
-                            lazyTes = lazyTes.Substring(0, lazyTes.Length - 6).Trim();
+                        } else if (endsWithYear1.IsMatch(title) && title.Length > 4) {
+                            title = title.Substring(0, title.Length - 4).Trim();
+                        } else if (endsWithYear2.IsMatch(title) && title.Length > 6) {
+                            title = title.Substring(0, title.Length - 6).Trim();
                         }
-                        string lookupTitle = lazyTes;
-                        if (lazyTes == "GOT") {
+                        string lookupTitle = title;
+                        if (title == "GOT") {
                             lookupTitle = "Game Of Thrones";
                         }
                         
                         MetadataEntity metadata = MetadataManager.GetInstance().GetMetadataEntity(lookupTitle);
                         // The result is applied only if the selection still contains the searched
                         // title, which drops lookups for items the user has already moved past.
-                        if (lazyText.Contains(lazyTes)) {
-                            metadata.title = lazyTes;
+                        if (lazyText.Contains(title)) {
+                            metadata.title = title;
                             currentMetadata = metadata;
                         }
                         Logger.Debug("metadata");
@@ -388,31 +388,31 @@ namespace LandaRia.TV {
         public override void SelectedItem(ListObject selectedObject) {
             selectedSeason = 0;
             selectedEpisode = 0;
-            string test = (string)selectedObject["@name"];
-			test = test.Replace("(720)", "").Trim();
-			test = test.Replace("(1080)", "").Trim();
-            if (endsWithSeasonRegex.IsMatch(test)) {
-                if (test.Contains("SEASON")) {
-                    test = test.Substring(0, test.IndexOf("SEASON")).Trim(); 
+            string title = (string)selectedObject["@name"];
+			title = title.Replace("(720)", "").Trim();
+			title = title.Replace("(1080)", "").Trim();
+            if (endsWithSeasonRegex.IsMatch(title)) {
+                if (title.Contains("SEASON")) {
+                    title = title.Substring(0, title.IndexOf("SEASON")).Trim(); 
                 }
-			} else if (endsWithYear1.IsMatch(test) && test.Length > 4) {
-				test = test.Substring(0, test.Length - 4).Trim();
-			} else if (endsWithYear2.IsMatch(test) && test.Length > 6) {
-				test = test.Substring(0, test.Length - 6).Trim();
+			} else if (endsWithYear1.IsMatch(title) && title.Length > 4) {
+				title = title.Substring(0, title.Length - 4).Trim();
+			} else if (endsWithYear2.IsMatch(title) && title.Length > 6) {
+				title = title.Substring(0, title.Length - 6).Trim();
 			}
             
-            if (seasonEpisodeRegex.IsMatch(test)) {
-                Match match = seasonEpisodeRegex.Match(test);
+            if (seasonEpisodeRegex.IsMatch(title)) {
+                Match match = seasonEpisodeRegex.Match(title);
                 // The regex allows only one or two digits, so Parse cannot fail here.
                 selectedSeason = Int32.Parse(match.Groups["season"].Value);
                 selectedEpisode = Int32.Parse(match.Groups["episode"].Value);
-                test = test.Substring(0, match.Index).Trim();
-                if (test.EndsWith(" -")) {
-                    test = test.Substring(0, test.Length-2);
-                    test = test.Trim();
+                title = title.Substring(0, match.Index).Trim();
+                if (title.EndsWith(" -")) {
+                    title = title.Substring(0, title.Length-2);
+                    title = title.Trim();
                 }                            
             }
-			MetadataEntity met = MetadataManager.GetInstance().GetCachedMetadataEntity(test);
+			MetadataEntity met = MetadataManager.GetInstance().GetCachedMetadataEntity(title);
 			// Cached metadata with a catalog is used at once; otherwise the raw name is handed to
 			// the worker to look up after 700 ms.
 			if (met == null || !met.hasCatalog) {
@@ -453,19 +453,19 @@ namespace LandaRia.TV {
 				uiList.SetListObjects(list, 0);
 			} else {
 				List<ListObject> list = new List<ListObject>();
-                ListItem li2 = new ListItem();
-                li2["@name"] = "..";
-                li2["@name2"] = "..";
-                li2["@previewImage"] = previewImage;
-                li2["@type"] = "item";
-                li2["@callbackOnRender"] = this;
-                li2["@hasImage"] = false;
-                li2["@isItem"] = true;
-                li2["@alreadyViewed"] = false;
-                li2["@previewFileName"] = "";
-                li2["@description"] = "";
-                li2["@hasShortDescription"] = true;
-                list.Add(li2);
+                ListItem parentItem = new ListItem();
+                parentItem["@name"] = "..";
+                parentItem["@name2"] = "..";
+                parentItem["@previewImage"] = previewImage;
+                parentItem["@type"] = "item";
+                parentItem["@callbackOnRender"] = this;
+                parentItem["@hasImage"] = false;
+                parentItem["@isItem"] = true;
+                parentItem["@alreadyViewed"] = false;
+                parentItem["@previewFileName"] = "";
+                parentItem["@description"] = "";
+                parentItem["@hasShortDescription"] = true;
+                list.Add(parentItem);
 
                 // Channels keep the order in which they were added in Initialise, after the ".."
                 // row.
