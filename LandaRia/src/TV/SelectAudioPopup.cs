@@ -18,13 +18,13 @@ namespace LandaRia.TV
     {
         #region Variables
         protected UiList uiList;
-        protected List<String> availableSubtitles;
+        protected List<String> availableAudioStreams;
         private bool forceRender = true;
         #endregion
 
-        public SelectAudioPopup(List<string> availableSubtitles) : base(new SkinHelper("Popups\\SelectAudio.xml"), "SelectAudio", new System.Collections.Hashtable(), null)
+        public SelectAudioPopup(List<string> availableAudioStreams) : base(new SkinHelper("Popups\\SelectAudio.xml"), "SelectAudio", new System.Collections.Hashtable(), null)
         {
-            this.availableSubtitles = availableSubtitles;
+            this.availableAudioStreams = availableAudioStreams;
             System.Collections.Hashtable backArgs = new System.Collections.Hashtable();
             backArgs["@title"] = "title";
             backgroundUiStatic.Args = backArgs;
@@ -40,7 +40,7 @@ namespace LandaRia.TV
             }
             {
                 List<ListObject> itemList = new List<ListObject>();
-                foreach (string s in availableSubtitles)
+                foreach (string s in availableAudioStreams)
                 {
                     XmlDocument doc = new XmlDocument();
                     // Each string must be well-formed XML with a Description node; otherwise
