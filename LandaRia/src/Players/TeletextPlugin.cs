@@ -98,13 +98,13 @@ namespace LandaRia.Players
               keyedValue = 0;
             }
             // D0 to D9 have key values 48 to 57, so subtracting 48 gives the digit typed.
-            int tenner = (int)e.KeyValue - 48;
+            int digit = e.KeyValue - 48;
             keyedValue *= 10;
-            keyedValue += tenner;
+            keyedValue += digit;
             lastNumberKeyTime = DateTime.Now;
             if (keyedValue>999)
             {
-              keyedValue = (int)e.KeyValue - 48;
+              keyedValue = e.KeyValue - 48;
             }
             // A page is requested once three digits are in. Keying 1, 2, 3 selects page 0x123, and
             // the entry then starts again from zero.
@@ -127,12 +127,12 @@ namespace LandaRia.Players
             int num = this.teletextRender.GetPageNumber();
             // Turns the hex-packed page back into its decimal digits, so 0x123 becomes 123 and can
             // be stepped by one.
-            int bin = Int32.Parse(Convert.ToString(num, 16));
+            int decimalPage = Int32.Parse(Convert.ToString(num, 16));
             // Up stops at 899, so the page never goes past 0x899.
-            if (bin < 899)
+            if (decimalPage < 899)
             {
-              bin++;
-              num = Int32.Parse(bin.ToString(), NumberStyles.HexNumber);
+              decimalPage++;
+              num = Int32.Parse(decimalPage.ToString(), NumberStyles.HexNumber);
             }
             this.teletextRender.SetPageNumber(num);
           }
@@ -140,12 +140,12 @@ namespace LandaRia.Players
         case Keys.Down:
           {
             int num = this.teletextRender.GetPageNumber();
-            int bin = Int32.Parse(Convert.ToString(num, 16));
+            int decimalPage = Int32.Parse(Convert.ToString(num, 16));
             // Down stops at 100, so the page never goes below 0x100.
-            if (bin>100)
+            if (decimalPage>100)
             {
-              bin--;
-              num = Int32.Parse(bin.ToString(), NumberStyles.HexNumber);
+              decimalPage--;
+              num = Int32.Parse(decimalPage.ToString(), NumberStyles.HexNumber);
             }
             this.teletextRender.SetPageNumber(num);
           }
