@@ -36,28 +36,28 @@ namespace LandaRia.TV
             // 140 entries, so the largest selectable delay is 139 * 100 = 13900 ms; a stored
             // setting outside this range or not a multiple of 100 matches nothing and the cursor
             // stays on 0 ms.
-            for (int delay = 0; delay < 140; delay++)
+            for (int step = 0; step < 140; step++)
             {
                 ListItem item = new ListItem();
                 // The label is the step count with "00" appended, so step 25 reads "2500ms" and
                 // step 0 reads "000ms".
-                item["@name"] = delay + "00ms";
-                item["@title"] = delay + "00ms";
+                item["@name"] = step + "00ms";
+                item["@title"] = step + "00ms";
                 // The stored value is in milliseconds, e.g. step 25 gives 2500; ActivateItem casts
                 // it back to int, so it must stay an int.
-                item["@delay"] = (delay * 100);
+                item["@delay"] = (step * 100);
                 itemList.Add(item);
                 if (teletextMode)
                 {
                     // Teletext and DVB keep separate settings with different defaults (5000 and
                     // 1000); the list opens on the entry equal to the current value.
                     if (SettingsHelper.GetInstance().GetSetting("/Settings/Subtitles/TeletextSubtitlesPESDelay", 5000) == (int)item["@delay"])
-                        defaultIndex = delay;
+                        defaultIndex = step;
                 }
                 else
                 {
                     if (SettingsHelper.GetInstance().GetSetting("/Settings/Subtitles/DVBSubtitlesPESDelay", 1000) == (int)item["@delay"])
-                        defaultIndex = delay;
+                        defaultIndex = step;
                 }
             }
 
