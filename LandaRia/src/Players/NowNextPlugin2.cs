@@ -46,9 +46,9 @@ namespace LandaRia.Players
             groups.AddRange(Channel.GetChannelGroups());
             // If the saved group no longer exists, groupIndex stays at 0, the first group returned
             // by GetChannelGroups.
-            if (groups.Contains(SettingsHelper.GetInstance().GetSetting("/Settings/General/LastChannelGroup", "All Channels")))
+            if (groups.Contains(SettingsHelper.GetInstance().GetSetting("/Settings/General/LastChannelGroup", Channel.AllChannelsGroup)))
             {
-                groupIndex = groups.IndexOf(SettingsHelper.GetInstance().GetSetting("/Settings/General/LastChannelGroup", "All Channels"));
+                groupIndex = groups.IndexOf(SettingsHelper.GetInstance().GetSetting("/Settings/General/LastChannelGroup", Channel.AllChannelsGroup));
             }
             System.Collections.Hashtable channelGroupArgs = new System.Collections.Hashtable();
             // Throws if GetChannelGroups returns no groups, since index 0 is then out of range.
