@@ -197,10 +197,10 @@ namespace LandaRia.Players
             bool showOSD = !pipMode && (DateTime.Now < osdUntil || engine.Paused);
             bool showMessage = !pipMode && DateTime.Now < messageUntil;
             Hashtable args = GetOSDArgs();
-            string text = showOSD + "|" + showMessage + "|" + message + "|" + string.Join("|", new ArrayList(args.Values).ToArray());
-            if (text == shownOSD)
+            string osdState = showOSD + "|" + showMessage + "|" + message + "|" + string.Join("|", new ArrayList(args.Values).ToArray());
+            if (osdState == shownOSD)
                 return;
-            shownOSD = text;
+            shownOSD = osdState;
             List<UiElement> list = new List<UiElement>();
             if (showOSD)
             {
