@@ -46,29 +46,29 @@ namespace LandaRia.Players
                 }
                 // This summary lists each device's recordings and other live sessions. It is
                 // compared with the previous call to skip the analysis when nothing changed.
-                string concat = "";
+                string summary = "";
                 xml.LoadXml(serverStatus);
                 XmlNodeList captureSources = xml.SelectNodes("/Status/Device");
                 foreach (XmlNode source in captureSources)
                 {
                     int oid = Int32.Parse(source.Attributes["oid"].InnerText);
-                    concat += "CaptureSource:" + oid;
+                    summary += "CaptureSource:" + oid;
                     foreach (XmlNode r in source.SelectNodes("Recording"))
                     {
-                        concat += "\r\n" + r.InnerXml;
+                        summary += "\r\n" + r.InnerXml;
                     }
                     foreach (XmlNode r in source.SelectNodes("LiveTV"))
                     {
                         if ((0 == existingHandle) || (r.Attributes["handle"].InnerText != existingHandle.ToString("X")))
                         {
-                            concat += "\r\n" + r.InnerXml;
+                            summary += "\r\n" + r.InnerXml;
                         }
                     }
-                    concat += "\r\n\r\n";
+                    summary += "\r\n\r\n";
                     // From here on serverStatus holds this text summary rather than the XML, and
                     // it becomes the cache key. captureSources still points into the parsed
                     // document, so the later loops read the real XML.
-                    serverStatus = concat;
+                    serverStatus = summary;
                 }
                 if (serverStatus == lastServerStatusXml)
                 {
