@@ -50,7 +50,7 @@ namespace Tests
             double paused = proxy.GetPosition();
             Thread.Sleep(200);
             Assert.Equal(paused, proxy.GetPosition());
-            player.OnKeyDown(new KeyEventArgs(Keys.Control | Keys.LButton | Keys.MButton | Keys.RButton | Keys.Space));
+            player.OnKeyDown(new KeyEventArgs(Keys.Control | Keys.Right));
             Assert.Equal(paused + 30, proxy.GetPosition(), 3);
             proxy.SetPosition(12);
             Assert.Equal(12, proxy.GetPosition(), 3);
